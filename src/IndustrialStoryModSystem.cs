@@ -1,0 +1,311 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.Util;
+using Vintagestory.GameContent;
+using Vintagestory.API.MathTools;
+using Vintagestory.API.Config;
+using Vintagestory.API.Server;
+
+
+namespace IndustrialStory;
+
+public class IndustrialStoryModSystem : ModSystem
+{
+    ICoreAPI api;
+    const string ApparatusChannel = "industrialstoryapparatus";
+
+    public SmallSmelterRecipeRegistry? SmelterRecipeRegistry { get; private set; }
+    public SmallSmelterRecipeRegistry? BloomeryRecipeRegistry { get; private set; }
+    public SmallSmelterRecipeRegistry? RetortRecipeRegistry { get; private set; }
+    public CrucibleAlloyRecipeRegistry? CrucibleAlloyRegistry { get; private set; }
+    public PlateGlassRecipeRegistry? PlateGlassRegistry { get; private set; }
+
+    public override void StartPre(ICoreAPI api)
+    {
+        base.StartPre(api);
+    }
+    public override void Start(ICoreAPI api)
+    {
+        base.Start(api);
+        this.api = api;
+        api.RegisterBlockClass("BlockPitFurnace", typeof(BlockPitFurnace));
+        api.RegisterBlockEntityClass("PitFurnace", typeof(BlockEntityPitFurnace));
+        api.RegisterBlockClass("BlockRoastingHeap", typeof(BlockRoastingHeap));
+        api.RegisterBlockEntityClass("RoastingHeap", typeof(BlockEntityRoastingHeap));
+        api.RegisterBlockClass("BlockBrickFurnace", typeof(BlockBrickFurnace));
+        api.RegisterBlockEntityClass("BrickFurnace", typeof(BlockEntityBrickFurnace));
+        api.RegisterBlockClass("BlockCupel", typeof(BlockCupel));
+        api.RegisterBlockClass("BlockImpregnatedCupel", typeof(BlockImpregnatedCupel));
+        api.RegisterBlockClass("BlockSmallSmelter", typeof(BlockSmallSmelter));
+        api.RegisterBlockEntityClass("SmallSmelter", typeof(BlockEntitySmallSmelter));
+        api.RegisterBlockClass("BlockCopperSmelter", typeof(BlockSmallSmelter));
+        api.RegisterBlockEntityClass("CopperSmelter", typeof(BlockEntitySmallSmelter));
+        api.RegisterBlockClass("BlockCastingSand", typeof(BlockCastingSand));
+        api.RegisterBlockEntityClass("CastingSand", typeof(BlockEntityCastingSand));
+        api.RegisterBlockBehaviorClass("MultiblockBehavior", typeof(MultiblockBehavior));
+        api.RegisterBlockClass("BlockMultiblockDummy", typeof(BlockMultiblockDummy));
+        api.RegisterBlockEntityClass("BEMultiblockDummy", typeof(BEMultiblockDummy));
+        api.RegisterBlockClass("BlockRetortSmelter", typeof(BlockRetortSmelter));
+        api.RegisterBlockEntityClass("RetortSmelter", typeof(BlockEntityRetortSmelter));
+        api.RegisterBlockClass("BlockStackKiln", typeof(BlockStackKiln));
+        api.RegisterBlockEntityClass("StackKiln", typeof(BlockEntityStackKiln));
+        api.RegisterBlockClass("BlockSaggar", typeof(BlockSaggar));
+        api.RegisterBlockEntityClass("Saggar", typeof(BlockEntitySaggar));
+        api.RegisterCollectibleBehaviorClass("AdvancedGroundProcessable", typeof(BehaviorAdvancedGroundProcessable));
+
+        // Plate glass
+        api.RegisterBlockClass("BlockPlateGlassTable", typeof(BlockPlateGlassTable));
+        api.RegisterBlockEntityClass("PlateGlassTable", typeof(BlockEntityPlateGlassTable));
+
+        // Stove
+        api.RegisterBlockClass("BlockStove", typeof(BlockStove));
+        api.RegisterBlockClass("BlockStoveTop", typeof(BlockStoveTop));
+        api.RegisterBlockEntityClass("Stove", typeof(BlockEntityStove));
+
+        api.RegisterBlockClass("ApparatusReactionVessel", typeof(ApparatusReactionVessel));
+        api.RegisterBlockEntityClass("ApparatusReactionVesselEntity", typeof(ApparatusReactionVesselEntity));
+        api.RegisterBlockClass("ApparatusCondenser", typeof(ApparatusCondenser));
+        api.RegisterBlockClass("ApparatusReceivingFlask", typeof(ApparatusReceivingFlask));
+        api.RegisterBlockEntityClass("ApparatusReceivingFlaskEntity", typeof(ApparatusReceivingFlaskEntity));
+        api.RegisterBlockClass("BlockGlassware", typeof(BlockGlassware));
+        api.RegisterItemClass("ItemHeatingPan", typeof(ItemHeatingPan));
+        // Mineral processing
+        api.RegisterItemClass("ItemStoneHammer", typeof(ItemStoneHammer));
+        api.RegisterItemClass("ItemMetalMass", typeof(ItemMetalMass));
+        api.RegisterItemClass("ItemCrushedStone", typeof(ItemCrushedStone));
+        // Quartz
+        api.RegisterItemClass("ItemShockableQuartz", typeof(ItemShockableQuartz));
+        // Meteoric iron
+        api.RegisterItemClass("ItemMeteoricIronPiece", typeof(ItemMeteoricIronPiece));
+        api.RegisterItemClass("ItemMeteoricIronLayer", typeof(ItemMeteoricIronLayer));
+        api.RegisterItemClass("ItemMeteoricIronDrawn", typeof(ItemMeteoricIronDrawn));
+        // Roasting
+        api.RegisterItemClass("ItemRoastableNugget", typeof(ItemRoastableNugget));
+
+        api.Network.RegisterChannel(ApparatusChannel)
+            .RegisterMessageType<ApparatusRecipeSyncPacket>()
+            .RegisterMessageType<CrucibleAlloySyncPacket>();
+    }
+
+    public override void StartServerSide(ICoreServerAPI sapi)
+    {
+        base.StartServerSide(sapi);
+
+        sapi.Event.PlayerNowPlaying += (IServerPlayer player) =>
+        {
+            sapi.Network.GetChannel(ApparatusChannel)
+                .SendPacket(new ApparatusRecipeSyncPacket()
+                {
+                    Domains = ApparatusRecipeSystem.SyncDomains.ToArray(),
+                    Jsons = ApparatusRecipeSystem.SyncJsons.ToArray()
+                }, player);
+            sapi.Network.GetChannel(ApparatusChannel)
+                .SendPacket(new CrucibleAlloySyncPacket()
+                {
+                    Jsons = CrucibleAlloyRegistry?.SyncJsons.ToArray() ?? System.Array.Empty<string>()
+                }, player);
+        };
+
+        // Debug: /amcastexport — export the dynamically stamped shape of the nearest
+        // casting sand block to a JSON file.
+        sapi.ChatCommands.Create("amcastexport")
+            .WithDescription("Export the nearest dynamically stamped casting sand mold shape to a JSON file")
+            .RequiresPrivilege(Privilege.gamemode)
+            .HandleWith((args) =>
+            {
+                if (args.Caller.Player is not IServerPlayer player)
+                    return TextCommandResult.Error("Must be run by a player");
+                BlockEntityCastingSand? sand = null;
+                BlockPos origin = player.Entity.Pos.AsBlockPos;
+                for (int dx = -4; dx <= 4 && sand == null; dx++)
+                {
+                    for (int dy = -3; dy <= 3 && sand == null; dy++)
+                    {
+                        for (int dz = -4; dz <= 4 && sand == null; dz++)
+                        {
+                            if (sapi.World.BlockAccessor.GetBlockEntity(origin.AddCopy(dx, dy, dz)) is BlockEntityCastingSand candidate
+                                && candidate.HasDynamicMold)
+                            {
+                                sand = candidate;
+                            }
+                        }
+                    }
+                }
+                if (sand == null)
+                    return TextCommandResult.Error("No dynamically stamped casting sand block found within 4 blocks");
+                string? path = sand.ExportShapeJson();
+                if (path == null)
+                    return TextCommandResult.Error("Export failed - see server log");
+                return TextCommandResult.Success("Shape exported to:\n" + path);
+            });
+
+        // Debug: /amsilvergrade N — set the silver content (parts per 100) on a held
+        // ore, bit or liquation mixture for pipeline testing.
+        sapi.ChatCommands.Create("amsilvergrade")
+            .WithDescription("Debug: set silver content (parts per 100) on held roasted copper/lead ore")
+            .RequiresPrivilege(Privilege.gamemode)
+            .WithArgs(sapi.ChatCommands.Parsers.Int("partsPer100"))
+            .HandleWith((args) =>
+            {
+                if (args.Caller.Player is not IServerPlayer player)
+                    return TextCommandResult.Error("Must be run by a player");
+                var slot = player.InventoryManager.ActiveHotbarSlot;
+                var stack = slot?.Itemstack;
+                string code = stack?.Collectible?.Code?.Path ?? "";
+                // Tetrahedrite/galena ore, roasted copper/lead ore, a copper/lead bit,
+                // or a liquation mixture item.
+                bool isOre = code.Contains("tetrahedrite") || code.Contains("galena");
+                bool isRoastedOrBit = (code.Contains("copper") || code.Contains("lead"))
+                    && (code.StartsWith("roasted-") || code.StartsWith("metalbit-"));
+                bool isLiquationMixture = code.Contains("liquationmixture");
+                if (!isOre && !isRoastedOrBit && !isLiquationMixture)
+                    return TextCommandResult.Error("Held item must be tetrahedrite/galena ore, nugget or crushed; a roasted copper/lead nugget or crushed; a copper/lead bit; or a liquation mixture item");
+                int partsPer100 = (int)args[0];
+                stack!.Attributes.SetDouble("silverGrade", partsPer100 / 100.0);
+                slot!.MarkDirty();
+                return TextCommandResult.Success($"Set silver content to {partsPer100} per 100 on {stack.GetName()}");
+            });
+    }
+
+    public override void StartClientSide(ICoreClientAPI capi)
+    {
+        base.StartClientSide(capi);
+        capi.Network.GetChannel(ApparatusChannel)
+            .SetMessageHandler<ApparatusRecipeSyncPacket>(packet =>
+                OnApparatusRecipeSync(capi, packet))
+            .SetMessageHandler<CrucibleAlloySyncPacket>(packet =>
+                OnCrucibleAlloySync(capi, packet));
+    }
+
+    private void OnApparatusRecipeSync(ICoreClientAPI capi, ApparatusRecipeSyncPacket packet)
+    {
+        ApparatusRecipeSystem.LoadFromSync(packet.Domains, packet.Jsons);
+        ApparatusRecipeSystem.RegisterRecipes(capi.World);
+        AttachChemistryHandbookBehaviors(capi);
+    }
+
+    private void OnCrucibleAlloySync(ICoreClientAPI capi, CrucibleAlloySyncPacket packet)
+    {
+        CrucibleAlloyRegistry = new CrucibleAlloyRecipeRegistry(capi);
+        CrucibleAlloyRegistry.LoadFromSync(packet.Jsons);
+        // Clear the client's metal alloy list before the handbook needs it.
+        ApiAdditions.GetMetalAlloys(capi).Clear();
+        AttachCrucibleAlloyHandbookBehaviors(capi);
+    }
+
+    // Metal families with custom alloy recipes get a handbook page on the involved
+    // metals' ingot/metalbit items, recipe outputs, metal ingredients and catalysts.
+    private void AttachCrucibleAlloyHandbookBehaviors(ICoreAPI api)
+    {
+        var involved = new HashSet<CollectibleObject>();
+        var metals = new HashSet<string>();
+        void addWithMetal(CollectibleObject coll)
+        {
+            if (coll == null) return;
+            involved.Add(coll);
+            string metal = CollectibleBehaviorCrucibleAlloyHandbook.GetMetalFamily(coll);
+            if (metal != null) metals.Add(metal);
+        }
+        foreach (var recipe in CrucibleAlloyRegistry.Recipes)
+        {
+            addWithMetal(recipe.Output?.ResolvedItemstack?.Collectible);
+            foreach (var ingredient in recipe.MetalIngredients ?? System.Array.Empty<CrucibleMetalIngredient>())
+            {
+                addWithMetal(ingredient.ResolvedCollectible);
+            }
+            foreach (var catalyst in recipe.Catalysts)
+            {
+                if (catalyst.ResolvedCollectible != null) involved.Add(catalyst.ResolvedCollectible);
+            }
+        }
+        // Every ingot/metalbit of an involved metal links the alloy pages.
+        if (metals.Count > 0)
+        {
+            foreach (var item in api.World.Items)
+            {
+                if (item?.Code == null) continue;
+                string type = item.FirstCodePart();
+                if ((type == "ingot" || type == "metalbit") && metals.Contains(item.LastCodePart()))
+                {
+                    involved.Add(item);
+                }
+            }
+        }
+        foreach (var collectible in involved)
+        {
+            if (collectible.GetBehavior<CollectibleBehaviorCrucibleAlloyHandbook>() == null)
+            {
+                collectible.CollectibleBehaviors = collectible.CollectibleBehaviors.Append(
+                    new CollectibleBehaviorCrucibleAlloyHandbook(collectible));
+            }
+        }
+    }
+
+    // Collectibles involved in apparatus recipes get a chemistry handbook page.
+    private static void AttachChemistryHandbookBehaviors(ICoreAPI api)
+    {
+        var knownCodes = ApparatusRecipeSystem.InvolvedCollectibleCodes;
+        foreach (var collectible in api.World.Collectibles)
+        {
+            string path = collectible?.Code?.ToString();
+            if (path == null || !knownCodes.Contains(path)) continue;
+            if (collectible.GetBehavior<CollectibleBehaviorChemistryHandbook>() == null)
+            {
+                collectible.CollectibleBehaviors = collectible.CollectibleBehaviors.Append(
+                    new CollectibleBehaviorChemistryHandbook(collectible));
+            }
+        }
+    }
+
+	public override void AssetsFinalize(ICoreAPI api)
+	{
+		base.AssetsFinalize(api);
+
+		// Plate glass registry builds on the item and block types, which exist once
+		// all mods have finished registering.
+		PlateGlassRegistry = new PlateGlassRecipeRegistry(api);
+		PlateGlassRegistry.LoadRecipes();
+
+		CastingSandMoldRegistry.PopulateRegistry(api);
+
+		// Server side: the apparatus recipes are registered here; clients register them on sync
+		if (api.Side == EnumAppSide.Server)
+		{
+			ApparatusRecipeSystem.RegisterRecipes(api.World);
+		}
+
+		if (api.Side != EnumAppSide.Server)
+		{
+			return;
+		}
+
+		CrucibleAlloyRegistry = new CrucibleAlloyRecipeRegistry(api);
+		CrucibleAlloyRegistry.LoadRecipes();
+		SmelterRecipeRegistry = new SmallSmelterRecipeRegistry(api, "recipes/smelter/");
+		SmelterRecipeRegistry.LoadRecipes();
+		BloomeryRecipeRegistry = new SmallSmelterRecipeRegistry(api, "recipes/bloomery/");
+		BloomeryRecipeRegistry.LoadRecipes();
+		RetortRecipeRegistry = new SmallSmelterRecipeRegistry(api, "recipes/retort/");
+		RetortRecipeRegistry.LoadRecipes();
+		DisableCeramicMoldClayforming(api);
+	}
+
+	// Ceramic tool and tableware molds are replaced by casting sand molds.
+	private static void DisableCeramicMoldClayforming(ICoreAPI api)
+	{
+		int removed = ApiAdditions.GetClayformingRecipes(api).RemoveAll(recipe =>
+		{
+			string outputPath = recipe?.Output?.Code?.Path;
+			return outputPath != null && (outputPath.StartsWith("toolmold-") || outputPath.StartsWith("tablewaremold-"));
+		});
+		if (removed > 0)
+		{
+			api.Logger.Notification($"[IndustrialStory] Disabled {removed} ceramic mold clayforming recipes (replaced by casting sand molds).");
+		}
+	}
+}

@@ -1,0 +1,6 @@
+namespace IndustrialStory;
+
+public static class GasSystem
+{
+    public static GasRegistry Registry { get; } = new();
+}
