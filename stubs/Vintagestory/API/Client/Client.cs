@@ -1,0 +1,46 @@
+// Stand-in for the Vintage Story API (Vintagestory.API.Client): the client side's API, its players and renderers, written from the mod's callers.
+using Vintagestory.API.Common;
+
+namespace Vintagestory.API.Client
+{
+    public enum EnumRenderStage { Before, Opaque, OIT, AfterOIT, ShadowFar, ShadowFarDone, ShadowNear, ShadowNearDone, AfterPostProcessing, AfterBlit, Ortho, AfterFinalComposition, Done }
+
+    /// <summary>Something drawn every frame at a render stage.</summary>
+    public interface IRenderer : IDisposable
+    {
+        double RenderOrder { get; }
+        int RenderRange { get; }
+        void OnRenderFrame(float deltaTime, EnumRenderStage stage);
+    }
+
+    public interface IClientEventAPI : IEventAPI
+    {
+        void RegisterRenderer(IRenderer renderer, EnumRenderStage renderStage, string profilingName = null);
+        void UnregisterRenderer(IRenderer renderer, EnumRenderStage renderStage);
+    }
+
+    public interface IClientWorldAccessor : IWorldAccessor
+    {
+        IClientPlayer Player { get; }
+        ILoadedSound LoadSound(SoundParams param);
+    }
+
+    public interface IClientPlayer : IPlayer
+    {
+    }
+
+    public interface ICoreClientAPI : ICoreAPI
+    {
+        new IClientEventAPI Event { get; }
+        new IClientNetworkAPI Network { get; }
+        new IClientWorldAccessor World { get; }
+        IRenderAPI Render { get; }
+        IGuiAPI Gui { get; }
+        IInputAPI Input { get; }
+        ITesselatorAPI Tesselator { get; }
+        ITextureAtlasAPI BlockTextureAtlas { get; }
+        ITextureAtlasAPI ItemTextureAtlas { get; }
+        void TriggerIngameError(object sender, string errorCode, string text);
+        void ShowChatMessage(string message);
+    }
+}

@@ -1,0 +1,101 @@
+// Stand-in for the Vintage Story API (Vintagestory.API.Common): chat commands and their argument parsers, written from the mod's callers.
+using Vintagestory.API.Server;
+
+namespace Vintagestory.API.Common
+{
+    public static class Privilege
+    {
+        public const string chat = "chat";
+        public const string gamemode = "gamemode";
+        public const string controlserver = "controlserver";
+        public const string root = "root";
+    }
+
+    public enum EnumCommandStatus { NoSuchCommand, Success, Error, UnknownOrInvalidArgs }
+
+    public class TextCommandResult
+    {
+        public EnumCommandStatus Status;
+        public string StatusMessage;
+
+        public static TextCommandResult Success(string message = "", object data = null) => new TextCommandResult { Status = EnumCommandStatus.Success, StatusMessage = message };
+        public static TextCommandResult Error(string message, string errorCode = "") => new TextCommandResult { Status = EnumCommandStatus.Error, StatusMessage = message };
+    }
+
+    public class Caller
+    {
+        public IPlayer Player;
+        public EnumCallerType Type = EnumCallerType.Player;
+        public int FromChatGroupId;
+    }
+
+    public enum EnumCallerType { Player, Console, Block, Entity }
+
+    public enum EnumParseResult { Good, Bad, DependsOnSubsequent }
+
+    /// <summary>One argument of a command: reads its value from the rest of the command line.</summary>
+    public interface ICommandArgumentParser
+    {
+        string ArgumentName { get; }
+        bool IsMandatoryArg { get; }
+        bool IsMissing { get; set; }
+        object GetValue();
+        EnumParseResult TryProcess(TextCommandCallingArgs args);
+    }
+
+    public class CmdArgs
+    {
+        private readonly List<string> words;
+        public CmdArgs(string joinedArgs) { words = joinedArgs.Split(' ', StringSplitOptions.RemoveEmptyEntries).ToList(); }
+        public int Length => words.Count;
+        public string PeekWord() => words.Count > 0 ? words[0] : null;
+        public string PopWord(string defaultValue = null)
+        {
+            if (words.Count == 0) return defaultValue;
+            string word = words[0];
+            words.RemoveAt(0);
+            return word;
+        }
+        public string PopAll()
+        {
+            string all = string.Join(" ", words);
+            words.Clear();
+            return all;
+        }
+    }
+
+    public class TextCommandCallingArgs
+    {
+        public Caller Caller;
+        public CmdArgs RawArgs;
+        public List<ICommandArgumentParser> Parsers = new List<ICommandArgumentParser>();
+        public object[] Values = System.Array.Empty<object>();
+        public IChatCommand Command;
+
+        public object this[int index] => Values[index];
+        public int ArgCount => Values.Length;
+        public object LastArg => Values.Length == 0 ? null : Values[^1];
+    }
+
+    public interface IChatCommand
+    {
+        string Name { get; }
+        IChatCommand WithDescription(string description);
+        IChatCommand WithAdditionalInformation(string detail);
+        IChatCommand RequiresPrivilege(string privilege);
+        IChatCommand RequiresPlayer();
+        IChatCommand WithArgs(params ICommandArgumentParser[] args);
+        IChatCommand HandleWith(Func<TextCommandCallingArgs, TextCommandResult> handler);
+        IChatCommand BeginSubCommand(string name);
+        IChatCommand EndSubCommand();
+        IChatCommand WithAlias(params string[] name);
+    }
+
+    public interface IChatCommandApi
+    {
+        IChatCommand Create(string commandName);
+        IChatCommand Get(string name);
+        CommandArgumentParsers Parsers { get; }
+        TextCommandResult Execute(string commandName, TextCommandCallingArgs args);
+    }
+}

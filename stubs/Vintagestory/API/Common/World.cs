@@ -1,0 +1,174 @@
+// Stand-in for the Vintage Story API (Vintagestory.API.Common): the world, block access, calendar and players, written from the mod's callers.
+using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.MathTools;
+
+namespace Vintagestory.API.Common
+{
+    public enum EnumGameMode { Guest = 0, Survival = 1, Creative = 2, Spectator = 3 }
+
+    public enum EnumSoundType { Sound, Music, Ambient, Weather, SoundGlitchunaffected, AmbientGlitchunaffected, MusicGlitchunaffected }
+
+    public class SoundParams
+    {
+        public AssetLocation Location;
+        public bool ShouldLoop;
+        public Vec3f Position;
+        public bool DisposeOnFinish = true;
+        public float Pitch = 1;
+        public float Volume = 1;
+        public float Range = 32;
+        public bool RelativePosition;
+        public EnumSoundType SoundType;
+        public SoundParams() { }
+        public SoundParams(AssetLocation location) { Location = location; }
+    }
+
+    public interface ILoadedSound : IDisposable
+    {
+        bool IsPlaying { get; }
+        bool IsDisposed { get; }
+        void Start();
+        void Stop();
+        void FadeIn(float seconds, Action<ILoadedSound> onFaded);
+        void FadeOut(float seconds, Action<ILoadedSound> onFaded);
+        void SetVolume(float val);
+        void SetPitch(float val);
+    }
+
+    public interface IGameCalendar
+    {
+        double TotalHours { get; }
+        double TotalDays { get; }
+        float HoursPerDay { get; }
+        int DaysPerYear { get; }
+        int DaysPerMonth { get; }
+        float SpeedOfTime { get; }
+        float CalendarSpeedMul { get; }
+        float HourOfDay { get; }
+        long ElapsedSeconds { get; }
+        int Year { get; }
+    }
+
+    public interface IClassRegistryAPI
+    {
+        BlockEntity CreateBlockEntity(string blockEntityClass);
+        BlockEntityBehavior CreateBlockEntityBehavior(BlockEntity blockentity, string blockEntityBehaviorName);
+        Type GetBlockEntityType(string className);
+        string GetBlockEntityClass(Type type);
+        Type GetBlockClass(string className);
+        Type GetItemClass(string className);
+        Type GetBlockBehaviorClass(string className);
+        Type GetCollectibleBehaviorClass(string className);
+    }
+
+    public interface IWorldAccessor
+    {
+        ICoreAPI Api { get; }
+        EnumAppSide Side { get; }
+        ILogger Logger { get; }
+        IBlockAccessor BlockAccessor { get; }
+        IClassRegistryAPI ClassRegistry { get; }
+        IGameCalendar Calendar { get; }
+        Random Rand { get; }
+        long ElapsedMilliseconds { get; }
+        IList<Block> Blocks { get; }
+        IList<Item> Items { get; }
+        IEnumerable<CollectibleObject> Collectibles { get; }
+        IPlayer[] AllOnlinePlayers { get; }
+        IPlayer[] AllPlayers { get; }
+
+        Block GetBlock(int blockId);
+        Block GetBlock(AssetLocation blockCode);
+        Item GetItem(int itemId);
+        Item GetItem(AssetLocation itemCode);
+        Block[] SearchBlocks(AssetLocation wildcard);
+        Item[] SearchItems(AssetLocation wildcard);
+        IPlayer PlayerByUid(string playerUid);
+
+        long RegisterGameTickListener(Action<float> onGameTick, int millisecondInterval, int initialDelayOffsetMs = 0);
+        long RegisterCallback(Action<float> onDelayedCallback, int millisecondDelay);
+        void UnregisterGameTickListener(long listenerId);
+        void UnregisterCallback(long callbackId);
+
+        Entity SpawnItemEntity(ItemStack itemstack, Vec3d position, Vec3d velocity = null);
+        Entity SpawnItemEntity(ItemStack itemstack, BlockPos pos, Vec3d velocity = null);
+        Entity[] GetEntitiesAround(Vec3d position, float horRange, float vertRange, ActionConsumable<Entity> matches = null);
+
+        void PlaySoundAt(AssetLocation location, double posx, double posy, double posz, IPlayer dualCallByPlayer = null, bool randomizePitch = true, float range = 32, float volume = 1);
+        void PlaySoundAt(AssetLocation location, BlockPos pos, double yOffsetFromCenter, IPlayer dualCallByPlayer = null, bool randomizePitch = true, float range = 32, float volume = 1);
+        void PlaySoundAt(AssetLocation location, Entity atEntity, IPlayer dualCallByPlayer = null, bool randomizePitch = true, float range = 32, float volume = 1);
+        void SpawnParticles(IParticlePropertiesProvider particlePropertiesProvider, IPlayer dualCallByPlayer = null);
+    }
+
+    public interface IParticlePropertiesProvider
+    {
+    }
+
+    public interface IBlockAccessor
+    {
+        Block GetBlock(BlockPos pos);
+        Block GetBlock(int blockId);
+        Block GetBlock(AssetLocation code);
+        Block GetBlock(int x, int y, int z);
+        int GetBlockId(BlockPos pos);
+        BlockEntity GetBlockEntity(BlockPos position);
+        T GetBlockEntity<T>(BlockPos position) where T : BlockEntity;
+        void SetBlock(int blockId, BlockPos pos);
+        void SetBlock(int blockId, BlockPos pos, ItemStack byItemstack);
+        void ExchangeBlock(int blockId, BlockPos pos);
+        void BreakBlock(BlockPos pos, IPlayer byPlayer, float dropQuantityMultiplier = 1);
+        void SpawnBlockEntity(string classname, BlockPos position, ItemStack byItemStack = null);
+        void RemoveBlockEntity(BlockPos position);
+        void MarkBlockDirty(BlockPos pos, IPlayer skipPlayer = null);
+        void MarkBlockEntityDirty(BlockPos pos);
+        void TriggerNeighbourBlockUpdate(BlockPos pos);
+        int GetLightLevel(BlockPos pos, EnumLightLevelType type);
+        int[] GetLightRGBs(BlockPos pos);
+        IWorldChunk GetChunkAtBlockPos(BlockPos pos);
+        bool IsValidPos(BlockPos pos);
+    }
+
+    public enum EnumLightLevelType { OnlyBlockLight, OnlySunLight, MaxLight, MaxTimeOfDayLight, TimeOfDaySunLight, Sunbrightness }
+
+    public interface IWorldChunk
+    {
+        void MarkModified();
+    }
+
+    public interface IWorldPlayerData
+    {
+        string PlayerUID { get; }
+        EnumGameMode CurrentGameMode { get; set; }
+        EntityControls EntityControls { get; }
+    }
+
+    public interface IPlayerInventoryManager
+    {
+        ItemSlot ActiveHotbarSlot { get; }
+        int ActiveHotbarSlotNumber { get; set; }
+        IInventory GetHotbarInventory();
+        bool TryGiveItemstack(ItemStack itemstack, bool slotNotifyEffect = false);
+        object OpenInventory(IInventory inventory);
+        object CloseInventory(IInventory inventory);
+        bool HasInventory(IInventory inventory);
+    }
+
+    public interface IInventory : IEnumerable<ItemSlot>
+    {
+        string InventoryID { get; }
+        int Count { get; }
+        ItemSlot this[int slotId] { get; set; }
+    }
+
+    public interface IPlayer
+    {
+        string PlayerUID { get; }
+        string PlayerName { get; }
+        EntityPlayer Entity { get; }
+        IWorldPlayerData WorldData { get; }
+        IPlayerInventoryManager InventoryManager { get; }
+        BlockSelection CurrentBlockSelection { get; }
+        EntitySelection CurrentEntitySelection { get; }
+    }
+}

@@ -1,0 +1,107 @@
+// Stand-in for the Vintage Story game's chat command registry: commands with their argument parsers, run from a player's chat line.
+using Vintagestory.API.Common;
+
+namespace Vintagestory.Host
+{
+    public class HostChatCommands : IChatCommandApi
+    {
+        private readonly GameSide api;
+        private readonly Dictionary<string, HostChatCommand> commands = new();
+
+        public HostChatCommands(GameSide api) { this.api = api; }
+
+        public CommandArgumentParsers Parsers { get; } = new CommandArgumentParsers();
+
+        public IChatCommand Create(string commandName)
+        {
+            var command = new HostChatCommand(commandName, null);
+            commands[commandName] = command;
+            return command;
+        }
+
+        public IChatCommand Get(string name) => commands.GetValueOrDefault(name);
+
+        public TextCommandResult Execute(string commandName, TextCommandCallingArgs args)
+        {
+            if (!commands.TryGetValue(commandName, out HostChatCommand command))
+            {
+                return new TextCommandResult { Status = EnumCommandStatus.NoSuchCommand, StatusMessage = "No such command: /" + commandName };
+            }
+            return command.Execute(args);
+        }
+
+        /// <summary>Runs a chat line such as "/amgasfill game:hydrogen 50" as the given player.</summary>
+        public TextCommandResult ExecuteLine(string line, IPlayer player)
+        {
+            string text = line.TrimStart('/').Trim();
+            int space = text.IndexOf(' ');
+            string name = space < 0 ? text : text.Substring(0, space);
+            var args = new TextCommandCallingArgs
+            {
+                Caller = new Caller { Player = player },
+                RawArgs = new CmdArgs(space < 0 ? "" : text.Substring(space + 1))
+            };
+            return Execute(name, args);
+        }
+    }
+
+    public class HostChatCommand : IChatCommand
+    {
+        private readonly HostChatCommand parent;
+        private readonly Dictionary<string, HostChatCommand> subCommands = new();
+        private ICommandArgumentParser[] parsers = System.Array.Empty<ICommandArgumentParser>();
+        private Func<TextCommandCallingArgs, TextCommandResult> handler;
+
+        public HostChatCommand(string name, HostChatCommand parent)
+        {
+            Name = name;
+            this.parent = parent;
+        }
+
+        public string Name { get; }
+        public string Description { get; private set; }
+        public string Privilege { get; private set; }
+
+        public IChatCommand WithDescription(string description) { Description = description; return this; }
+        public IChatCommand WithAdditionalInformation(string detail) => this;
+        public IChatCommand RequiresPrivilege(string privilege) { Privilege = privilege; return this; }
+        public IChatCommand RequiresPlayer() => this;
+        public IChatCommand WithArgs(params ICommandArgumentParser[] args) { parsers = args; return this; }
+        public IChatCommand HandleWith(Func<TextCommandCallingArgs, TextCommandResult> handler) { this.handler = handler; return this; }
+        public IChatCommand WithAlias(params string[] name) => this;
+
+        public IChatCommand BeginSubCommand(string name)
+        {
+            var sub = new HostChatCommand(name, this);
+            subCommands[name] = sub;
+            return sub;
+        }
+
+        public IChatCommand EndSubCommand() => parent;
+
+        /// <summary>Parses the arguments in order, then runs the handler (or the named sub-command).</summary>
+        public TextCommandResult Execute(TextCommandCallingArgs args)
+        {
+            string first = args.RawArgs.PeekWord();
+            if (first != null && subCommands.TryGetValue(first, out HostChatCommand sub))
+            {
+                args.RawArgs.PopWord();
+                return sub.Execute(args);
+            }
+
+            args.Command = this;
+            args.Parsers = parsers.ToList();
+            var values = new List<object>();
+            foreach (ICommandArgumentParser parser in parsers)
+            {
+                if (parser.TryProcess(args) == EnumParseResult.Bad)
+                {
+                    return new TextCommandResult { Status = EnumCommandStatus.UnknownOrInvalidArgs, StatusMessage = $"Invalid or missing argument '{parser.ArgumentName}'" };
+                }
+                values.Add(parser.GetValue());
+            }
+            args.Values = values.ToArray();
+            return handler?.Invoke(args) ?? TextCommandResult.Error("Command has no handler");
+        }
+    }
+}

@@ -1,0 +1,85 @@
+// Stand-in for the Vintage Story game's players: one joined player, on each side, with its hotbar, position, look target and controls.
+using Vintagestory.API.Client;
+using Vintagestory.API.Common;
+using Vintagestory.API.Datastructures;
+using Vintagestory.API.Server;
+
+namespace Vintagestory.Host
+{
+    public class HostWorldPlayerData : IWorldPlayerData
+    {
+        public HostWorldPlayerData(string uid, EntityControls controls) { PlayerUID = uid; EntityControls = controls; }
+        public string PlayerUID { get; }
+        public EnumGameMode CurrentGameMode { get; set; } = EnumGameMode.Survival;
+        public EntityControls EntityControls { get; }
+    }
+
+    public class HostInventoryManager : IPlayerInventoryManager
+    {
+        public readonly InventoryGeneric Hotbar;
+        public readonly List<IInventory> OpenedInventories = new();
+
+        public HostInventoryManager(ICoreAPI api, string uid)
+        {
+            Hotbar = new InventoryGeneric(10, "hotbar-" + uid, api);
+        }
+
+        public int ActiveHotbarSlotNumber { get; set; }
+        public ItemSlot ActiveHotbarSlot => Hotbar[ActiveHotbarSlotNumber];
+        public IInventory GetHotbarInventory() => Hotbar;
+
+        /// <summary>Puts the stack into the active slot, then slots holding the same, then empty slots; what fits is taken from the stack.</summary>
+        public bool TryGiveItemstack(ItemStack itemstack, bool slotNotifyEffect = false)
+        {
+            if (itemstack == null || itemstack.StackSize == 0) return false;
+            var source = new DummySlot(itemstack);
+            var order = new[] { ActiveHotbarSlot }.Concat(Hotbar.Where(s => !s.Empty)).Concat(Hotbar.Where(s => s.Empty));
+            int moved = 0;
+            foreach (ItemSlot slot in order)
+            {
+                if (source.Empty) break;
+                moved += source.TryPutInto(Hotbar.Api.World, slot, source.StackSize);
+            }
+            itemstack.StackSize = source.Itemstack?.StackSize ?? 0;
+            return moved > 0;
+        }
+
+        public object OpenInventory(IInventory inventory) { if (!OpenedInventories.Contains(inventory)) OpenedInventories.Add(inventory); return null; }
+        public object CloseInventory(IInventory inventory) { OpenedInventories.Remove(inventory); return null; }
+        public bool HasInventory(IInventory inventory) => OpenedInventories.Contains(inventory);
+    }
+
+    public class HostPlayer : IServerPlayer, IClientPlayer
+    {
+        private readonly GameSide side;
+
+        public HostPlayer(GameSide side, string uid, string name)
+        {
+            this.side = side;
+            PlayerUID = uid;
+            PlayerName = name;
+            Entity = new EntityPlayer { World = side.WorldImpl, Api = side, PlayerUID = uid };
+            InventoryManagerImpl = new HostInventoryManager(side, uid);
+            WorldData = new HostWorldPlayerData(uid, Entity.Controls);
+        }
+
+        public string PlayerUID { get; }
+        public string PlayerName { get; }
+        public EntityPlayer Entity { get; }
+        public IWorldPlayerData WorldData { get; }
+        public HostInventoryManager InventoryManagerImpl { get; }
+        public IPlayerInventoryManager InventoryManager => InventoryManagerImpl;
+        public BlockSelection CurrentBlockSelection { get; set; }
+        public EntitySelection CurrentEntitySelection { get; set; }
+
+        /// <summary>What the player was told, in order: chat lines and in-game errors.</summary>
+        public readonly List<string> Messages = new();
+
+        public void SendMessage(int groupId, string message, EnumChatType chatType, string data = null) => Messages.Add(message);
+
+        public void SendIngameError(string code, string message = null, params object[] langparams)
+        {
+            Messages.Add("[error] " + (message ?? API.Config.Lang.Get("ingameerror-" + code, langparams)));
+        }
+    }
+}

@@ -1,0 +1,9 @@
+using Vintagestory.Host;
+
+namespace IndustrialStory.Tests;
+
+/// <summary>Starts the mod in the game's stand-in, as the game loads it.</summary>
+public static class Game
+{
+    public static GameHost Start() => new GameHost(typeof(GasSystem).Assembly).Start();
+}
