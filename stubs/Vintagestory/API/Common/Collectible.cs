@@ -63,7 +63,7 @@ namespace Vintagestory.API.Common
 
     public class SkillItem
     {
-        public string Code;
+        public AssetLocation Code;
         public string Name;
         public string Description;
         public object Data;

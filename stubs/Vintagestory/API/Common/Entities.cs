@@ -72,7 +72,7 @@ namespace Vintagestory.API.Common.Entities
     {
         public EnumDamageSource Source;
         public EnumDamageType Type;
-        public BlockPos SourcePos;
+        public Vec3d SourcePos;
     }
 }
 

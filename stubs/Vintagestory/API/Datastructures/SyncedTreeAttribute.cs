@@ -29,7 +29,7 @@ namespace Vintagestory.API.Datastructures
             dirtyPaths.Add(path);
             foreach (TreeModifiedListener modified in OnModified.ToArray())
             {
-                if (modified.path == null || path.StartsWith(modified.path, StringComparison.Ordinal)) modified.listener?.Invoke();
+                if (modified.path == null || path?.StartsWith(modified.path, StringComparison.Ordinal) == true) modified.listener?.Invoke();
             }
         }
 
