@@ -21,11 +21,16 @@ public static class Program
         ["tp"] = (host, a) => { host.Teleport(double.Parse(a[1], CultureInfo.InvariantCulture), double.Parse(a[2], CultureInfo.InvariantCulture), double.Parse(a[3], CultureInfo.InvariantCulture)); return "Moved"; },
         ["wait"] = (host, a) => { host.Wait(double.Parse(a[1], CultureInfo.InvariantCulture)); return $"Waited {a[1]} s"; },
         ["info"] = (host, a) => { var (server, client) = host.Info(Pos(a, 1)); return "[server] " + server + "\n[client] " + client; },
+        ["handbook"] = (host, a) => ClientScreen.Handbook(host, a[1]),
+        ["dialog"] = (host, a) => ClientScreen.Dialogs(host),
+        ["slot"] = (host, a) => ClientScreen.MoveSlot(host, int.Parse(a[1]), a[2] == "put", a.Length > 3 ? int.Parse(a[3]) : int.MaxValue),
+        ["close"] = (host, a) => ClientScreen.CloseDialogs(host),
+        ["pick"] = (host, a) => ClientScreen.Pick(host, a[1]),
     };
 
     public static void Main(string[] args)
     {
-        using var host = new GameHost(typeof(GasSystem).Assembly);
+        using var host = new GameHost(typeof(ExpandedLib.Blocks.Networks.BlockNetworkModSystem).Assembly, typeof(GasSystem).Assembly);
         host.Start();
         System.Console.WriteLine("Mod systems started: " + string.Join(", ", host.Server.ModLoader.Systems.Select(s => s.GetType().Name)));
         System.Console.WriteLine($"Block types loaded: {host.Server.World.Blocks.Count - 1}, item types loaded: {host.Server.World.Items.Count(i => i != null)}");

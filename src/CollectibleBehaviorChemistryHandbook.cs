@@ -17,6 +17,10 @@ public class CollectibleBehaviorChemistryHandbook : CollectibleBehavior, ICustom
 
     public void OnHandbookPageComposed(List<RichTextComponentBase> components, ItemSlot inSlot,
         ICoreClientAPI capi, ItemStack[] allStacks, ActionConsumable<string> openDetailPageFor)
+        => Compose(components, inSlot, capi, allStacks, openDetailPageFor);
+
+    public static void Compose(List<RichTextComponentBase> components, ItemSlot inSlot,
+        ICoreClientAPI capi, ItemStack[] allStacks, ActionConsumable<string> openDetailPageFor)
     {
         if (inSlot?.Itemstack == null) return;
 

@@ -108,7 +108,7 @@ namespace IndustrialStory
                 if (group.Count == 0) continue;
 
                 CollectibleBehaviorHandbookTextAndExtraInfo.AddSubHeading(
-                    components, capi, openDetailPageFor, HeadingFor(requirement));
+                    components, capi, openDetailPageFor, HeadingFor(requirement), null);
                 host.AddSlideShowComponent(components, capi, group, openDetailPageFor, showStackSize);
             }
 

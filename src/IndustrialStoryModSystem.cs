@@ -10,6 +10,8 @@ using Vintagestory.GameContent;
 using Vintagestory.API.MathTools;
 using Vintagestory.API.Config;
 using Vintagestory.API.Server;
+using HarmonyLib;
+using IndustrialStory.Apparatus.Reaction;
 
 
 namespace IndustrialStory;
@@ -22,12 +24,32 @@ public class IndustrialStoryModSystem : ModSystem
     public SmallSmelterRecipeRegistry? SmelterRecipeRegistry { get; private set; }
     public SmallSmelterRecipeRegistry? BloomeryRecipeRegistry { get; private set; }
     public SmallSmelterRecipeRegistry? RetortRecipeRegistry { get; private set; }
+    public SmallSmelterRecipeRegistry? DistillationRecipeRegistry { get; private set; }
+    public BlastFurnaceRecipeRegistry? BlastFurnaceRecipeRegistry { get; private set; }
+    const string SmelterChannel = "industrialstorysmelter";
+    const string MachineChannel = "industrialstorymachines";
+    IndustrialMachines.IndustrialMachineRecipeSyncPacket machineRecipes = new();
     public CrucibleAlloyRecipeRegistry? CrucibleAlloyRegistry { get; private set; }
     public PlateGlassRecipeRegistry? PlateGlassRegistry { get; private set; }
+
+    const string HarmonyId = "industrialstory";
+    Harmony harmony;
 
     public override void StartPre(ICoreAPI api)
     {
         base.StartPre(api);
+        // Before the game resolves its recipes; server and client share one process, so the patches are applied once.
+        if (!Harmony.HasAnyPatches(HarmonyId))
+        {
+            harmony = new Harmony(HarmonyId);
+            harmony.PatchAll(typeof(IndustrialStoryModSystem).Assembly);
+        }
+    }
+
+    public override void Dispose()
+    {
+        harmony?.UnpatchAll(HarmonyId);
+        base.Dispose();
     }
     public override void Start(ICoreAPI api)
     {
@@ -45,11 +67,20 @@ public class IndustrialStoryModSystem : ModSystem
         api.RegisterBlockEntityClass("SmallSmelter", typeof(BlockEntitySmallSmelter));
         api.RegisterBlockClass("BlockCopperSmelter", typeof(BlockSmallSmelter));
         api.RegisterBlockEntityClass("CopperSmelter", typeof(BlockEntitySmallSmelter));
+        api.RegisterBlockClass("BlockDistillationSmelter", typeof(BlockDistillationSmelter));
+        api.RegisterBlockEntityClass("DistillationSmelter", typeof(BlockEntityDistillationSmelter));
         api.RegisterBlockClass("BlockCastingSand", typeof(BlockCastingSand));
         api.RegisterBlockEntityClass("CastingSand", typeof(BlockEntityCastingSand));
         api.RegisterBlockBehaviorClass("MultiblockBehavior", typeof(MultiblockBehavior));
         api.RegisterBlockClass("BlockMultiblockDummy", typeof(BlockMultiblockDummy));
         api.RegisterBlockEntityClass("BEMultiblockDummy", typeof(BEMultiblockDummy));
+        api.RegisterBlockClass("BlockHearthHeap", typeof(BlockHearthHeap));
+        api.RegisterBlockEntityClass("HearthHeap", typeof(BlockEntityHearthHeap));
+        api.RegisterBlockClass("BlockReverbHatch", typeof(BlockReverbHatch));
+        api.RegisterBlockEntityClass("ReverberatoryFurnace", typeof(BlockEntityReverberatoryFurnace));
+        api.RegisterBlockClass("BlockWindFurnaceFirebox", typeof(BlockWindFurnaceFirebox));
+        api.RegisterBlockEntityClass("WindFurnace", typeof(BlockEntityWindFurnace));
+        api.RegisterBlockClass("BlockGraphiteCrucibleUnseasoned", typeof(BlockGraphiteCrucibleUnseasoned));
         api.RegisterBlockClass("BlockRetortSmelter", typeof(BlockRetortSmelter));
         api.RegisterBlockEntityClass("RetortSmelter", typeof(BlockEntityRetortSmelter));
         api.RegisterBlockClass("BlockStackKiln", typeof(BlockStackKiln));
@@ -57,6 +88,7 @@ public class IndustrialStoryModSystem : ModSystem
         api.RegisterBlockClass("BlockSaggar", typeof(BlockSaggar));
         api.RegisterBlockEntityClass("Saggar", typeof(BlockEntitySaggar));
         api.RegisterCollectibleBehaviorClass("AdvancedGroundProcessable", typeof(BehaviorAdvancedGroundProcessable));
+        api.RegisterCollectibleBehaviorClass("IndustrialHandbook", typeof(CollectibleBehaviorIndustrialHandbook));
 
         // Plate glass
         api.RegisterBlockClass("BlockPlateGlassTable", typeof(BlockPlateGlassTable));
@@ -86,10 +118,26 @@ public class IndustrialStoryModSystem : ModSystem
         api.RegisterItemClass("ItemMeteoricIronDrawn", typeof(ItemMeteoricIronDrawn));
         // Roasting
         api.RegisterItemClass("ItemRoastableNugget", typeof(ItemRoastableNugget));
+        // Industrial machines
+        api.RegisterBlockClass("BlockRetortChamber", typeof(BlockRetortChamber));
+        api.RegisterBlockEntityClass("RetortChamber", typeof(BlockEntityRetortChamber));
+        api.RegisterBlockClass("BlockRetortFirebox", typeof(BlockRetortFirebox));
+        api.RegisterBlockEntityClass("RetortFirebox", typeof(BlockEntityRetortFirebox));
+        api.RegisterBlockClass("BlockCondenserDrain", typeof(PipeNetwork.Blocks.BlockCondenserDrain));
+        api.RegisterBlockEntityClass("CondenserDrain", typeof(PipeNetwork.BlockEntities.BlockEntityCondenserDrain));
+        api.RegisterBlockClass("BlockCondenserTubing", typeof(PipeNetwork.Blocks.BlockCondenserTubing));
+        api.RegisterBlockClass("BlockDryScrubber", typeof(PipeNetwork.Blocks.BlockDryScrubber));
+        api.RegisterBlockEntityClass("DryScrubber", typeof(PipeNetwork.BlockEntities.BlockEntityDryScrubber));
+        api.RegisterBlockClass("BlockSmallPackedBedTower", typeof(PipeNetwork.Blocks.BlockSmallPackedBedTower));
+        api.RegisterBlockClass("BlockSmallPackedBedTowerBase", typeof(PipeNetwork.Blocks.BlockSmallPackedBedTowerBase));
+        api.RegisterBlockEntityClass("SmallPackedBedTower", typeof(PipeNetwork.BlockEntities.BlockEntitySmallPackedBedTower));
+        api.Network.RegisterChannel(MachineChannel).RegisterMessageType<IndustrialMachines.IndustrialMachineRecipeSyncPacket>();
 
         api.Network.RegisterChannel(ApparatusChannel)
             .RegisterMessageType<ApparatusRecipeSyncPacket>()
             .RegisterMessageType<CrucibleAlloySyncPacket>();
+        api.Network.RegisterChannel(SmelterChannel).RegisterMessageType<SmallSmelterRecipeSyncPacket>()
+            .RegisterMessageType<BlastFurnaceRecipeSyncPacket>();
     }
 
     public override void StartServerSide(ICoreServerAPI sapi)
@@ -110,6 +158,21 @@ public class IndustrialStoryModSystem : ModSystem
                     Jsons = CrucibleAlloyRegistry?.SyncJsons.ToArray() ?? System.Array.Empty<string>()
                 }, player);
         };
+        sapi.Event.PlayerNowPlaying += (IServerPlayer player) =>
+            sapi.Network.GetChannel(SmelterChannel).SendPacket(new SmallSmelterRecipeSyncPacket()
+            {
+                SmelterJsons = SmelterRecipeRegistry?.SyncJsons.ToArray(),
+                BloomeryJsons = BloomeryRecipeRegistry?.SyncJsons.ToArray(),
+                RetortJsons = RetortRecipeRegistry?.SyncJsons.ToArray(),
+                DistillationJsons = DistillationRecipeRegistry?.SyncJsons.ToArray()
+            }, player);
+        sapi.Event.PlayerNowPlaying += (IServerPlayer player) =>
+            sapi.Network.GetChannel(SmelterChannel).SendPacket(new BlastFurnaceRecipeSyncPacket()
+            {
+                Jsons = BlastFurnaceRecipeRegistry?.SyncJsons.ToArray()
+            }, player);
+        sapi.Event.PlayerNowPlaying += (IServerPlayer player) =>
+            sapi.Network.GetChannel(MachineChannel).SendPacket(machineRecipes, player);
 
         // Debug: /amcastexport — export the dynamically stamped shape of the nearest
         // casting sand block to a JSON file.
@@ -180,6 +243,41 @@ public class IndustrialStoryModSystem : ModSystem
                 OnApparatusRecipeSync(capi, packet))
             .SetMessageHandler<CrucibleAlloySyncPacket>(packet =>
                 OnCrucibleAlloySync(capi, packet));
+        capi.Network.GetChannel(SmelterChannel)
+            .SetMessageHandler<SmallSmelterRecipeSyncPacket>(packet => OnSmallSmelterRecipeSync(capi, packet))
+            .SetMessageHandler<BlastFurnaceRecipeSyncPacket>(packet =>
+            {
+                BlastFurnaceRecipeRegistry = new BlastFurnaceRecipeRegistry(capi);
+                BlastFurnaceRecipeRegistry.LoadFromSync(packet.Jsons);
+                AttachIndustrialHandbookBehaviors(capi);
+            });
+        capi.Network.GetChannel(MachineChannel).SetMessageHandler<IndustrialMachines.IndustrialMachineRecipeSyncPacket>(packet =>
+        {
+            IndustrialMachines.IndustrialMachineRecipeRegistry.LoadRecipesFromSync(packet.Domains, packet.Jsons);
+            IndustrialMachines.IndustrialMachineRecipeRegistry.RegisterRecipes(capi.World);
+            AttachIndustrialHandbookBehaviors(capi);
+        });
+    }
+
+    private void OnSmallSmelterRecipeSync(ICoreClientAPI capi, SmallSmelterRecipeSyncPacket packet)
+    {
+        SmallSmelterRecipeRegistry fromSync(string folder, string[] jsons)
+        {
+            var registry = new SmallSmelterRecipeRegistry(capi, folder);
+            registry.LoadFromSync(jsons);
+            return registry;
+        }
+        SmelterRecipeRegistry = fromSync("recipes/smelter/", packet.SmelterJsons);
+        BloomeryRecipeRegistry = fromSync("recipes/bloomery/", packet.BloomeryJsons);
+        RetortRecipeRegistry = fromSync("recipes/retort/", packet.RetortJsons);
+        DistillationRecipeRegistry = fromSync("recipes/distillation/", packet.DistillationJsons);
+        // The distillation smelter's help lists the ores of these recipes: build it anew.
+        ObjectCacheUtil.Delete(capi, "distillationSmelterInteractions");
+        foreach (var block in capi.World.Blocks)
+        {
+            if (block is BlockDistillationSmelter) block.OnLoaded(capi);
+        }
+        AttachIndustrialHandbookBehaviors(capi);
     }
 
     private void OnApparatusRecipeSync(ICoreClientAPI capi, ApparatusRecipeSyncPacket packet)
@@ -246,6 +344,39 @@ public class IndustrialStoryModSystem : ModSystem
         }
     }
 
+    // The roasting, smelter, blast furnace and machine sections show on the industrial handbook page of the collectibles they
+    // involve (chemistry and alloys keep their own behaviors); run again whenever one of their registries reaches the client.
+    private void AttachIndustrialHandbookBehaviors(ICoreClientAPI capi)
+    {
+        var retort = RetortRecipeRegistry?.Recipes ?? new List<SmallSmelterRecipe>();
+        var smelting = new[] { SmelterRecipeRegistry, BloomeryRecipeRegistry }.SelectMany(r => r?.Recipes ?? Enumerable.Empty<SmallSmelterRecipe>())
+            .Where(r => !r.ReverbOnly).Concat(retort).ToList();
+        var involved = new HashSet<CollectibleObject>(HighTemperatureRoastingHandbookIndex.Recipes
+            .SelectMany(r => new[] { r.Input.Collectible, r.Properties.Output.Collectible }));
+        involved.UnionWith(smelting.SelectMany(r => new[] { r.ResolvedOutputStack, r.ResolvedMoltenOutputStack, r.ResolvedResidueStack })
+            .Where(s => s != null).Select(s => s.Collectible));
+        var metals = retort.Where(r => r.ResolvedMoltenOutputStack == null && r.OutputMetal != null).Select(r => r.OutputMetal).ToHashSet();
+        foreach (var recipe in BlastFurnaceRecipeRegistry?.Recipes ?? new List<BlastFurnaceRecipe>())
+        {
+            involved.UnionWith(recipe.OreInputs.SelectMany(i => i.ResolvedItems).Concat(recipe.Fuel?.ResolvedItems ?? [])
+                .Concat(recipe.Fluxes.SelectMany(f => f.ResolvedItems)));
+            if (recipe.OutputMetal != null) metals.Add(recipe.OutputMetal);
+        }
+        bool catalyst = retort.Any(r => r.RequiresCatalyst);
+        foreach (var collectible in capi.World.Collectibles)
+        {
+            string code = collectible?.Code?.ToString();
+            if (code == null || collectible.GetBehavior<CollectibleBehaviorIndustrialHandbook>() != null) continue;
+            if (involved.Contains(collectible) || metals.Contains(CollectibleBehaviorCrucibleAlloyHandbook.GetMetalFamily(collectible))
+                || smelting.Any(r => r.Matches(new ItemStack(collectible))) || (catalyst && code == "game:powder-charcoal")
+                || IndustrialMachines.IndustrialMachineRecipeRegistry.InvolvedCollectibleCodes.Contains(code)
+                || IndustrialMachines.IndustrialMachineRecipeRegistry.Definitions.Values.Any(d => WildcardUtil.Match(d.controller, code)))
+            {
+                collectible.CollectibleBehaviors = collectible.CollectibleBehaviors.Append(new CollectibleBehaviorIndustrialHandbook(collectible));
+            }
+        }
+    }
+
     // Collectibles involved in apparatus recipes get a chemistry handbook page.
     private static void AttachChemistryHandbookBehaviors(ICoreAPI api)
     {
@@ -276,7 +407,22 @@ public class IndustrialStoryModSystem : ModSystem
 		// Server side: the apparatus recipes are registered here; clients register them on sync
 		if (api.Side == EnumAppSide.Server)
 		{
+			ApparatusRecipeSystem.LoadRecipes(api);
 			ApparatusRecipeSystem.RegisterRecipes(api.World);
+		}
+
+		// Machine definitions on both sides (after the pipe media); the server registers the recipes and keeps them for joining players
+		IndustrialMachines.IndustrialMachineRecipeRegistry.LoadAssets(api);
+		if (api.Side == EnumAppSide.Server)
+		{
+			IndustrialMachines.IndustrialMachineRecipeRegistry.RegisterRecipes(api.World);
+			machineRecipes = new() { Domains = IndustrialMachines.IndustrialMachineRecipeRegistry.SyncDomains.ToArray(), Jsons = IndustrialMachines.IndustrialMachineRecipeRegistry.SyncJsons.ToArray() };
+		}
+
+		if (api is ICoreClientAPI capi)
+		{
+			HighTemperatureRoastingHandbookIndex.Rebuild(capi);
+			AttachIndustrialHandbookBehaviors(capi);
 		}
 
 		if (api.Side != EnumAppSide.Server)
@@ -292,6 +438,10 @@ public class IndustrialStoryModSystem : ModSystem
 		BloomeryRecipeRegistry.LoadRecipes();
 		RetortRecipeRegistry = new SmallSmelterRecipeRegistry(api, "recipes/retort/");
 		RetortRecipeRegistry.LoadRecipes();
+		DistillationRecipeRegistry = new SmallSmelterRecipeRegistry(api, "recipes/distillation/");
+		DistillationRecipeRegistry.LoadRecipes();
+		BlastFurnaceRecipeRegistry = new BlastFurnaceRecipeRegistry(api);
+		BlastFurnaceRecipeRegistry.LoadRecipes();
 		DisableCeramicMoldClayforming(api);
 	}
 

@@ -73,7 +73,7 @@ public class BlockEntityRetortChamber : BlockEntityIndustrialMachine, IMultibloc
     public bool DrainGasBuffer(float elapsedSeconds)
     {
         var before = GasBufferLitres;
-        RunIndustrialMachineStep(0);
+        PumpOutputs(elapsedSeconds);
         return GasBufferLitres + 0.0001 < before;
     }
 

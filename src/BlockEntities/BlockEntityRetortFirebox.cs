@@ -81,7 +81,7 @@ public class BlockEntityRetortFirebox : BlockEntityOpenableContainer, IHeatSourc
     {
         base.Initialize(api);
         inventory.Pos = Pos;
-        inventory.LateInitialize($"{InventoryClassName}-0", api);
+        inventory.LateInitialize($"{InventoryClassName}-{Pos.X}/{Pos.Y}/{Pos.Z}", api);
         if (LastTickTotalHours == 0) LastTickTotalHours = api.World.Calendar.TotalHours;
         RegisterGameTickListener(OnGameTick, 100);
         RegisterGameTickListener(OnSyncTick, 500);

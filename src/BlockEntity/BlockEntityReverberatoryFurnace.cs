@@ -431,7 +431,7 @@ namespace IndustrialStory
 
         ItemStack MakeMetalStack(BlockEntityHearthHeap heap)
         {
-            ItemStack stack = new ItemStack(Api.World.GetItem(new AssetLocation("game:metalbit-" + heap.MoltenMetalType)));
+            ItemStack stack = new ItemStack(MetalResolve.BitItem(Api.World, heap.MoltenMetalType));
             ByproductContent.Write(stack, ByproductContent.PerUnit(heap.MoltenByproducts, heap.MoltenUnits));
             return stack;
         }

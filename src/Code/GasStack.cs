@@ -10,6 +10,8 @@ public class GasStack
 {
     public string Code = "";
     public int Quantity = 1;
+
+    public GasDefinition? ResolvedGas => GasSystem.Registry.TryGet(Code, out GasDefinition? gas) ? gas : null;
 }
 
 public class ApparatusRecipe

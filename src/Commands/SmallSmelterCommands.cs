@@ -20,5 +20,7 @@ namespace IndustrialStory
         public string[] BloomeryJsons;
         [ProtoMember(3)]
         public string[] RetortJsons;
+        [ProtoMember(4)]
+        public string[] DistillationJsons;
     }
 }

@@ -85,7 +85,7 @@ namespace IndustrialStory
         {
             base.Initialize(api);
             inventory.pos = Pos;
-            inventory.LateInitialize("windfurnace-0", api);
+            inventory.LateInitialize("windfurnace-" + Pos.X + "/" + Pos.Y + "/" + Pos.Z, api);
             inventory.SlotModified += OnSlotModified;
 
             RegisterGameTickListener(OnSmeltTick, 100);

@@ -40,7 +40,7 @@ namespace IndustrialStory.PipeNetwork
                 return TryInjectBell(gasometer, mediumCode, definition, litres, out message);
             }
 
-            if (api.ModLoader.GetModSystem<BlockNetworkModSystem>(finalize: true).GetNetworkAt(pos) is IndustrialPipeNetwork network)
+            if (api.ModLoader.GetModSystem<BlockNetworkModSystem>(true).GetNetworkAt(pos) is IndustrialPipeNetwork network)
             {
                 return TryInjectNetwork(api, network, mediumCode, litres, out message);
             }

@@ -118,7 +118,7 @@ namespace IndustrialStory
         public static void LoadFromSync(string[] domains, string[] jsons)
         {
             Recipes.Clear();
-            for (int i = 0; i < jsons.Length; i++)
+            for (int i = 0; i < (jsons?.Length ?? 0); i++)
             {
                 JToken token = JToken.Parse(jsons[i]);
                 AddFromToken(domains[i], token);

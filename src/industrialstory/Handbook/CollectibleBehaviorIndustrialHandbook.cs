@@ -17,9 +17,9 @@ public sealed class CollectibleBehaviorIndustrialHandbook : CollectibleBehavior,
         ItemStack[] allStacks,
         ActionConsumable<string> openDetailPageFor)
     {
-        CollectibleBehaviorChemistryHandbook.Compose(components, inSlot, capi, allStacks, openDetailPageFor);
+        if (collObj.GetBehavior<CollectibleBehaviorChemistryHandbook>() == null) CollectibleBehaviorChemistryHandbook.Compose(components, inSlot, capi, allStacks, openDetailPageFor);
         CollectibleBehaviorIndustrialMachineHandbook.Compose(components, inSlot, capi, allStacks, openDetailPageFor);
-        CollectibleBehaviorCrucibleAlloyHandbook.Compose(components, inSlot, capi, allStacks, openDetailPageFor);
+        if (collObj.GetBehavior<CollectibleBehaviorCrucibleAlloyHandbook>() == null) CollectibleBehaviorCrucibleAlloyHandbook.Compose(components, inSlot, capi, allStacks, openDetailPageFor);
         CollectibleBehaviorBlastFurnaceHandbook.Compose(components, inSlot, capi, openDetailPageFor);
         CollectibleBehaviorHighTemperatureRoastingHandbook.Compose(components, inSlot, capi, openDetailPageFor);
         CollectibleBehaviorSmallSmelterHandbook.Compose(components, inSlot, capi, openDetailPageFor);

@@ -29,7 +29,7 @@ public abstract class BlockEntityIndustrialMachine : BlockEntityOpenableContaine
         {
             throw new InvalidOperationException("Industrial machine definition not loaded: " + machineCode);
         }
-        inventory = new IndustrialMachineInventory(definition, machineCode.Replace(':', '-') + "-0");
+        inventory = new IndustrialMachineInventory(definition, machineCode.Replace(':', '-') + "-0", null);
         inventory.SlotModified += _ => { if (Api is not null) MarkDirty(); };
         runtime = new IndustrialMachineRuntime(definition, inventory);
     }
@@ -46,7 +46,7 @@ public abstract class BlockEntityIndustrialMachine : BlockEntityOpenableContaine
     {
         base.Initialize(api);
         inventory.Pos = Pos;
-        inventory.LateInitialize(machineCode.Replace(':', '-') + "-0", api);
+        inventory.LateInitialize(machineCode.Replace(':', '-') + "-" + Pos.X + "/" + Pos.Y + "/" + Pos.Z, api);
         if (api.Side == EnumAppSide.Server)
         {
             RegisterGameTickListener(RunIndustrialMachineStep, 1000);
@@ -209,7 +209,7 @@ public abstract class BlockEntityIndustrialMachine : BlockEntityOpenableContaine
         }
     }
 
-    private void PumpOutputs(float elapsedSeconds)
+    protected void PumpOutputs(float elapsedSeconds)
     {
         IPipeNetworkService? service = PipeNetworkSystem.Service;
         if (service is null)

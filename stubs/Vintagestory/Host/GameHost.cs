@@ -24,7 +24,7 @@ namespace Vintagestory.Host
 
         public GameHost(params Assembly[] modAssemblies)
         {
-            this.modAssemblies = modAssemblies.ToList();
+            this.modAssemblies = new[] { typeof(GameHost).Assembly }.Concat(modAssemblies).Distinct().ToList();
             DataPath = Path.Combine(Path.GetTempPath(), "vshost-" + Guid.NewGuid().ToString("N"));
             Server = new ServerApi(this, calendar);
             Client = new ClientApi(this, calendar);
@@ -32,11 +32,7 @@ namespace Vintagestory.Host
             {
                 Assets.AddRoot(root);
             }
-            ClientSetup?.Invoke(this);
         }
-
-        /// <summary>Lets the client's rendering and GUI stand-ins join each new host.</summary>
-        public static Action<GameHost> ClientSetup;
 
         /// <summary>Redraws a block on the client (its tesselation); set by the client's rendering stand-in.</summary>
         public Action<BlockPos> RedrawBlock;

@@ -6,6 +6,7 @@ using Newtonsoft.Json.Linq;
 using ProtoBuf;
 using Vintagestory.API.Common;
 using Vintagestory.API.Server;
+using Vintagestory.API.Util;
 
 namespace IndustrialStory.IndustrialMachines;
 

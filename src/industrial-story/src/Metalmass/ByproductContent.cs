@@ -4,8 +4,8 @@ using Vintagestory.API.Datastructures;
 namespace IndustrialStory;
 
 /// <summary>
-/// Optional element weights preserved with a metal mass. A legacy silver
-/// grade attribute is migrated to the element composition on read.
+/// Optional element weights preserved with a metal mass. The silver grade attribute
+/// (what casting sand, crucible alloys and /amsilvergrade use) mirrors Ag and wins on read.
 /// </summary>
 internal static class ByproductContent
 {
@@ -30,7 +30,7 @@ internal static class ByproductContent
                     if (double.IsFinite(weight) && weight > 0) content[entry.Key] = weight;
                 }
             }
-            attributes.RemoveAttribute(LegacyKey);
+            if (attributes.HasAttribute(LegacyKey)) content["Ag"] = attributes.GetDouble(LegacyKey);
             return content;
         }
 
@@ -45,7 +45,8 @@ internal static class ByproductContent
     {
         var attributes = stack?.Attributes;
         if (attributes == null) return;
-        attributes.RemoveAttribute(LegacyKey);
+        double silver = composition.GetValueOrDefault("Ag");
+        if (silver > 0) attributes.SetDouble(LegacyKey, silver); else attributes.RemoveAttribute(LegacyKey);
 
         var elements = new TreeAttribute();
         foreach (var (code, weight) in composition)

@@ -27,6 +27,7 @@ namespace Vintagestory.API.Client
 
     public interface IClientPlayer : IPlayer
     {
+        void TriggerFpAnimation(EnumHandInteract anim) { }
     }
 
     public interface ICoreClientAPI : ICoreAPI

@@ -70,6 +70,7 @@ namespace Vintagestory.API.Common
         public BlockEntityBehaviorType[] BlockEntityBehaviors = System.Array.Empty<BlockEntityBehaviorType>();
         public BlockBehavior[] BlockBehaviors = System.Array.Empty<BlockBehavior>();
         public CompositeShape Shape;
+        public CompositeTexture FirstTextureInventory => TexturesInventory?.FirstOrDefault() ?? Textures.Values.FirstOrDefault();
         public BlockDropItemStack[] Drops = System.Array.Empty<BlockDropItemStack>();
         public BlockSounds Sounds = new BlockSounds();
         public byte[] LightHsv = new byte[3];
@@ -254,6 +255,15 @@ namespace Vintagestory.API.Common
         public virtual void OnBeingLookedAt(IPlayer byPlayer, BlockSelection blockSel, bool firstTick) { }
 
         public virtual bool IsReplacableBy(Block block) => Replaceable >= 6000;
+
+        /// <summary>The horizontal side of the selected block that faces the player, then UP if the player's eyes are above its middle, else DOWN.</summary>
+        public static BlockFacing[] SuggestedHVOrientation(IPlayer byPlayer, BlockSelection blockSel)
+        {
+            var player = byPlayer.Entity.Pos;
+            BlockPos pos = blockSel.Position;
+            double dx = player.X - (pos.X + 0.5), dz = player.Z - (pos.Z + 0.5);
+            return new[] { BlockFacing.HorizontalFromYaw((float)Math.Atan2(-dz, dx)), player.Y + 1.6 > pos.Y + 0.5 ? BlockFacing.UP : BlockFacing.DOWN };
+        }
     }
 
     public class BlockEntityBehaviorType
@@ -262,15 +272,13 @@ namespace Vintagestory.API.Common
         public JsonObject properties;
     }
 
-    public abstract class BlockBehavior
+    /// <summary>A behavior of a block; as a collectible behavior it also takes part in the held block's interactions.</summary>
+    public abstract class BlockBehavior : CollectibleBehavior
     {
         public Block block;
-        public string propertiesAtString;
 
-        protected BlockBehavior(Block block) { this.block = block; }
+        protected BlockBehavior(Block block) : base(block) { this.block = block; }
 
-        public virtual void Initialize(JsonObject properties) { propertiesAtString = properties?.ToString(); }
-        public virtual void OnLoaded(ICoreAPI api) { }
         public virtual bool CanPlaceBlock(IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel, ref EnumHandling handling, ref string failureCode) => true;
         public virtual bool TryPlaceBlock(IWorldAccessor world, IPlayer byPlayer, ItemStack itemstack, BlockSelection blockSel, ref EnumHandling handling, ref string failureCode) => false;
         public virtual void OnBlockPlaced(IWorldAccessor world, BlockPos blockPos, ref EnumHandling handling) { }

@@ -42,6 +42,7 @@ namespace Vintagestory.API.Common
         public EnumSmeltType SmeltingType;
         public JsonItemStack SmeltedStack;
         public bool RequiresContainer = true;
+        public int MaxTemperature;
         public int SmeltedRatio { get => (int)SmeltingRatio; set => SmeltingRatio = value; }
     }
 
@@ -50,6 +51,9 @@ namespace Vintagestory.API.Common
         public AssetLocation Base;
         public CompositeTexture() { }
         public CompositeTexture(AssetLocation Base) { this.Base = Base; }
+        private BakedCompositeTexture baked;
+        /// <summary>The texture as placed in the atlas (by its own path).</summary>
+        public BakedCompositeTexture Baked { get => baked ??= new BakedCompositeTexture { BakedName = Base }; set => baked = value; }
     }
 
     public class CompositeShape
@@ -70,7 +74,16 @@ namespace Vintagestory.API.Common
         public LoadedTexture Texture;
         public bool Linebreak;
         public SkillItem WithIcon(ICoreClientAPI capi, LoadedTexture texture) { Texture = texture; return this; }
+        /// <summary>Draws the icon once (into nothing) and keeps an empty texture for it.</summary>
+        public SkillItem WithIcon(ICoreClientAPI capi, DrawSkillIconDelegate onDrawIcon)
+        {
+            onDrawIcon(new Cairo.Context(), 0, 0, 48, 48, new double[] { 1, 1, 1, 1 });
+            return WithIcon(capi, new LoadedTexture(capi, 0, 48, 48));
+        }
+        public void Dispose() { Texture = null; }
     }
+
+    public delegate void DrawSkillIconDelegate(Cairo.Context cr, int x, int y, float w, float h, double[] rgba);
 
     public class WorldInteraction
     {
@@ -134,6 +147,14 @@ namespace Vintagestory.API.Common
             return new AssetLocation(Code.Domain, CodeStartWithoutVariants() + string.Concat(states.Values.Select(v => "-" + v)));
         }
 
+        /// <summary>This collectible's code with several variant group states replaced.</summary>
+        public AssetLocation CodeWithVariants(Dictionary<string, string> valuesByType)
+        {
+            var states = new OrderedDictionary<string, string>(Variant.Inner);
+            foreach (var pair in valuesByType) states[pair.Key] = pair.Value;
+            return new AssetLocation(Code.Domain, CodeStartWithoutVariants() + string.Concat(states.Values.Select(v => "-" + v)));
+        }
+
         private string CodeStartWithoutVariants()
         {
             string path = Code.Path;
@@ -148,7 +169,15 @@ namespace Vintagestory.API.Common
             return null;
         }
 
-        public bool HasBehavior<T>() where T : class => GetBehavior<T>() != null;
+        /// <summary>Whether a behavior of type T (or, withInheritance, of a subtype) is attached.</summary>
+        public bool HasBehavior<T>(bool withInheritance = false) where T : class
+            => withInheritance ? GetBehavior<T>() != null : AllBehaviors.Any(b => b.GetType() == typeof(T));
+
+        /// <summary>The collectible behaviors, and for a block also its block behaviors.</summary>
+        protected IEnumerable<CollectibleBehavior> AllBehaviors => this is Block block ? CollectibleBehaviors.Concat(block.BlockBehaviors) : CollectibleBehaviors;
+
+        /// <summary>Whether this stack may fill the ingredient of a grid recipe (a tool too worn may not).</summary>
+        public virtual bool MatchesForCrafting(ItemStack inputStack, GridRecipe gridRecipe, IRecipeIngredient ingredient) => true;
 
         public virtual void OnLoaded(ICoreAPI api)
         {
@@ -174,7 +203,7 @@ namespace Vintagestory.API.Common
 
         public virtual void OnHeldInteractStart(ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel, bool firstEvent, ref EnumHandHandling handling)
         {
-            foreach (var behavior in CollectibleBehaviors)
+            foreach (var behavior in AllBehaviors)
             {
                 EnumHandling bhHandling = EnumHandling.PassThrough;
                 behavior.OnHeldInteractStart(slot, byEntity, blockSel, entitySel, firstEvent, ref handling, ref bhHandling);
@@ -182,9 +211,29 @@ namespace Vintagestory.API.Common
             }
         }
 
-        public virtual bool OnHeldInteractStep(float secondsUsed, ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel) => false;
+        /// <summary>Goes on while a behavior that took part wants to (false when none did).</summary>
+        public virtual bool OnHeldInteractStep(float secondsUsed, ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel)
+        {
+            bool result = false;
+            foreach (var behavior in AllBehaviors)
+            {
+                EnumHandling bhHandling = EnumHandling.PassThrough;
+                bool goOn = behavior.OnHeldInteractStep(secondsUsed, slot, byEntity, blockSel, entitySel, ref bhHandling);
+                if (bhHandling != EnumHandling.PassThrough) result = goOn;
+                if (bhHandling == EnumHandling.PreventSubsequent) break;
+            }
+            return result;
+        }
 
-        public virtual void OnHeldInteractStop(float secondsUsed, ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel) { }
+        public virtual void OnHeldInteractStop(float secondsUsed, ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel)
+        {
+            foreach (var behavior in AllBehaviors)
+            {
+                EnumHandling bhHandling = EnumHandling.PassThrough;
+                behavior.OnHeldInteractStop(secondsUsed, slot, byEntity, blockSel, entitySel, ref bhHandling);
+                if (bhHandling == EnumHandling.PreventSubsequent) return;
+            }
+        }
 
         public virtual SkillItem[] GetToolModes(ItemSlot slot, IClientPlayer forPlayer, BlockSelection blockSel) => null;
 
@@ -273,10 +322,10 @@ namespace Vintagestory.API.Common
 
         public virtual CrushingProperties GetCrushingProperties(IWorldAccessor world, ItemStack stack) => CrushingProps;
 
-        public virtual ItemStack[] GetHandBookStacks(ICoreClientAPI capi)
+        public virtual List<ItemStack> GetHandBookStacks(ICoreClientAPI capi)
         {
             if (Attributes?["handbook"]?["exclude"]?.AsBool() == true) return null;
-            return new[] { new ItemStack(this) };
+            return new List<ItemStack> { new ItemStack(this) };
         }
 
         /// <summary>Two stacks of this collectible are alike when their attributes match, apart from the ignored ones.</summary>
@@ -294,6 +343,7 @@ namespace Vintagestory.API.Common
     {
         public int ItemId;
         public CompositeShape Shape;
+        public CompositeTexture FirstTexture => Textures.Values.FirstOrDefault();
         public override int Id => ItemId;
         public override EnumItemClass ItemClass => EnumItemClass.Item;
     }
@@ -310,6 +360,8 @@ namespace Vintagestory.API.Common
         public virtual void OnUnloaded(ICoreAPI api) { }
         public virtual void GetHeldItemInfo(ItemSlot inSlot, StringBuilder dsc, IWorldAccessor world, bool withDebugInfo) { }
         public virtual void OnHeldInteractStart(ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel, bool firstEvent, ref EnumHandHandling handHandling, ref EnumHandling handling) { }
+        public virtual bool OnHeldInteractStep(float secondsUsed, ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel, ref EnumHandling handling) => false;
+        public virtual void OnHeldInteractStop(float secondsUsed, ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel, ref EnumHandling handling) { }
     }
 
     /// <summary>What an item crushes into under a pulverizer or hammer.</summary>

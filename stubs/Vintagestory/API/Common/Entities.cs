@@ -26,6 +26,7 @@ namespace Vintagestory.API.Common.Entities
     {
         public Entity entity;
         protected EntityBehavior(Entity entity) { this.entity = entity; }
+        public virtual string PropertyName() => GetType().Name;
     }
 
     /// <summary>Anything that moves about the world on its own: players, creatures, dropped items.</summary>
@@ -45,6 +46,25 @@ namespace Vintagestory.API.Common.Entities
         public EnumDespawnReason? DespawnReason;
 
         public EntityPos SidedPos => World?.Side == EnumAppSide.Server ? ServerPos : Pos;
+
+        /// <summary>The flames of a burning fire: a small flame, a large flame and smoke.</summary>
+        public static AdvancedParticleProperties[] FireParticleProps =
+        {
+            FireParticles(20, 0.5f, 0.3f, 0.5f), FireParticles(30, 1f, 0.5f, 0.8f), FireParticles(0, 0.6f, 0.4f, 3f)
+        };
+
+        private static AdvancedParticleProperties FireParticles(float hue, float quantity, float size, float life) => new AdvancedParticleProperties
+        {
+            HsvaColor = new[] { NatFloat.createUniform(hue, 5), NatFloat.createUniform(hue > 0 ? 255 : 0, 0), NatFloat.createUniform(hue > 0 ? 255 : 60, 0), NatFloat.createUniform(255, 0) },
+            Quantity = NatFloat.createUniform(quantity, 0),
+            Size = NatFloat.createUniform(size, 0.1f),
+            LifeLength = NatFloat.createUniform(life, 0.2f),
+            SelfPropelled = true
+        };
+
+        public virtual bool ReceiveDamage(DamageSource damageSource, float damage) => Alive;
+
+        public EntityBehavior GetBehavior(string name) => SidedBehaviors.FirstOrDefault(b => b.PropertyName() == name);
 
         public T GetBehavior<T>() where T : EntityBehavior
         {
@@ -73,6 +93,8 @@ namespace Vintagestory.API.Common.Entities
         public EnumDamageSource Source;
         public EnumDamageType Type;
         public Vec3d SourcePos;
+        public Block SourceBlock;
+        public int DamageTier;
     }
 }
 
@@ -94,8 +116,6 @@ namespace Vintagestory.API.Common
     public class EntityAgent : Entity
     {
         public EntityControls Controls = new EntityControls();
-
-        public virtual bool ReceiveDamage(DamageSource damageSource, float damage) => Alive;
     }
 
     public class EntityPlayer : EntityAgent

@@ -224,7 +224,7 @@ namespace Vintagestory.API.Common
         public virtual float GetSuitability(ItemSlot sourceSlot, ItemSlot targetSlot, bool isMerge) => isMerge ? baseWeight + 3 : baseWeight + 1;
 
         /// <summary>The slot that would best take the source slot's stack: a slot already holding the same stack before an empty one.</summary>
-        public virtual WeightedSlot GetBestSuitedSlot(ItemSlot sourceSlot, ItemStackMoveOperation op, List<ItemSlot> skipSlots = null)
+        public virtual WeightedSlot GetBestSuitedSlot(ItemSlot sourceSlot, ItemStackMoveOperation op = null, List<ItemSlot> skipSlots = null)
         {
             var best = new WeightedSlot();
             foreach (ItemSlot slot in this)

@@ -125,6 +125,8 @@ namespace Vintagestory.API.Common
         void TriggerNeighbourBlockUpdate(BlockPos pos);
         int GetLightLevel(BlockPos pos, EnumLightLevelType type);
         int[] GetLightRGBs(BlockPos pos);
+        /// <summary>The light at a position as red, green, blue and sun brightness from 0 to 1 (full light: nothing is lit here).</summary>
+        Vec4f GetLightRGBs(int posX, int posY, int posZ) => new Vec4f(1, 1, 1, 1);
         IWorldChunk GetChunkAtBlockPos(BlockPos pos);
         bool IsValidPos(BlockPos pos);
     }

@@ -68,7 +68,7 @@ public class BlockEntityCondenserDrain : BlockEntityIndustrialMachine, IMultiblo
     public double RunLiquidOutputStep()
     {
         var before = BufferLitres;
-        RunIndustrialMachineStep(0);
+        PumpOutputs(1);
         return Math.Max(0, before - BufferLitres);
     }
 

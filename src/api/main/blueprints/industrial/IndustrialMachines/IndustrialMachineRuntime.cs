@@ -107,6 +107,8 @@ public sealed class IndustrialMachineRuntime
         node.SetInt("version", 1);
         node.SetString("activeRecipeCode", State.ActiveRecipeCode);
         node.SetDouble("elapsedSeconds", State.ElapsedSeconds);
+        node.SetBool("isRunning", State.IsRunning);
+        node.SetString("pauseReason", State.PauseReason);
         TreeAttribute media = new();
         foreach ((string id, IndustrialMediumBuffer buffer) in State.Media)
         {
@@ -137,6 +139,8 @@ public sealed class IndustrialMachineRuntime
             return;
         State.ActiveRecipeCode = node.GetString("activeRecipeCode", null);
         State.ElapsedSeconds = Math.Max(0, node.GetDouble("elapsedSeconds", 0));
+        State.IsRunning = node.GetBool("isRunning");
+        State.PauseReason = node.GetString("pauseReason", null);
         ITreeAttribute? media = node.GetTreeAttribute("media");
         if (media != null)
             foreach ((string id, IndustrialMediumBuffer buffer) in State.Media)

@@ -1,0 +1,7 @@
+namespace IndustrialStory.PipeNetwork.BlockEntities
+{
+    /// <summary>The block entity of a pipe valve.</summary>
+    public class BlockEntityPipeValve : BlockEntityPipe
+    {
+    }
+}

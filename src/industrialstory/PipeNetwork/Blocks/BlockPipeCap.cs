@@ -1,0 +1,7 @@
+namespace IndustrialStory.PipeNetwork.Blocks
+{
+    /// <summary>A pipe cap.</summary>
+    public class BlockPipeCap : BlockPipe
+    {
+    }
+}

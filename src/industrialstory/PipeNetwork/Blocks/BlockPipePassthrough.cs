@@ -1,0 +1,7 @@
+namespace IndustrialStory.PipeNetwork.Blocks
+{
+    /// <summary>A pipe passthrough.</summary>
+    public class BlockPipePassthrough : BlockPipe
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace IndustrialStory.PipeNetwork.Blocks
+{
+    /// <summary>A pipe pressure valve.</summary>
+    public class BlockPipePressureValve : BlockPipe
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace IndustrialStory.PipeNetwork.Blocks
+{
+    /// <summary>A pipe valve.</summary>
+    public class BlockPipeValve : BlockPipe
+    {
+    }
+}

@@ -1,0 +1,105 @@
+// Stand-in for the Vintage Story API (Vintagestory.API.Client): rich text components (as the handbook pages are made of),
+// written from the mod's callers. Nothing is drawn: each component keeps its text or item stacks.
+using Cairo;
+using Vintagestory.API.Common;
+
+namespace Vintagestory.API.Client
+{
+    public enum EnumFloat { None, Left, Right, Inline }
+    public enum EnumCalcBoundsResult { Continue, Multiline, Nextline }
+
+    public class LineRectangled
+    {
+        public double X, Y, Width, Height;
+        public LineRectangled() { }
+        public LineRectangled(double x, double y, double width, double height) { X = x; Y = y; Width = width; Height = height; }
+        public bool PointInside(double x, double y) => x >= X && y >= Y && x < X + Width && y < Y + Height;
+    }
+
+    /// <summary>A horizontal band of the text area that text flows through.</summary>
+    public class TextFlowPath
+    {
+        public double X1, Y1, X2, Y2;
+        public TextFlowPath(double boundsWidth) { X2 = boundsWidth; Y2 = double.MaxValue; }
+    }
+
+    public abstract class RichTextComponentBase
+    {
+        protected ICoreClientAPI api;
+        public double PaddingLeft, PaddingRight;
+        public EnumFloat Float = EnumFloat.Inline;
+
+        protected RichTextComponentBase(ICoreClientAPI api) { this.api = api; }
+
+        public virtual LineRectangled[] BoundsPerLine { get; protected set; } = System.Array.Empty<LineRectangled>();
+
+        public virtual EnumCalcBoundsResult CalcBounds(TextFlowPath[] flowPath, double currentLineHeight, double offsetX, double lineY, out double nextOffsetX)
+        {
+            nextOffsetX = offsetX;
+            return EnumCalcBoundsResult.Continue;
+        }
+
+        public virtual void ComposeElements(Context ctx, ImageSurface surface) { }
+        public virtual void RenderInteractiveElements(float deltaTime, double renderX, double renderY, double renderZ) { }
+        public virtual void OnMouseDown(MouseEvent args) { }
+        public virtual void Dispose() { }
+
+        protected TextFlowPath GetCurrentFlowPathSection(TextFlowPath[] flowPath, double posY)
+            => flowPath.FirstOrDefault(path => path.Y1 <= posY && path.Y2 >= posY);
+    }
+
+    public class RichTextComponent : RichTextComponentBase
+    {
+        protected string displayText;
+        public CairoFont Font;
+        public RichTextComponent(ICoreClientAPI api, string displayText, CairoFont font) : base(api) { this.displayText = displayText; Font = font; }
+        public string DisplayText => displayText;
+    }
+
+    /// <summary>Ends the current line (and any floating elements).</summary>
+    public class ClearFloatTextComponent : RichTextComponentBase
+    {
+        public float UnscaledMarginTop;
+        public ClearFloatTextComponent(ICoreClientAPI api, float unScaleMarginTop = 0) : base(api) { UnscaledMarginTop = unScaleMarginTop; }
+    }
+
+    public abstract class ItemstackComponentBase : RichTextComponentBase
+    {
+        protected ICoreClientAPI capi;
+        public double offX, offY;
+        protected ItemstackComponentBase(ICoreClientAPI capi) : base(capi) { this.capi = capi; }
+        public virtual void RenderItemstackTooltip(ItemSlot slot, double renderX, double renderY, float dt) { }
+    }
+
+    public class ItemstackTextComponent : ItemstackComponentBase
+    {
+        public DummySlot slot;
+        public bool ShowStacksize;
+        protected Action<ItemStack> onStackClicked;
+
+        public ItemstackTextComponent(ICoreClientAPI capi, ItemStack itemstack, double size, double rightSidePadding = 0, EnumFloat floatType = EnumFloat.Left, Action<ItemStack> onStackClicked = null) : base(capi)
+        {
+            slot = new DummySlot(itemstack);
+            PaddingRight = rightSidePadding;
+            Float = floatType;
+            this.onStackClicked = onStackClicked;
+            BoundsPerLine = new[] { new LineRectangled(0, 0, GuiElement.scaled(size), GuiElement.scaled(size)) };
+        }
+    }
+
+    /// <summary>Shows its stacks one after the other.</summary>
+    public class SlideshowItemstackTextComponent : ItemstackComponentBase
+    {
+        public ItemStack[] Itemstacks;
+        public bool ShowStackSize;
+        protected Action<ItemStack> onStackClicked;
+
+        public SlideshowItemstackTextComponent(ICoreClientAPI capi, ItemStack[] itemstacks, double unscaledSize, EnumFloat floatType, Action<ItemStack> onStackClicked = null) : base(capi)
+        {
+            Itemstacks = itemstacks;
+            Float = floatType;
+            this.onStackClicked = onStackClicked;
+            BoundsPerLine = new[] { new LineRectangled(0, 0, GuiElement.scaled(unscaledSize), GuiElement.scaled(unscaledSize)) };
+        }
+    }
+}
