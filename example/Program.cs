@@ -20,6 +20,8 @@ public static class Program
         ["look"] = (host, a) => { host.Look(Pos(a, 1), Face(a, 4)); return "Looking at " + Pos(a, 1); },
         ["tp"] = (host, a) => { host.Teleport(double.Parse(a[1], CultureInfo.InvariantCulture), double.Parse(a[2], CultureInfo.InvariantCulture), double.Parse(a[3], CultureInfo.InvariantCulture)); return "Moved"; },
         ["wait"] = (host, a) => { host.Wait(double.Parse(a[1], CultureInfo.InvariantCulture)); return $"Waited {a[1]} s"; },
+        ["ignite"] = (host, a) => $"Ignited: {host.Ignite(Pos(a, 1), Face(a, 4))}",
+        ["drop"] = (host, a) => $"Dropped {(host.Drop(Pos(a, 1), a.Length > 4 ? int.Parse(a[4]) : 1) as EntityItem)?.Itemstack.ToString() ?? "nothing"}",
         ["info"] = (host, a) => { var (server, client) = host.Info(Pos(a, 1)); return "[server] " + server + "\n[client] " + client; },
         ["handbook"] = (host, a) => ClientScreen.Handbook(host, a[1]),
         ["dialog"] = (host, a) => ClientScreen.Dialogs(host),

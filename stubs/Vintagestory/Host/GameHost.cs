@@ -4,6 +4,7 @@ using System.Reflection;
 using Newtonsoft.Json.Linq;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
+using Vintagestory.API.Common.Entities;
 using Vintagestory.API.Config;
 using Vintagestory.API.Datastructures;
 using Vintagestory.API.MathTools;
@@ -349,6 +350,32 @@ namespace Vintagestory.Host
             ItemSlot slot = entry.player.InventoryManager.ActiveHotbarSlot;
             if (entry.block) entry.side.World.BlockAccessor.GetBlock(selection.Position).OnBlockInteractStop(used, entry.side.World, entry.player, selection);
             else slot.Itemstack?.Collectible.OnHeldInteractStop(used, slot, entry.player.Entity, selection, null);
+        }
+
+        /// <summary>Holds a firestarter against the block until it catches (the game's ignite protocol), from a free hotbar slot.</summary>
+        public bool Ignite(BlockPos pos, BlockFacing face = null, float seconds = 5)
+        {
+            HostInventoryManager inventory = ServerPlayer.InventoryManagerImpl;
+            int before = inventory.ActiveHotbarSlotNumber;
+            ItemSlot slot = inventory.Hotbar.FirstOrDefault(s => s.Empty) ?? throw new ArgumentException("No free hotbar slot for a firestarter");
+            slot.Itemstack = new ItemStack(FindCollectible(Server.World, "game:firestarter"));
+            inventory.ActiveHotbarSlotNumber = inventory.Hotbar.GetSlotId(slot);
+            Flush();
+            bool result = Use(pos, face, seconds: seconds);
+            slot.Itemstack = null;
+            inventory.ActiveHotbarSlotNumber = before;
+            Flush();
+            return result;
+        }
+
+        /// <summary>Throws items from the hand so that they land in the block at the position, as dropped item entities.</summary>
+        public Entity Drop(BlockPos pos, int quantity)
+        {
+            ItemStack stack = HeldSlot().TakeOut(quantity);
+            HeldSlot().MarkDirty();
+            Entity entity = Server.World.SpawnItemEntity(stack, pos);
+            Flush();
+            return entity;
         }
 
         /// <summary>Breaks the block as the player would: the client's prediction, then the server.</summary>
