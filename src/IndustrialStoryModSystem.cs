@@ -118,6 +118,9 @@ public class IndustrialStoryModSystem : ModSystem
         api.RegisterItemClass("ItemMeteoricIronDrawn", typeof(ItemMeteoricIronDrawn));
         // Roasting
         api.RegisterItemClass("ItemRoastableNugget", typeof(ItemRoastableNugget));
+        // Bushes
+        api.RegisterBlockEntityBehaviorClass("LeafyFruitingBush", typeof(BEBehaviorLeafyFruitingBush));
+        api.RegisterBlockEntityBehaviorClass("HennaBush", typeof(BEBehaviorHennaBush));
         // Industrial machines
         api.RegisterBlockClass("BlockRetortChamber", typeof(BlockRetortChamber));
         api.RegisterBlockEntityClass("RetortChamber", typeof(BlockEntityRetortChamber));
