@@ -33,6 +33,7 @@ public static class Program
     public static void Main(string[] args)
     {
         using var host = new GameHost(typeof(ExpandedLib.Blocks.Networks.BlockNetworkModSystem).Assembly, typeof(GasSystem).Assembly);
+        foreach (string assetRoot in args) host.Assets.AddRoot(assetRoot);
         host.Start();
         System.Console.WriteLine("Mod systems started: " + string.Join(", ", host.Server.ModLoader.Systems.Select(s => s.GetType().Name)));
         System.Console.WriteLine($"Block types loaded: {host.Server.World.Blocks.Count - 1}, item types loaded: {host.Server.World.Items.Count(i => i != null)}");

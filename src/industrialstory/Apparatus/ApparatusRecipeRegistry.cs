@@ -86,10 +86,11 @@ namespace IndustrialStory
                 AssetLocation loc = pair.Key;
                 JToken token = pair.Value;
 
+                try { loaded += AddFromToken(loc.Domain, token); }
+                catch (Exception e) { api.Logger.Warning("[IS] Apparatus recipe file {0} refused: {1}", loc, e.Message); continue; }
+
                 SyncDomains.Add(loc.Domain);
                 SyncJsons.Add(token.ToString(Newtonsoft.Json.Formatting.None));
-
-                loaded += AddFromToken(loc.Domain, token);
             }
 
             api.Logger.Event("[IS] {0} apparatus recipes loaded", loaded);

@@ -12,8 +12,10 @@ namespace Vintagestory.Host
     public class HostRender : IRenderAPI
     {
         private readonly Dictionary<AssetLocation, int> textures = new();
-        /// <summary>When set, the item stacks drawn into a GUI are added to it.</summary>
-        public List<ItemStack> DrawnStacks;
+        /// <summary>When set, the item stacks and texts drawn into a GUI are added to it.</summary>
+        public List<object> DrawnStacks;
+        /// <summary>The text of each text texture, by texture id.</summary>
+        public readonly Dictionary<int, string> Texts = new();
         public IStandardShaderProgram StandardShader { get; } = new HostShader();
 
         public int GetOrLoadTexture(AssetLocation name) => textures.TryGetValue(name, out int id) ? id : textures[name] = textures.Count + 1;
@@ -23,6 +25,13 @@ namespace Vintagestory.Host
             if (inSlot.Itemstack != null) DrawnStacks?.Add(inSlot.Itemstack);
         }
 
+        public void Render2DTexturePremultipliedAlpha(int textureid, float posX, float posY, float width, float height, float z = 50, Vec4f color = null)
+        {
+            if (Texts.TryGetValue(textureid, out string text)) DrawnStacks?.Add(text);
+        }
+
+        public void Render2DLoadedTexture(LoadedTexture textTexture, float posX, float posY, float z = 50) => Render2DTexturePremultipliedAlpha(textTexture.TextureId, posX, posY, textTexture.Width, textTexture.Height, z);
+
         private class HostShader : IStandardShaderProgram { }
     }
 
@@ -31,10 +40,22 @@ namespace Vintagestory.Host
     public class HostGui : IGuiAPI
     {
         private readonly ICoreClientAPI capi;
-        public HostGui(ICoreClientAPI capi) { this.capi = capi; TextTexture = new TextTextureUtil(capi); }
+        public HostGui(ICoreClientAPI capi) { this.capi = capi; TextTexture = new HostTextTexture(capi); }
         public TextTextureUtil TextTexture { get; }
         public List<GuiDialog> OpenedGuis { get; } = new();
         public GuiComposer CreateCompo(string dialogName, ElementBounds bounds) => new GuiComposer(capi, bounds, dialogName);
+
+        /// <summary>Text textures get their own (negative) ids, and the renderer keeps their text.</summary>
+        private class HostTextTexture(ICoreClientAPI capi) : TextTextureUtil(capi)
+        {
+            public override LoadedTexture GenTextTexture(string text, CairoFont font)
+            {
+                LoadedTexture texture = base.GenTextTexture(text, font);
+                Dictionary<int, string> texts = ((HostRender)capi.Render).Texts;
+                texts[texture.TextureId = -texts.Count - 1] = text;
+                return texture;
+            }
+        }
     }
 
     /// <summary>An atlas where each texture gets its own id and covers the whole atlas.</summary>
@@ -209,7 +230,7 @@ namespace Vintagestory.Host
                     ClearFloatTextComponent => "\n",
                     ItemstackTextComponent item => "[" + Name(item.slot.Itemstack) + "] ",
                     SlideshowItemstackTextComponent slideshow => "[" + string.Join(" / ", slideshow.Itemstacks.Select(Name)) + "] ",
-                    _ => "[" + string.Join(", ", Drawn(capi, component).Select(Name)) + "] ",
+                    _ => "[" + string.Join(", ", Drawn(capi, component).Select(drawn => drawn as string ?? Name((ItemStack)drawn))) + "] ",
                 });
             }
             return string.Join("\n", text.ToString().Split('\n').Select(line => line.TrimEnd()).Where(line => line.Length > 0));
@@ -217,12 +238,12 @@ namespace Vintagestory.Host
 
         private static string Name(ItemStack stack) => (stack.StackSize > 1 ? stack.StackSize + "x " : "") + stack.GetName();
 
-        private static List<ItemStack> Drawn(ClientApi capi, RichTextComponentBase component)
+        private static List<object> Drawn(ClientApi capi, RichTextComponentBase component)
         {
             var render = (HostRender)capi.Render;
-            render.DrawnStacks = new List<ItemStack>();
+            render.DrawnStacks = new List<object>();
             component.RenderInteractiveElements(0, 0, 0, 0);
-            List<ItemStack> drawn = render.DrawnStacks;
+            List<object> drawn = render.DrawnStacks;
             render.DrawnStacks = null;
             return drawn;
         }

@@ -16,7 +16,7 @@ namespace Vintagestory.Host
         protected override void LogEntry(EnumLogType logType, string message)
         {
             lock (Entries) Entries.Add((logType, message));
-            if (Echo && logType >= EnumLogType.Notification) Console.Error.WriteLine($"[{prefix} {logType}] {message}");
+            if (Echo && (logType >= EnumLogType.Notification || logType == EnumLogType.Event)) Console.Error.WriteLine($"[{prefix} {logType}] {message}");
         }
 
         public IEnumerable<string> Messages(EnumLogType type) => Entries.Where(e => e.type == type).Select(e => e.message);

@@ -211,12 +211,12 @@ namespace IndustrialStory
                 try
                 {
                     string json = asset.ToText();
-                    SyncJsons.Add(json);
                     AddFromJson(json);
+                    SyncJsons.Add(json);
                 }
                 catch (Exception e)
                 {
-                    api.Logger.Error($"[CrucibleAlloy] Failed to load {asset.Location}: {e.Message}");
+                    api.Logger.Warning($"[CrucibleAlloy] Failed to load {asset.Location}: {e.Message}");
                 }
             }
             api.Logger.Notification($"[CrucibleAlloy] Loaded {recipes.Count} crucible alloy recipes");

@@ -122,7 +122,7 @@ namespace Vintagestory.API.Client
     {
         private readonly ICoreClientAPI capi;
         public TextTextureUtil(ICoreClientAPI capi) { this.capi = capi; }
-        public LoadedTexture GenTextTexture(string text, CairoFont font)
+        public virtual LoadedTexture GenTextTexture(string text, CairoFont font)
             => new LoadedTexture(capi, 0, (int)(text.Length * font.UnscaledFontsize / 2), (int)font.UnscaledFontsize);
     }
 
