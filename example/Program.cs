@@ -24,6 +24,7 @@ public static class Program
         ["drop"] = (host, a) => $"Dropped {(host.Drop(Pos(a, 1), a.Length > 4 ? int.Parse(a[4]) : 1) as EntityItem)?.Itemstack.ToString() ?? "nothing"}",
         ["info"] = (host, a) => { var (server, client) = host.Info(Pos(a, 1)); return "[server] " + server + "\n[client] " + client; },
         ["handbook"] = (host, a) => ClientScreen.Handbook(host, a[1]),
+        ["help"] = (host, a) => ClientScreen.BlockHelp(host, Pos(a, 1)),
         ["dialog"] = (host, a) => ClientScreen.Dialogs(host),
         ["slot"] = (host, a) => ClientScreen.MoveSlot(host, int.Parse(a[1]), a[2] == "put", a.Length > 3 ? int.Parse(a[3]) : int.MaxValue),
         ["close"] = (host, a) => ClientScreen.CloseDialogs(host),

@@ -15,6 +15,26 @@ namespace Vintagestory.GameContent
             => world.BlockAccessor.GetBlockEntity(blockSel.Position) is BlockEntityGroundStorage storage ? storage.OnPlayerInteractStart(byPlayer, blockSel) : base.OnBlockInteractStart(world, byPlayer, blockSel);
     }
 
+    /// <summary>Shift-right-clicking a surface with the stack puts it down there in a new ground storage (the server places it).</summary>
+    public class CollectibleBehaviorGroundStorable : CollectibleBehavior
+    {
+        public CollectibleBehaviorGroundStorable(CollectibleObject collObj) : base(collObj) { }
+
+        public override void OnHeldInteractStart(ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel, bool firstEvent, ref EnumHandHandling handHandling, ref EnumHandling handling)
+        {
+            IBlockAccessor blocks = byEntity.World.BlockAccessor;
+            if (blockSel == null || !byEntity.Controls.ShiftKey || blocks.GetBlock(blockSel.Position) is BlockGroundStorage) return;
+            BlockPos pos = blockSel.Position.AddCopy(blockSel.Face);
+            Block storage = byEntity.World.GetBlock(new AssetLocation("groundstorage"));
+            if (!blocks.GetBlock(pos).IsReplacableBy(storage)) return;
+            handHandling = EnumHandHandling.PreventDefault;
+            handling = EnumHandling.PreventSubsequent;
+            if (byEntity.World.Side != EnumAppSide.Server) return;
+            blocks.SetBlock(storage.BlockId, pos);
+            (blocks.GetBlockEntity(pos) as BlockEntityGroundStorage)?.OnPlayerInteractStart(((EntityPlayer)byEntity).Player, blockSel);
+        }
+    }
+
     /// <summary>
     /// Up to four stacks lying on the ground. Once ignited, fuel among them burns (one game minute per second of its burn
     /// duration) and, burnt out, the pile is gone. A furnace next to it may tick it instead of its own clock.
@@ -114,7 +134,11 @@ namespace Vintagestory.GameContent
 
         public override void GetBlockInfo(IPlayer forPlayer, StringBuilder dsc)
         {
-            foreach (ItemSlot slot in Inventory.Where(s => !s.Empty)) dsc.AppendLine(slot.StackSize + "x " + slot.Itemstack.GetName());
+            foreach (ItemSlot slot in Inventory.Where(s => !s.Empty))
+            {
+                dsc.AppendLine(slot.StackSize + "x " + slot.Itemstack.GetName());
+                slot.Itemstack.Collectible.GetHeldItemInfo(slot, dsc, Api.World, false);
+            }
             if (IsBurning) dsc.AppendLine(Lang.Get("Burning, {0:0.#} hours left", GetHoursLeft(Api.World.Calendar.TotalHours)));
         }
     }
@@ -161,6 +185,13 @@ namespace Vintagestory.GameContent
         {
             ItemStack content = GetContent(containerStack);
             return content == null ? 0 : content.StackSize / (GetContainableProps(content)?.ItemsPerLitre ?? 1);
+        }
+
+        public override void GetHeldItemInfo(ItemSlot inSlot, StringBuilder dsc, IWorldAccessor world, bool withDebugInfo)
+        {
+            base.GetHeldItemInfo(inSlot, dsc, world, withDebugInfo);
+            ItemStack content = GetContent(inSlot.Itemstack);
+            dsc.AppendLine(content == null ? Lang.Get("Empty") : Lang.Get("Contents: {0:0.##} litres of {1}", GetCurrentLitres(inSlot.Itemstack), content.GetName()));
         }
 
         /// <summary>Pours up to desiredLitres of the liquid in, if it is the same liquid (or the container is empty); returns the items moved.</summary>

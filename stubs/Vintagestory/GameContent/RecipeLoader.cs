@@ -23,6 +23,7 @@ namespace Vintagestory.GameContent
             api.RegisterBlockEntityClass("SoilNutrition", typeof(BlockEntitySoilNutrition));
             api.RegisterBlockEntityClass("Generic", typeof(BlockEntityGeneric));
             api.RegisterBlockBehaviorClass("CanIgnite", typeof(BlockBehaviorCanIgnite));
+            api.RegisterCollectibleBehaviorClass("GroundStorable", typeof(CollectibleBehaviorGroundStorable));
             api.RegisterBlockEntityBehaviorClass("FruitingBush", typeof(BEBehaviorFruitingBush));
         }
     }

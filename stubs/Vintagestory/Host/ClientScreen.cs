@@ -3,6 +3,7 @@
 using System.Text;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
+using Vintagestory.API.Config;
 using Vintagestory.API.MathTools;
 using Vintagestory.API.Server;
 using Vintagestory.GameContent;
@@ -146,6 +147,15 @@ namespace Vintagestory.Host
             ItemStack[] allStacks = capi.World.Collectibles.SelectMany(c => c.GetHandBookStacks(capi) ?? new List<ItemStack>()).ToArray();
             var page = new CollectibleBehaviorHandbookTextAndExtraInfo(collectible).GetHandbookInfo(new DummySlot(new ItemStack(collectible)), capi, allStacks, pageCode => true);
             return Text(capi, page);
+        }
+
+        /// <summary>The interaction help the client shows while looking at the block: button, action and the stacks it takes.</summary>
+        public static string BlockHelp(GameHost host, BlockPos pos)
+        {
+            BlockSelection selection = host.Look(pos);
+            WorldInteraction[] help = host.Client.World.BlockAccessor.GetBlock(pos).GetPlacedBlockInteractionHelp(host.Client.World, selection, host.ClientPlayer) ?? [];
+            return help.Length == 0 ? "No help" : string.Join("\n", help.Select(wi => $"{wi.MouseButton} click: {Lang.Get(wi.ActionLangCode)}"
+                + ((wi.GetMatchingStacks?.Invoke(wi, selection, null) ?? wi.Itemstacks) is { Length: > 0 } stacks ? " [" + string.Join(" / ", stacks.Select(Name)) + "]" : "")));
         }
 
         /// <summary>Each open dialog: its title, its texts and its slots.</summary>

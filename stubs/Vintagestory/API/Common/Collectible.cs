@@ -193,7 +193,7 @@ namespace Vintagestory.API.Common
         public virtual string GetHeldItemName(ItemStack itemStack)
         {
             string type = ItemClass == EnumItemClass.Block ? "block" : "item";
-            return Vintagestory.API.Config.Lang.Get(Code.Domain + ":" + type + "-" + Code.Path);
+            return Vintagestory.API.Config.Lang.GetMatching(Code.Domain + ":" + type + "-" + Code.Path);
         }
 
         public virtual void GetHeldItemInfo(ItemSlot inSlot, StringBuilder dsc, IWorldAccessor world, bool withDebugInfo)
