@@ -12,6 +12,8 @@ public static class Program
     public static readonly Dictionary<string, Func<GameHost, string[], string>> Verbs = new()
     {
         ["give"] = (host, a) => $"Gave {host.Give(a[1], a.Length > 2 ? int.Parse(a[2]) : 1)}",
+        ["crucible"] = (host, a) => $"Gave {host.GiveCrucible(a[1], int.Parse(a[2]), float.Parse(a[3], CultureInfo.InvariantCulture), a.Length > 4 ? int.Parse(a[4]) / 100.0 : 0)}",
+        ["ground"] = (host, a) => "On the ground: " + string.Join(", ", host.Server.WorldImpl.LoadedEntities.OfType<EntityItem>().Where(e => e.Alive).Select(e => e.Itemstack)),
         ["select"] = (host, a) => { host.Select(int.Parse(a[1])); return Hand(host); },
         ["hand"] = (host, a) => Hand(host),
         ["place"] = (host, a) => host.Place(a[1], Pos(a, 2), Face(a, 5)) is string failure ? "Could not place: " + failure : "Placed " + a[1],

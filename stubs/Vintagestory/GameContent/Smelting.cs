@@ -1,4 +1,4 @@
-// Stand-in for the Vintage Story game content (Vintagestory.GameContent): crucibles that smelt ores into metal, written from the mod's callers.
+// Stand-in for the Vintage Story game content (Vintagestory.GameContent): crucibles that smelt ores into metal and pour it, written from the mod's callers.
 using System.Text;
 using Vintagestory.API.Common;
 using Vintagestory.API.Config;
@@ -82,6 +82,48 @@ namespace Vintagestory.GameContent
         {
             containerStack.Attributes.SetItemstack("output", output);
             containerStack.Attributes.SetInt("units", units);
+        }
+
+        public const int PourUnitsPerStep = 10;
+
+        /// <summary>Held against a block whose entity takes liquid metal, the crucible starts pouring into it.</summary>
+        public override void OnHeldInteractStart(ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel, bool firstEvent, ref EnumHandHandling handling)
+        {
+            if (blockSel != null && byEntity.World.BlockAccessor.GetBlockEntity(blockSel.Position) is ILiquidMetalSink { CanReceiveAny: true } sink
+                && GetContents(byEntity.World, slot.Itemstack).Key != null)
+            {
+                sink.BeginFill(blockSel.HitPosition);
+                handling = EnumHandHandling.PreventDefault;
+                return;
+            }
+            base.OnHeldInteractStart(slot, byEntity, blockSel, entitySel, firstEvent, ref handling);
+        }
+
+        /// <summary>On the server, pours up to PourUnitsPerStep units at the crucible's temperature each step while the sink takes them;
+        /// emptied, the crucible turns into its emptiedBlockCode block and the pour is over.</summary>
+        public override bool OnHeldInteractStep(float secondsUsed, ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel)
+        {
+            IWorldAccessor world = byEntity.World;
+            if (blockSel == null || world.BlockAccessor.GetBlockEntity(blockSel.Position) is not ILiquidMetalSink sink) return false;
+            if (world.Side == EnumAppSide.Client) return true;
+            var (metal, units) = GetContents(world, slot.Itemstack);
+            if (metal == null || !sink.CanReceive(metal)) return false;
+            int offer = Math.Min(units, PourUnitsPerStep), left = offer;
+            sink.ReceiveLiquidMetal(metal, ref left, GetTemperature(world, slot.Itemstack));
+            units -= offer - left;
+            if (units > 0) SetContents(slot.Itemstack, metal, units);
+            else
+            {
+                slot.Itemstack = new ItemStack(world.GetBlock(AssetLocation.Create(Attributes["emptiedBlockCode"].AsString(), Code.Domain)));
+                sink.OnPourOver();
+            }
+            slot.MarkDirty();
+            return units > 0 && left < offer;
+        }
+
+        public override void OnHeldInteractStop(float secondsUsed, ItemSlot slot, EntityAgent byEntity, BlockSelection blockSel, EntitySelection entitySel)
+        {
+            if (byEntity.World.Side == EnumAppSide.Server && blockSel != null && byEntity.World.BlockAccessor.GetBlockEntity(blockSel.Position) is ILiquidMetalSink sink) sink.OnPourOver();
         }
 
         public override void GetHeldItemInfo(ItemSlot inSlot, StringBuilder dsc, IWorldAccessor world, bool withDebugInfo)

@@ -242,6 +242,19 @@ namespace Vintagestory.Host
             return stack;
         }
 
+        /// <summary>Gives the player a smelted crucible holding the units of the metal at the temperature, with the metal's silver grade if any.</summary>
+        public ItemStack GiveCrucible(string metal, int units, float temperature, double silverGrade = 0)
+        {
+            var output = new ItemStack(FindCollectible(Server.World, metal) ?? throw new ArgumentException("Unknown item: " + metal));
+            if (silverGrade > 0) output.Attributes.SetDouble("silverGrade", silverGrade);
+            var crucible = new ItemStack(FindCollectible(Server.World, "game:crucible-smelted"));
+            GameContent.BlockSmeltedContainer.SetContents(crucible, output, units);
+            crucible.Collectible.SetTemperature(Server.World, crucible, temperature);
+            ServerPlayer.InventoryManagerImpl.TryGiveItemstack(crucible.Clone());
+            Flush();
+            return crucible;
+        }
+
         public ItemSlot HeldSlot(bool client = false) => (client ? ClientPlayer : ServerPlayer).InventoryManager.ActiveHotbarSlot;
 
         public void Select(int hotbarSlot)
