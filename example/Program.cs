@@ -22,6 +22,7 @@ public static class Program
         ["wait"] = (host, a) => { host.Wait(double.Parse(a[1], CultureInfo.InvariantCulture)); return $"Waited {a[1]} s"; },
         ["ignite"] = (host, a) => $"Ignited: {host.Ignite(Pos(a, 1), Face(a, 4))}",
         ["drop"] = (host, a) => $"Dropped {(host.Drop(Pos(a, 1), a.Length > 4 ? int.Parse(a[4]) : 1) as EntityItem)?.Itemstack.ToString() ?? "nothing"}",
+        ["bellows"] = (host, a) => $"Blew air: {host.Bellows(Pos(a, 1), Face(a, 4), a.Length > 5 ? float.Parse(a[5], CultureInfo.InvariantCulture) : 1)}",
         ["info"] = (host, a) => { var (server, client) = host.Info(Pos(a, 1)); return "[server] " + server + "\n[client] " + client; },
         ["handbook"] = (host, a) => ClientScreen.Handbook(host, a[1]),
         ["dialog"] = (host, a) => ClientScreen.Dialogs(host),

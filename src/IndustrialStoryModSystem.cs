@@ -81,6 +81,11 @@ public class IndustrialStoryModSystem : ModSystem
         api.RegisterBlockClass("BlockWindFurnaceFirebox", typeof(BlockWindFurnaceFirebox));
         api.RegisterBlockEntityClass("WindFurnace", typeof(BlockEntityWindFurnace));
         api.RegisterBlockClass("BlockGraphiteCrucibleUnseasoned", typeof(BlockGraphiteCrucibleUnseasoned));
+        api.RegisterBlockClass("BlockBlastFurnace", typeof(BlockBlastFurnace));
+        api.RegisterBlockEntityClass("BlastFurnace", typeof(BlockEntityBlastFurnace));
+        api.RegisterBlockClass("BlockBlastFurnaceTuyere", typeof(BlockBlastFurnaceTuyere));
+        api.RegisterBlockClass("BlockBlastFurnaceHopper", typeof(BlockBlastFurnaceHopper));
+        api.RegisterBlockEntityClass("BlastFurnaceHopper", typeof(BlockEntityBlastFurnaceHopper));
         api.RegisterBlockClass("BlockRetortSmelter", typeof(BlockRetortSmelter));
         api.RegisterBlockEntityClass("RetortSmelter", typeof(BlockEntityRetortSmelter));
         api.RegisterBlockClass("BlockStackKiln", typeof(BlockStackKiln));

@@ -56,7 +56,7 @@ public class BlockEntityBlastFurnaceHopper : BlockEntityOpenableContainer
     {
         base.Initialize(api);
         inventory.Pos = Pos;
-        inventory.LateInitialize(InventoryId, api);
+        inventory.LateInitialize($"{InventoryClassName}-{Pos.X}/{Pos.Y}/{Pos.Z}", api);
     }
 
     public override bool OnPlayerRightClick(IPlayer byPlayer, BlockSelection blockSel)

@@ -378,6 +378,16 @@ namespace Vintagestory.Host
             return entity;
         }
 
+        /// <summary>Blows a bellows' air into the block at the position from the face, as a bellows does to the block (or its entity) that takes air.</summary>
+        public bool Bellows(BlockPos pos, BlockFacing face, float amount)
+        {
+            IBlockAccessor blocks = Server.World.BlockAccessor;
+            var receiver = blocks.GetBlock(pos) as GameContent.IBellowsAirReceiver ?? blocks.GetBlockEntity(pos) as GameContent.IBellowsAirReceiver;
+            receiver?.BlowAirInto(Server.World, pos, amount, face);
+            Flush();
+            return receiver != null;
+        }
+
         /// <summary>Breaks the block as the player would: the client's prediction, then the server.</summary>
         public void Break(BlockPos pos)
         {
