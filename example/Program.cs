@@ -28,6 +28,7 @@ public static class Program
         ["slot"] = (host, a) => ClientScreen.MoveSlot(host, int.Parse(a[1]), a[2] == "put", a.Length > 3 ? int.Parse(a[3]) : int.MaxValue),
         ["close"] = (host, a) => ClientScreen.CloseDialogs(host),
         ["pick"] = (host, a) => ClientScreen.Pick(host, a[1]),
+        ["toolmode"] = (host, a) => "Tool mode: " + host.SetToolMode(int.Parse(a[1])),
     };
 
     public static void Main(string[] args)

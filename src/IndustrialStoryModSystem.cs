@@ -131,6 +131,7 @@ public class IndustrialStoryModSystem : ModSystem
         api.RegisterBlockClass("BlockSmallPackedBedTower", typeof(PipeNetwork.Blocks.BlockSmallPackedBedTower));
         api.RegisterBlockClass("BlockSmallPackedBedTowerBase", typeof(PipeNetwork.Blocks.BlockSmallPackedBedTowerBase));
         api.RegisterBlockEntityClass("SmallPackedBedTower", typeof(PipeNetwork.BlockEntities.BlockEntitySmallPackedBedTower));
+        PipeNetwork.PipeNetworkSystem.Register(api);
         api.Network.RegisterChannel(MachineChannel).RegisterMessageType<IndustrialMachines.IndustrialMachineRecipeSyncPacket>();
 
         api.Network.RegisterChannel(ApparatusChannel)
@@ -143,6 +144,8 @@ public class IndustrialStoryModSystem : ModSystem
     public override void StartServerSide(ICoreServerAPI sapi)
     {
         base.StartServerSide(sapi);
+        PipeNetwork.PipeNetworkSystem.RegisterService(sapi);
+        PipeNetwork.PipeDebugCommands.Register(sapi);
 
         sapi.Event.PlayerNowPlaying += (IServerPlayer player) =>
         {
@@ -410,6 +413,11 @@ public class IndustrialStoryModSystem : ModSystem
 			ApparatusRecipeSystem.LoadRecipes(api);
 			ApparatusRecipeSystem.RegisterRecipes(api.World);
 		}
+
+		// Gases and pipe media on both sides
+		GasSystem.Registry.LoadAssets(api);
+		GasSystem.Registry.ResolveHandbookItems(api.World);
+		PipeNetwork.PipeNetworkSystem.ConfigureMedia(api, GasSystem.Registry);
 
 		// Machine definitions on both sides (after the pipe media); the server registers the recipes and keeps them for joining players
 		IndustrialMachines.IndustrialMachineRecipeRegistry.LoadAssets(api);

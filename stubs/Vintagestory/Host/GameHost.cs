@@ -111,7 +111,7 @@ namespace Vintagestory.Host
         private void LoadTypes(GameSide side)
         {
             HostWorld world = side.WorldImpl;
-            var air = new Block { Code = new AssetLocation("game", "air"), Replaceable = 9999, BlockId = 0 };
+            var air = new Block { Code = new AssetLocation("game", "air"), Replaceable = 9999, BlockId = 0, SideSolid = new bool[6] };
             world.BlockList.Add(air);
             world.ItemList.Add(null);
             foreach (var (code, json, variant, domain) in HostTypeLoader.ExpandTypes(Assets, "blocktypes", Domains))
@@ -248,6 +248,19 @@ namespace Vintagestory.Host
         {
             ServerPlayer.InventoryManagerImpl.ActiveHotbarSlotNumber = hotbarSlot;
             Flush();
+        }
+
+        /// <summary>Picks a tool mode of the held item as the game's tool mode dialog does (client, then server); returns the mode's name.</summary>
+        public string SetToolMode(int mode)
+        {
+            foreach (HostPlayer player in new[] { ClientPlayer, ServerPlayer })
+            {
+                ItemSlot slot = player.InventoryManager.ActiveHotbarSlot;
+                slot.Itemstack?.Collectible.SetToolMode(slot, player, player.CurrentBlockSelection, mode);
+            }
+            Flush();
+            ItemSlot held = HeldSlot(true);
+            return held.Itemstack?.Collectible.GetToolModes(held, ClientPlayer, ClientPlayer.CurrentBlockSelection)?[mode].Name;
         }
 
         public void SetControls(bool shift, bool ctrl)

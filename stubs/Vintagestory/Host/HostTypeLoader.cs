@@ -11,7 +11,7 @@ namespace Vintagestory.Host
     {
         private static readonly HashSet<string> SpecialKeys = new(StringComparer.OrdinalIgnoreCase)
         {
-            "code", "class", "variantgroups", "behaviors", "entityBehaviors", "skipVariants", "allowedVariants", "enabled"
+            "code", "class", "variantgroups", "behaviors", "entityBehaviors", "skipVariants", "allowedVariants", "enabled", "sideSolid"
         };
 
         /// <summary>Every variant of every type under "&lt;folder&gt;/" of each domain, in domain and file order.</summary>
@@ -144,6 +144,7 @@ namespace Vintagestory.Host
             if (collectible is Block theBlock)
             {
                 theBlock.BlockBehaviors = blockBehaviors.ToArray();
+                if (json["sideSolid"] is JObject solid) theBlock.SideSolid = API.MathTools.BlockFacing.ALLFACES.Select(f => (solid[f.Code] ?? solid["all"])?.Value<bool>() ?? true).ToArray();
                 theBlock.BlockEntityBehaviors = (json["entityBehaviors"] as JArray)?.OfType<JObject>()
                     .Select(b => new BlockEntityBehaviorType { Name = b["name"]!.Value<string>(), properties = new JsonObject(b["properties"] ?? new JObject()) })
                     .ToArray() ?? System.Array.Empty<BlockEntityBehaviorType>();

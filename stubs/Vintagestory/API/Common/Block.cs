@@ -76,7 +76,7 @@ namespace Vintagestory.API.Common
         public byte[] LightHsv = new byte[3];
         public float Resistance = 2;
         public int Replaceable;
-        public bool[] SideSolid = new bool[6];
+        public bool[] SideSolid = { true, true, true, true, true, true };
         public Cuboidf[] SelectionBoxes = { new Cuboidf(0, 0, 0, 1, 1, 1) };
         public Cuboidf[] CollisionBoxes = { new Cuboidf(0, 0, 0, 1, 1, 1) };
 

@@ -143,7 +143,7 @@ namespace Vintagestory.API.Common
         public AssetLocation CodeWithVariant(string type, string value)
         {
             var states = new OrderedDictionary<string, string>(Variant.Inner);
-            states[type] = value;
+            if (states.ContainsKey(type)) states[type] = value;
             return new AssetLocation(Code.Domain, CodeStartWithoutVariants() + string.Concat(states.Values.Select(v => "-" + v)));
         }
 
@@ -151,7 +151,7 @@ namespace Vintagestory.API.Common
         public AssetLocation CodeWithVariants(Dictionary<string, string> valuesByType)
         {
             var states = new OrderedDictionary<string, string>(Variant.Inner);
-            foreach (var pair in valuesByType) states[pair.Key] = pair.Value;
+            foreach (var pair in valuesByType) if (states.ContainsKey(pair.Key)) states[pair.Key] = pair.Value;
             return new AssetLocation(Code.Domain, CodeStartWithoutVariants() + string.Concat(states.Values.Select(v => "-" + v)));
         }
 
