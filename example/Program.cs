@@ -15,13 +15,14 @@ public static class Program
         ["select"] = (host, a) => { host.Select(int.Parse(a[1])); return Hand(host); },
         ["hand"] = (host, a) => Hand(host),
         ["place"] = (host, a) => host.Place(a[1], Pos(a, 2), Face(a, 5)) is string failure ? "Could not place: " + failure : "Placed " + a[1],
-        ["use"] = (host, a) => $"Used: {host.Use(Pos(a, 1), Face(a, 4), a.Contains("shift"), a.Contains("ctrl"), Hold(a))}",
+        ["use"] = (host, a) => $"Used: {host.Use(Pos(a, 1), Face(a, 4), a.Contains("shift"), a.Contains("ctrl"), Hold(a), Box(a))}",
         ["break"] = (host, a) => { host.Break(Pos(a, 1)); return "Broke " + Pos(a, 1); },
         ["look"] = (host, a) => { host.Look(Pos(a, 1), Face(a, 4)); return "Looking at " + Pos(a, 1); },
         ["tp"] = (host, a) => { host.Teleport(double.Parse(a[1], CultureInfo.InvariantCulture), double.Parse(a[2], CultureInfo.InvariantCulture), double.Parse(a[3], CultureInfo.InvariantCulture)); return "Moved"; },
         ["wait"] = (host, a) => { host.Wait(double.Parse(a[1], CultureInfo.InvariantCulture)); return $"Waited {a[1]} s"; },
         ["ignite"] = (host, a) => $"Ignited: {host.Ignite(Pos(a, 1), Face(a, 4))}",
         ["drop"] = (host, a) => $"Dropped {(host.Drop(Pos(a, 1), a.Length > 4 ? int.Parse(a[4]) : 1) as EntityItem)?.Itemstack.ToString() ?? "nothing"}",
+        ["light"] = (host, a) => "Block light: " + host.Server.World.BlockAccessor.GetLightLevel(Pos(a, 1), EnumLightLevelType.OnlyBlockLight),
         ["info"] = (host, a) => { var (server, client) = host.Info(Pos(a, 1)); return "[server] " + server + "\n[client] " + client; },
         ["handbook"] = (host, a) => ClientScreen.Handbook(host, a[1]),
         ["dialog"] = (host, a) => ClientScreen.Dialogs(host),
@@ -75,6 +76,8 @@ public static class Program
 
     private static float Hold(string[] a)
         => a.FirstOrDefault(w => w.StartsWith("hold=")) is string hold ? float.Parse(hold.Substring(5), CultureInfo.InvariantCulture) : 0;
+
+    private static int Box(string[] a) => a.FirstOrDefault(w => w.StartsWith("box=")) is string box ? int.Parse(box.Substring(4)) : 0;
 
     private static string Hand(GameHost host) => "In hand: " + (host.HeldSlot().Itemstack?.ToString() ?? "nothing");
 }

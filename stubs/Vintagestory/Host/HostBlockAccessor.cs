@@ -119,7 +119,9 @@ namespace Vintagestory.Host
             }
         }
 
-        public int GetLightLevel(BlockPos pos, EnumLightLevelType type) => 15;
+        /// <summary>Full daylight everywhere; block light is the brightest light source's value less one per block of distance.</summary>
+        public int GetLightLevel(BlockPos pos, EnumLightLevelType type)
+            => type != EnumLightLevelType.OnlyBlockLight ? 15 : Positions.Select(p => GetBlock(p).GetLightHsv(this, p)[2] - p.ManhattenDistance(pos)).Append(0).Max();
 
         public int[] GetLightRGBs(BlockPos pos) => new[] { ColorUtil.WhiteArgb, ColorUtil.WhiteArgb, ColorUtil.WhiteArgb, ColorUtil.WhiteArgb };
 

@@ -262,7 +262,7 @@ namespace Vintagestory.API.Common
             var player = byPlayer.Entity.Pos;
             BlockPos pos = blockSel.Position;
             double dx = player.X - (pos.X + 0.5), dz = player.Z - (pos.Z + 0.5);
-            return new[] { BlockFacing.HorizontalFromYaw((float)Math.Atan2(-dz, dx)), player.Y + 1.6 > pos.Y + 0.5 ? BlockFacing.UP : BlockFacing.DOWN };
+            return new[] { BlockFacing.HorizontalFromYaw((float)(Math.Atan2(dx, dz) + Math.PI)), player.Y + 1.6 > pos.Y + 0.5 ? BlockFacing.UP : BlockFacing.DOWN };
         }
     }
 

@@ -84,9 +84,9 @@ namespace Vintagestory.API.MathTools
         public static BlockFacing FromFirstLetter(string firstLetter)
             => string.IsNullOrEmpty(firstLetter) ? null : FromFirstLetter(firstLetter[0]);
 
-        /// <summary>The horizontal face nearest to a yaw angle in radians (0 = east, π/2 = north).</summary>
+        /// <summary>The horizontal face nearest to the direction an entity's yaw looks (radians: 0 = north, π/2 = west, π = south).</summary>
         public static BlockFacing HorizontalFromYaw(float yaw)
-            => HorizontalsByAngle[GameMath.Mod((int)Math.Round(yaw * GameMath.RAD2DEG / 90f), 4)];
+            => HorizontalsByAngle[GameMath.Mod((int)Math.Round(yaw * GameMath.RAD2DEG / 90f) + 1, 4)];
 
         public override string ToString() => Code;
     }
