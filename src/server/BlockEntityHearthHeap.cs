@@ -73,7 +73,7 @@ namespace IndustrialStory
             base.Initialize(api);
             capi = api as ICoreClientAPI;
             if (api.Side == EnumAppSide.Server)
-                RegisterGameTickListener(OnServerTick, 2000);
+                RegisterGameTickListener(OnServerTick, 3000);
             else
                 capi.Event.RegisterRenderer(
                     heapRenderer = new HearthHeapRenderer(this, capi),

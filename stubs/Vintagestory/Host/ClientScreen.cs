@@ -175,7 +175,7 @@ namespace Vintagestory.Host
         {
             BlockSelection selection = host.Look(pos);
             WorldInteraction[] help = host.Client.World.BlockAccessor.GetBlock(pos).GetPlacedBlockInteractionHelp(host.Client.World, selection, host.ClientPlayer) ?? [];
-            return help.Length == 0 ? "No help" : string.Join("\n", help.Select(wi => $"{wi.MouseButton} click: {Lang.Get(wi.ActionLangCode)}"
+            return help.Length == 0 ? "No help" : string.Join("\n", help.Select(wi => $"{string.Concat((wi.HotKeyCodes ?? [wi.HotKeyCode]).Where(k => k != null).Select(k => k + " + "))}{wi.MouseButton} click: {Lang.Get(wi.ActionLangCode)}"
                 + ((wi.GetMatchingStacks?.Invoke(wi, selection, null) ?? wi.Itemstacks) is { Length: > 0 } stacks ? " [" + string.Join(" / ", stacks.Select(Name)) + "]" : "")));
         }
 
