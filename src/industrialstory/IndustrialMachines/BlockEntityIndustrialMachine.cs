@@ -91,6 +91,13 @@ public abstract class BlockEntityIndustrialMachine : BlockEntityOpenableContaine
         base.OnBlockBroken(byPlayer);
     }
 
+    public override void GetBlockInfo(IPlayer forPlayer, System.Text.StringBuilder dsc)
+    {
+        base.GetBlockInfo(forPlayer, dsc);
+        if (IsMachineRunning || runtime.State.PauseReason is not null)
+            dsc.AppendLine(Vintagestory.API.Config.Lang.Get("industrialstory:machine-" + (IsMachineRunning ? "running" : "paused-" + runtime.State.PauseReason)));
+    }
+
     public override void ToTreeAttributes(ITreeAttribute tree)
     {
         base.ToTreeAttributes(tree);
