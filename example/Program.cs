@@ -13,7 +13,7 @@ public static class Program
     {
         ["give"] = (host, a) => $"Gave {host.Give(a[1], a.Length > 2 ? int.Parse(a[2]) : 1)}",
         ["crucible"] = (host, a) => $"Gave {host.GiveCrucible(a[1], int.Parse(a[2]), float.Parse(a[3], CultureInfo.InvariantCulture), a.Length > 4 ? int.Parse(a[4]) / 100.0 : 0)}",
-        ["ground"] = (host, a) => "On the ground: " + string.Join(", ", host.Server.WorldImpl.LoadedEntities.OfType<EntityItem>().Where(e => e.Alive).Select(e => e.Itemstack)),
+        ["ground"] = (host, a) => "On the ground: " + string.Join(", ", host.Server.WorldImpl.LoadedEntities.OfType<EntityItem>().Where(e => e.Alive).Select(e => Show(e.Itemstack))),
         ["select"] = (host, a) => { host.Select(int.Parse(a[1])); return Hand(host); },
         ["hand"] = (host, a) => Hand(host),
         ["place"] = (host, a) => host.Place(a[1], Pos(a, 2), Face(a, 5)) is string failure ? "Could not place: " + failure : "Placed " + a[1],
@@ -34,6 +34,7 @@ public static class Program
         ["close"] = (host, a) => ClientScreen.CloseDialogs(host),
         ["pick"] = (host, a) => ClientScreen.Pick(host, a[1]),
         ["toolmode"] = (host, a) => "Tool mode: " + host.SetToolMode(int.Parse(a[1])),
+        ["craft"] = (host, a) => host.Craft() is ItemStack made ? "Crafted " + made : "No grid recipe matches",
     };
 
     public static void Main(string[] args)
@@ -85,5 +86,8 @@ public static class Program
 
     private static int Box(string[] a) => a.FirstOrDefault(w => w.StartsWith("box=")) is string box ? int.Parse(box.Substring(4)) : 0;
 
-    private static string Hand(GameHost host) => "In hand: " + (host.HeldSlot().Itemstack?.ToString() ?? "nothing");
+    private static string Hand(GameHost host) => "In hand: " + (host.HeldSlot().Itemstack is ItemStack held ? Show(held) : "nothing");
+
+    private static string Show(ItemStack stack)
+        => stack + (stack.Attributes.HasAttribute("silverGrade") ? $" (silver {stack.Attributes.GetDouble("silverGrade") * 100:0.##} per 100)" : "");
 }

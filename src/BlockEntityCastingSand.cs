@@ -568,7 +568,7 @@ namespace IndustrialStory
             if (IsBlank) return false;
             if (IsChannel) return true;
 
-            if (MetalContent != null && !MetalContent.Collectible.Equals(MetalContent, metal, GlobalConstants.IgnoredStackAttributes))
+            if (MetalContent != null && MetalContent.Collectible != metal.Collectible)
                 return false;
 
             return !IsFull;

@@ -231,7 +231,7 @@ namespace IndustrialStory
                 if (progress[i] < SmeltHours) continue;
                 var recipe = GetReverbRecipe(contents[i]);
                 if (recipe != null)
-                    ByproductContent.Add(moltenByproducts, ByproductContent.Read(contents[i]), 1);
+                    ByproductContent.Add(moltenByproducts, ByproductContent.Read(contents[i]), recipe.GetMetalUnits(contents[i], Api));
                 moltenUnits += recipe?.GetMetalUnits(contents[i], Api) ?? 0;
                 contents.RemoveAt(i);
                 progress.RemoveAt(i);
@@ -399,7 +399,7 @@ namespace IndustrialStory
                 {
                     var drop = new ItemStack(bit, drops);
                     ByproductContent.Write(drop,
-                        ByproductContent.PerUnit(moltenByproducts, drops));
+                        ByproductContent.PerUnit(moltenByproducts, moltenUnits));
                     if (temperature > 20f)
                         drop.Collectible.SetTemperature(Api.World, drop, temperature, true);
                     Api.World.SpawnItemEntity(drop, spawnPos);

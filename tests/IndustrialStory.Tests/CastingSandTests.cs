@@ -45,7 +45,7 @@ public class CastingSandTests
         game.Flush();
     }
 
-    static ItemStack[] Ground(GameHost game) => game.Server.WorldImpl.LoadedEntities.OfType<EntityItem>().Where(e => e.Alive).Select(e => e.Itemstack).ToArray();
+    internal static ItemStack[] Ground(GameHost game) => game.Server.WorldImpl.LoadedEntities.OfType<EntityItem>().Where(e => e.Alive).Select(e => e.Itemstack).ToArray();
 
     [Fact]
     public void ShiftRightClickWithAnEmptyHandOnBlankSandListsTheMoldsAndAPickStampsIt()

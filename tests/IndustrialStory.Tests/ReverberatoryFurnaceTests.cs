@@ -11,7 +11,7 @@ public class ReverberatoryFurnaceTests
 {
     private const string Hatch = "industrialstory:reverbhatch-closed-north", Bricks = "industrialstory:refractorybricks-normal";
     private const string Galena = "industrialstory:roastablenugget-galena", Cassiterite = "game:nugget-cassiterite", PigIron = "industrialstory:ingot-pigiron";
-    private static readonly BlockPos Core = new(0, 2, 0), Tap = new(-2, 2, -4), BelowTap = new(-3, 1, -4);
+    internal static readonly BlockPos Core = new(0, 2, 0), Tap = new(-2, 2, -4), BelowTap = new(-3, 1, -4);
 
     /// <summary>The hatch and the parts its own multiblockStructure names, all but those at the given positions.</summary>
     private static GameHost Built(params BlockPos[] skip)
@@ -28,7 +28,7 @@ public class ReverberatoryFurnaceTests
     }
 
     /// <summary>The furnace with its hearth formed.</summary>
-    private static GameHost Formed()
+    internal static GameHost Formed()
     {
         GameHost game = Built();
         game.Wait(3);
@@ -50,8 +50,8 @@ public class ReverberatoryFurnaceTests
         return game;
     }
 
-    private static BlockPos HeapAt(int i) => Core.AddCopy(i % 3 - 1, 1, i / 3 - 5);
-    private static BlockEntityHearthHeap Heap(GameHost game, int i) => Heap(game, HeapAt(i));
+    internal static BlockPos HeapAt(int i) => Core.AddCopy(i % 3 - 1, 1, i / 3 - 5);
+    internal static BlockEntityHearthHeap Heap(GameHost game, int i) => Heap(game, HeapAt(i));
     private static BlockEntityHearthHeap Heap(GameHost game, BlockPos pos) => (BlockEntityHearthHeap)game.Server.World.BlockAccessor.GetBlockEntity(pos);
     private static string Code(GameHost game, BlockPos pos) => game.Server.World.BlockAccessor.GetBlock(pos).Code.ToString();
     private static ItemStack Stack(GameHost game, string code, int quantity) => new(game.FindCollectible(game.Server.World, code), quantity);

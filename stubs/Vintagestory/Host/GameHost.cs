@@ -255,6 +255,18 @@ namespace Vintagestory.Host
             return crucible;
         }
 
+        /// <summary>The crafting grid: the hotbar's first nine slots as 3×3; the grid recipe they hold takes one item of each and gives its output.</summary>
+        public ItemStack Craft()
+        {
+            ItemSlot[] grid = ServerPlayer.InventoryManagerImpl.Hotbar.Take(9).ToArray();
+            GridRecipe recipe = Server.ModLoader.GetModSystem<GameContent.RecipeLoader>().GridRecipes.FirstOrDefault(r => r.Matches(ServerPlayer, grid, 3));
+            if (recipe == null) return null;
+            foreach (ItemSlot slot in grid.Where(s => !s.Empty)) slot.TakeOut(1);
+            ServerPlayer.InventoryManagerImpl.TryGiveItemstack(recipe.Output.ResolvedItemstack.Clone());
+            Flush();
+            return recipe.Output.ResolvedItemstack;
+        }
+
         public ItemSlot HeldSlot(bool client = false) => (client ? ClientPlayer : ServerPlayer).InventoryManager.ActiveHotbarSlot;
 
         public void Select(int hotbarSlot)
