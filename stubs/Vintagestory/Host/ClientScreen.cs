@@ -190,7 +190,6 @@ namespace Vintagestory.Host
                 foreach (GuiElement element in dialog.SingleComposer?.Elements ?? new List<GuiElement>())
                 {
                     if (element is GuiElementDynamicText text) lines.AddRange(text.Text.Split('\n'));
-                    if (element is GuiElementRichtext rich) lines.Add(Text(host.Client, rich.Components));
                     if (element is GuiElementItemSlotGrid grid) lines.AddRange(grid.SelectiveSlots.Select(i => $"slot {i}: {grid.Inventory[i].Itemstack?.ToString() ?? "empty"}"));
                     if (element is GuiElementSkillItemGrid choices) lines.AddRange(choices.SkillItems.Select((item, i) => $"choice {i}: {item.Name} ({item.Code})"));
                 }

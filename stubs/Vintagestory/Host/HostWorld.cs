@@ -47,7 +47,6 @@ namespace Vintagestory.Host
             BlockAccessor = new HostBlockAccessor(this);
         }
 
-        public GameSide SideApi => side;
         public ICoreAPI Api => side;
         public EnumAppSide Side => side.Side;
         public ILogger Logger => side.Logger;

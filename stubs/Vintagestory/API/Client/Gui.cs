@@ -95,12 +95,6 @@ namespace Vintagestory.API.Client
         public override void ComposeElements(Context ctx, ImageSurface surface) => Redraw();
     }
 
-    public class GuiElementRichtext : GuiElement
-    {
-        public RichTextComponentBase[] Components;
-        public GuiElementRichtext(ICoreClientAPI capi, RichTextComponentBase[] components, ElementBounds bounds) : base(capi, bounds) { Components = components; }
-    }
-
     /// <summary>Slots of an inventory; a click on a slot sends its move through the dialog's packet handler.</summary>
     public class GuiElementItemSlotGrid : GuiElement
     {
@@ -145,8 +139,6 @@ namespace Vintagestory.API.Client
             => AddInteractiveElement(new GuiElementCustomDraw(Api, bounds, onDraw), key);
         public GuiComposer AddDynamicText(string text, CairoFont font, ElementBounds bounds, string key = null)
             => AddInteractiveElement(new GuiElementDynamicText(Api, text, font, bounds), key);
-        public GuiComposer AddRichtext(RichTextComponentBase[] components, ElementBounds bounds, string key = null)
-            => AddInteractiveElement(new GuiElementRichtext(Api, components, bounds), key);
         public GuiElementItemSlotGrid GetSlotGrid(string key) => GetElement(key) as GuiElementItemSlotGrid;
         public GuiElementCustomDraw GetCustomDraw(string key) => GetElement(key) as GuiElementCustomDraw;
         public GuiElementDynamicText GetDynamicText(string key) => GetElement(key) as GuiElementDynamicText;

@@ -33,7 +33,6 @@ namespace Vintagestory.API.Client
     {
         public int atlasTextureId;
         public float x1, y1, x2 = 1, y2 = 1;
-        public int AvgColor = ColorUtil.WhiteArgb;
     }
 
     public interface ITexPositionSource
@@ -148,7 +147,6 @@ namespace Vintagestory.API.Client
         public MeshData(bool initialiseArrays = true) { }
 
         public int VerticesCount => xyz.Length / 3;
-        public int IndicesCount => Indices.Length;
         public int XyzFacesCount => XyzFaces.Length;
 
         public MeshData AddMeshData(MeshData data)

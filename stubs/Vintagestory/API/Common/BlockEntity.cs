@@ -14,7 +14,6 @@ namespace Vintagestory.API.Common
         public Block Block;
         public List<BlockEntityBehavior> Behaviors = new List<BlockEntityBehavior>();
         protected List<long> TickHandlers = new List<long>();
-        protected List<long> CallbackHandlers = new List<long>();
 
         public virtual void Initialize(ICoreAPI api)
         {
@@ -60,26 +59,6 @@ namespace Vintagestory.API.Common
             TickHandlers.Clear();
         }
 
-        public virtual long RegisterDelayedCallback(Action<float> onDelayedCallbackTick, int millisecondInterval)
-        {
-            long id = Api.World.RegisterCallback(onDelayedCallbackTick, millisecondInterval);
-            CallbackHandlers.Add(id);
-            return id;
-        }
-
-        public virtual void UnregisterDelayedCallback(long listenerId)
-        {
-            Api.World.UnregisterCallback(listenerId);
-            CallbackHandlers.Remove(listenerId);
-        }
-
-        private void UnregisterAll()
-        {
-            UnregisterAllTickListeners();
-            foreach (long id in CallbackHandlers) Api?.World.UnregisterCallback(id);
-            CallbackHandlers.Clear();
-        }
-
         public virtual void OnBlockPlaced(ItemStack byItemStack = null)
         {
             foreach (var behavior in Behaviors) behavior.OnBlockPlaced(byItemStack);
@@ -87,7 +66,7 @@ namespace Vintagestory.API.Common
 
         public virtual void OnBlockRemoved()
         {
-            UnregisterAll();
+            UnregisterAllTickListeners();
             foreach (var behavior in Behaviors) behavior.OnBlockRemoved();
         }
 
@@ -98,7 +77,7 @@ namespace Vintagestory.API.Common
 
         public virtual void OnBlockUnloaded()
         {
-            UnregisterAll();
+            UnregisterAllTickListeners();
             foreach (var behavior in Behaviors) behavior.OnBlockUnloaded();
         }
 

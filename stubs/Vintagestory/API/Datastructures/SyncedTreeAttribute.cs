@@ -8,25 +8,13 @@ namespace Vintagestory.API.Datastructures
         public Action listener;
     }
 
-    /// <summary>
-    /// A tree that remembers which paths changed since it was last synced, and calls its <see cref="OnModified"/>
-    /// listeners on every change (dialogs refresh from it this way).
-    /// </summary>
+    /// <summary>A tree that calls its <see cref="OnModified"/> listeners on every change (dialogs refresh from it this way).</summary>
     public class SyncedTreeAttribute : TreeAttribute
     {
-        private readonly HashSet<string> dirtyPaths = new HashSet<string>(StringComparer.Ordinal);
-
         public List<TreeModifiedListener> OnModified = new List<TreeModifiedListener>();
-
-        /// <summary>The whole tree must be sent.</summary>
-        public bool AllDirty { get; private set; }
-
-        /// <summary>The paths changed since the last <see cref="MarkClean"/>.</summary>
-        public IReadOnlyCollection<string> DirtyPaths => dirtyPaths;
 
         public void MarkPathDirty(string path)
         {
-            dirtyPaths.Add(path);
             foreach (TreeModifiedListener modified in OnModified.ToArray())
             {
                 if (modified.path == null || path?.StartsWith(modified.path, StringComparison.Ordinal) == true) modified.listener?.Invoke();
@@ -35,14 +23,7 @@ namespace Vintagestory.API.Datastructures
 
         public void MarkAllDirty()
         {
-            AllDirty = true;
             foreach (TreeModifiedListener modified in OnModified.ToArray()) modified.listener?.Invoke();
-        }
-
-        public void MarkClean()
-        {
-            AllDirty = false;
-            dirtyPaths.Clear();
         }
 
         protected override void OnAttributeChanged(string key)

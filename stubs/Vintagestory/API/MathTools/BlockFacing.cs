@@ -64,9 +64,6 @@ namespace Vintagestory.API.MathTools
         /// <summary>The next horizontal face clockwise seen from above (north to east); up and down stay.</summary>
         public BlockFacing GetCW() => IsHorizontal ? HorizontalsByAngle[GameMath.Mod(HorizontalAngleIndex - 1, 4)] : this;
 
-        /// <summary>The next horizontal face counter-clockwise seen from above (north to west); up and down stay.</summary>
-        public BlockFacing GetCCW() => IsHorizontal ? HorizontalsByAngle[GameMath.Mod(HorizontalAngleIndex + 1, 4)] : this;
-
         /// <summary>The face with this code (any case), or null.</summary>
         public static BlockFacing FromCode(string code)
         {

@@ -52,7 +52,6 @@ namespace Vintagestory.API.MathTools
         public BlockPos Add(BlockFacing facing, int length = 1) => Add(facing.Normali.X * length, facing.Normali.Y * length, facing.Normali.Z * length);
 
         /// <summary>Moves this position one block towards <paramref name="facing"/>.</summary>
-        public BlockPos Offset(BlockFacing facing) => Add(facing);
 
         public BlockPos Up(int dy = 1) => Add(0, dy, 0);
 
@@ -71,13 +70,6 @@ namespace Vintagestory.API.MathTools
 
         public Vec3d ToVec3d() => new Vec3d(X, Y, Z);
         public Vec3f ToVec3f() => new Vec3f(X, Y, Z);
-
-        /// <summary>Straight-line distance between the two block corners.</summary>
-        public float DistanceTo(BlockPos pos)
-        {
-            double dx = pos.X - X, dy = pos.Y - Y, dz = pos.Z - Z;
-            return (float)Math.Sqrt(dx * dx + dy * dy + dz * dz);
-        }
 
         public int ManhattenDistance(BlockPos pos) => Math.Abs(X - pos.X) + Math.Abs(Y - pos.Y) + Math.Abs(Z - pos.Z);
 

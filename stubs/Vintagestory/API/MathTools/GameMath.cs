@@ -5,7 +5,6 @@ namespace Vintagestory.API.MathTools
     {
         public const float PI = MathF.PI;
         public const float PIHALF = MathF.PI / 2;
-        public const float TWOPI = MathF.PI * 2;
         public const float DEG2RAD = MathF.PI / 180;
         public const float RAD2DEG = 180 / MathF.PI;
 
