@@ -1,12 +1,12 @@
 // Stand-in for the Cairo graphics bindings the game ships: plain objects whose drawing calls draw nothing.
 namespace Cairo
 {
-    public enum FontWeight { Normal, Bold }
-    public enum FontSlant { Normal, Italic, Oblique }
+    public enum FontWeight { Bold }
+    public enum FontSlant { Normal, Italic }
 
     public struct TextExtents
     {
-        public double XBearing, YBearing, Width, Height, XAdvance, YAdvance;
+        public double XBearing, YBearing, Width, Height, XAdvance;
     }
 
     public class ImageSurface : IDisposable

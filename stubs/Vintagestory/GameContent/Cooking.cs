@@ -11,14 +11,12 @@ namespace Vintagestory.GameContent
     /// <summary>One stack a cooking ingredient may be; its stack size is one portion.</summary>
     public class CookingRecipeStack : JsonItemStack
     {
-        public string ShapeElement;
         public JsonItemStack CookedStack;
     }
 
     /// <summary>An ingredient of a meal: any of its valid stacks, in MinQuantity to MaxQuantity of the pot's slots.</summary>
     public class CookingRecipeIngredient
     {
-        public string Code;
         public int MinQuantity = 1;
         public int MaxQuantity = 1;
         public CookingRecipeStack[] ValidStacks;

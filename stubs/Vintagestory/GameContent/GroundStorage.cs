@@ -151,7 +151,6 @@ namespace Vintagestory.GameContent
     {
         public bool Containable;
         public float ItemsPerLitre = 1;
-        public AssetLocation FillSpillSound;
     }
 
     /// <summary>A container (bucket, jug) holding one liquid, as a stack in its "contents"; its capacity is the attribute capacityLitres.</summary>

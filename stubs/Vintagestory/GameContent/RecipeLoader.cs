@@ -65,10 +65,8 @@ namespace Vintagestory.GameContent
     /// <summary>A clay forming recipe: the clay it takes and the item it forms.</summary>
     public class ClayFormingRecipe
     {
-        public AssetLocation Name;
         public bool Enabled = true;
         public CraftingRecipeIngredient Ingredient;
-        public string[][] Pattern;
         public JsonItemStack Output;
 
         public bool Resolve(IWorldAccessor world, string sourceForErrorLogging)

@@ -24,7 +24,6 @@ namespace Vintagestory.Host
         public IClientEventAPI Event => Events;
         public IClientNetworkAPI Network => NetworkImpl;
         public new IClientWorldAccessor World => WorldImpl;
-        protected override IEventAPI EventBase => Events;
         protected override INetworkAPI NetworkBase => NetworkImpl;
 
         public IRenderAPI Render { get; } = new HostRender();
@@ -32,7 +31,6 @@ namespace Vintagestory.Host
         public IInputAPI Input { get; } = new HostInput();
         public ITesselatorAPI Tesselator { get; }
         public ITextureAtlasAPI BlockTextureAtlas { get; } = new HostTextureAtlas();
-        public ITextureAtlasAPI ItemTextureAtlas { get; } = new HostTextureAtlas();
 
         /// <summary>Each block's meshes as last tesselated: its block entity's, else its own shape's.</summary>
         public readonly Dictionary<BlockPos, List<MeshData>> BlockMeshes = new();
@@ -43,11 +41,6 @@ namespace Vintagestory.Host
         public void TriggerIngameError(object sender, string errorCode, string text)
         {
             ShownMessages.Add("[error] " + text);
-        }
-
-        public void ShowChatMessage(string message)
-        {
-            ShownMessages.Add(message);
         }
 
         /// <summary>Tesselates a block as the game's chunk tesselator does; an exception is logged, as the game does.</summary>

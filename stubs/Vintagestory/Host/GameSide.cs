@@ -57,10 +57,8 @@ namespace Vintagestory.Host
         public IModLoader ModLoader => ModLoaderImpl;
         public Dictionary<string, object> ObjectCache { get; } = new();
         public IWorldAccessor World => WorldImpl;
-        IEventAPI ICoreAPI.Event => EventBase;
         INetworkAPI ICoreAPI.Network => NetworkBase;
         public abstract IChatCommandApi ChatCommands { get; }
-        protected abstract IEventAPI EventBase { get; }
         protected abstract INetworkAPI NetworkBase { get; }
 
         public string GetOrCreateDataPath(string foldername)
@@ -81,7 +79,6 @@ namespace Vintagestory.Host
     public class ServerEvents : IServerEventAPI
     {
         public event PlayerDelegate PlayerNowPlaying;
-        public event PlayerDelegate PlayerJoin;
         public readonly Dictionary<EnumServerRunPhase, List<Action>> RunPhaseHandlers = new();
 
         public void ServerRunPhase(EnumServerRunPhase runPhase, Action handler)
@@ -97,7 +94,6 @@ namespace Vintagestory.Host
 
         public void TriggerPlayerJoin(IServerPlayer player)
         {
-            PlayerJoin?.Invoke(player);
             PlayerNowPlaying?.Invoke(player);
         }
     }
@@ -118,7 +114,6 @@ namespace Vintagestory.Host
         public IServerEventAPI Event => Events;
         public IServerNetworkAPI Network => NetworkImpl;
         public new IServerWorldAccessor World => WorldImpl;
-        protected override IEventAPI EventBase => Events;
         protected override INetworkAPI NetworkBase => NetworkImpl;
     }
 

@@ -17,7 +17,6 @@ namespace Vintagestory.Host
 
         public AssetLocation Location { get; }
         public string FilePath { get; }
-        public string Name => Path.GetFileName(Location.Path);
         public byte[] Data => File.ReadAllBytes(FilePath);
         public string ToText() => Encoding.UTF8.GetString(Data).TrimStart('\uFEFF');
         public T ToObject<T>(JsonSerializerSettings settings = null) => JsonUtil.ToObject<T>(ToText(), Location.Domain, settings);
@@ -47,10 +46,6 @@ namespace Vintagestory.Host
 
         public IAsset TryGet(AssetLocation location, bool loadAsset = true)
             => assets.TryGetValue(location.ToString(), out HostAsset asset) ? asset : null;
-
-        public IAsset Get(AssetLocation location) => TryGet(location) ?? throw new FileNotFoundException("Asset not found: " + location);
-
-        public bool Exists(AssetLocation location) => assets.ContainsKey(location.ToString());
 
         public List<IAsset> GetMany(string pathBegins, string domain = null, bool loadAsset = true)
             => assets.Values.Where(a => a.Location.Path.StartsWith(pathBegins, StringComparison.Ordinal) && (domain == null || a.Location.Domain == domain)).Cast<IAsset>().ToList();

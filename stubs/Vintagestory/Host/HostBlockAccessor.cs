@@ -13,7 +13,6 @@ namespace Vintagestory.Host
         public HostBlockAccessor(HostWorld world) { this.world = world; }
 
         public IEnumerable<BlockPos> Positions => blockIds.Keys;
-        public IEnumerable<BlockEntity> BlockEntities => blockEntities.Values;
 
         /// <summary>Set on the server: hears of every block change, to pass it on to the client.</summary>
         public Action<BlockPos, int, bool> OnBlockChanged;
@@ -25,7 +24,6 @@ namespace Vintagestory.Host
         public Block GetBlock(BlockPos pos) => world.GetBlock(GetBlockId(pos));
         public Block GetBlock(int blockId) => world.GetBlock(blockId);
         public Block GetBlock(AssetLocation code) => world.GetBlock(code);
-        public Block GetBlock(int x, int y, int z) => GetBlock(new BlockPos(x, y, z));
         public int GetBlockId(BlockPos pos) => blockIds.TryGetValue(pos, out int id) ? id : 0;
 
         public BlockEntity GetBlockEntity(BlockPos position) => position != null && blockEntities.TryGetValue(position, out BlockEntity be) ? be : null;
@@ -127,11 +125,8 @@ namespace Vintagestory.Host
 
         public IWorldChunk GetChunkAtBlockPos(BlockPos pos) => new Chunk();
 
-        public bool IsValidPos(BlockPos pos) => pos.Y >= 0;
-
         private sealed class Chunk : IWorldChunk
         {
-            public void MarkModified() { }
         }
     }
 }

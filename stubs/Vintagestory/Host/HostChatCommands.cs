@@ -14,12 +14,10 @@ namespace Vintagestory.Host
 
         public IChatCommand Create(string commandName)
         {
-            var command = new HostChatCommand(commandName, null);
+            var command = new HostChatCommand(commandName);
             commands[commandName] = command;
             return command;
         }
-
-        public IChatCommand Get(string name) => commands.GetValueOrDefault(name);
 
         public TextCommandResult Execute(string commandName, TextCommandCallingArgs args)
         {
@@ -47,48 +45,23 @@ namespace Vintagestory.Host
 
     public class HostChatCommand : IChatCommand
     {
-        private readonly HostChatCommand parent;
-        private readonly Dictionary<string, HostChatCommand> subCommands = new();
         private ICommandArgumentParser[] parsers = System.Array.Empty<ICommandArgumentParser>();
         private Func<TextCommandCallingArgs, TextCommandResult> handler;
 
-        public HostChatCommand(string name, HostChatCommand parent)
-        {
-            Name = name;
-            this.parent = parent;
-        }
+        public HostChatCommand(string name) { Name = name; }
 
         public string Name { get; }
         public string Description { get; private set; }
         public string Privilege { get; private set; }
 
         public IChatCommand WithDescription(string description) { Description = description; return this; }
-        public IChatCommand WithAdditionalInformation(string detail) => this;
         public IChatCommand RequiresPrivilege(string privilege) { Privilege = privilege; return this; }
-        public IChatCommand RequiresPlayer() => this;
         public IChatCommand WithArgs(params ICommandArgumentParser[] args) { parsers = args; return this; }
         public IChatCommand HandleWith(Func<TextCommandCallingArgs, TextCommandResult> handler) { this.handler = handler; return this; }
-        public IChatCommand WithAlias(params string[] name) => this;
 
-        public IChatCommand BeginSubCommand(string name)
-        {
-            var sub = new HostChatCommand(name, this);
-            subCommands[name] = sub;
-            return sub;
-        }
-
-        public IChatCommand EndSubCommand() => parent;
-
-        /// <summary>Parses the arguments in order, then runs the handler (or the named sub-command).</summary>
+        /// <summary>Parses the arguments in order, then runs the handler.</summary>
         public TextCommandResult Execute(TextCommandCallingArgs args)
         {
-            string first = args.RawArgs.PeekWord();
-            if (first != null && subCommands.TryGetValue(first, out HostChatCommand sub))
-            {
-                args.RawArgs.PopWord();
-                return sub.Execute(args);
-            }
-
             args.Command = this;
             args.Parsers = parsers.ToList();
             var values = new List<object>();

@@ -16,13 +16,11 @@ namespace Vintagestory.Host
 
         public string ChannelName { get; }
 
-        public INetworkChannel RegisterMessageType(Type type)
+        public INetworkChannel RegisterMessageType<T>()
         {
-            messageTypes.Add(type);
+            messageTypes.Add(typeof(T));
             return this;
         }
-
-        INetworkChannel INetworkChannel.RegisterMessageType<T>() => RegisterMessageType(typeof(T));
 
         protected void CheckRegistered(Type type)
         {
@@ -30,13 +28,11 @@ namespace Vintagestory.Host
         }
 
         /// <summary>Hands a packet that arrived from the other side to this channel's handler for its type.</summary>
-        public void Deliver(byte[] data, Type type, IServerPlayer fromPlayer)
+        public void Deliver(byte[] data, Type type)
         {
             CheckRegistered(type);
             object message = typeof(SerializerUtil).GetMethod(nameof(SerializerUtil.Deserialize), new[] { typeof(byte[]) })!.MakeGenericMethod(type).Invoke(null, new object[] { data });
-            if (!handlers.TryGetValue(type, out Delegate handler)) return;
-            if (fromPlayer != null) handler.DynamicInvoke(fromPlayer, message);
-            else handler.DynamicInvoke(message);
+            if (handlers.TryGetValue(type, out Delegate handler)) handler.DynamicInvoke(message);
         }
     }
 
@@ -46,28 +42,11 @@ namespace Vintagestory.Host
 
         public ServerChannel(ServerApi api, string name) : base(name) { this.api = api; }
 
-        public IServerNetworkChannel RegisterMessageType<T>()
-        {
-            RegisterMessageType(typeof(T));
-            return this;
-        }
-
-        public IServerNetworkChannel SetMessageHandler<T>(NetworkClientMessageHandler<T> handler)
-        {
-            handlers[typeof(T)] = handler;
-            return this;
-        }
-
         public void SendPacket<T>(T message, params IServerPlayer[] players)
         {
             CheckRegistered(typeof(T));
             byte[] data = SerializerUtil.Serialize(message);
-            foreach (IServerPlayer player in players) api.Host.QueueToClient(() => api.Host.Client.NetworkImpl.Channel(ChannelName)?.Deliver(data, typeof(T), null));
-        }
-
-        public void BroadcastPacket<T>(T message, params IServerPlayer[] exceptPlayers)
-        {
-            SendPacket(message, api.WorldImpl.Players.Where(p => !exceptPlayers.Contains(p)).Cast<IServerPlayer>().ToArray());
+            foreach (IServerPlayer player in players) api.Host.QueueToClient(() => api.Host.Client.NetworkImpl.Channel(ChannelName)?.Deliver(data, typeof(T)));
         }
     }
 
@@ -77,26 +56,10 @@ namespace Vintagestory.Host
 
         public ClientChannel(ClientApi api, string name) : base(name) { this.api = api; }
 
-        public bool Connected => api.Host.Server.NetworkImpl.Channel(ChannelName) != null;
-
-        public IClientNetworkChannel RegisterMessageType<T>()
-        {
-            RegisterMessageType(typeof(T));
-            return this;
-        }
-
         public IClientNetworkChannel SetMessageHandler<T>(NetworkServerMessageHandler<T> handler)
         {
             handlers[typeof(T)] = handler;
             return this;
-        }
-
-        public void SendPacket<T>(T message)
-        {
-            CheckRegistered(typeof(T));
-            byte[] data = SerializerUtil.Serialize(message);
-            IServerPlayer player = api.Host.ServerPlayer;
-            api.Host.QueueToServer(() => api.Host.Server.NetworkImpl.Channel(ChannelName)?.Deliver(data, typeof(T), player));
         }
     }
 
@@ -109,20 +72,8 @@ namespace Vintagestory.Host
 
         public ServerChannel Channel(string name) => channels.GetValueOrDefault(name);
 
-        public IServerNetworkChannel RegisterChannel(string channelName) => channels[channelName] = new ServerChannel(api, channelName);
-        INetworkChannel INetworkAPI.RegisterChannel(string channelName) => RegisterChannel(channelName);
+        public INetworkChannel RegisterChannel(string channelName) => channels[channelName] = new ServerChannel(api, channelName);
         public IServerNetworkChannel GetChannel(string channelName) => Channel(channelName);
-
-        public void SendBlockEntityPacket(IServerPlayer player, BlockPos pos, int packetId, byte[] data = null)
-        {
-            pos = pos.Copy();
-            api.Host.QueueToClient(() => api.Host.Client.WorldImpl.BlockAccessor.GetBlockEntity(pos)?.OnReceivedServerPacket(packetId, data));
-        }
-
-        public void BroadcastBlockEntityPacket(BlockPos pos, int packetId, byte[] data = null, params IServerPlayer[] skipPlayers)
-        {
-            if (api.WorldImpl.Players.Any(p => !skipPlayers.Contains(p))) SendBlockEntityPacket(null, pos, packetId, data);
-        }
     }
 
     public class ClientNetwork : IClientNetworkAPI
@@ -134,11 +85,8 @@ namespace Vintagestory.Host
 
         public ClientChannel Channel(string name) => channels.GetValueOrDefault(name);
 
-        public IClientNetworkChannel RegisterChannel(string channelName) => channels[channelName] = new ClientChannel(api, channelName);
-        INetworkChannel INetworkAPI.RegisterChannel(string channelName) => RegisterChannel(channelName);
+        public INetworkChannel RegisterChannel(string channelName) => channels[channelName] = new ClientChannel(api, channelName);
         public IClientNetworkChannel GetChannel(string channelName) => Channel(channelName);
-
-        public void SendBlockEntityPacket(int x, int y, int z, int packetId, byte[] data = null) => SendBlockEntityPacket(new BlockPos(x, y, z), packetId, data);
 
         public void SendBlockEntityPacket(BlockPos pos, int packetId, byte[] data = null)
         {
@@ -146,8 +94,6 @@ namespace Vintagestory.Host
             IServerPlayer player = api.Host.ServerPlayer;
             api.Host.QueueToServer(() => api.Host.Server.WorldImpl.BlockAccessor.GetBlockEntity(pos)?.OnReceivedClientPacket(player, packetId, data));
         }
-
-        public void SendBlockEntityPacket<T>(BlockPos pos, int packetId, T data) => SendBlockEntityPacket(pos, packetId, SerializerUtil.Serialize(data));
 
         /// <summary>An inventory operation of a block entity's dialog, applied to the server's copy of that inventory.</summary>
         public void SendBlockEntityPacket(int x, int y, int z, object packetClient)

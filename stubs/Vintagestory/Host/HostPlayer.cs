@@ -17,7 +17,6 @@ namespace Vintagestory.Host
     public class HostInventoryManager : IPlayerInventoryManager
     {
         public readonly InventoryGeneric Hotbar;
-        public readonly List<IInventory> OpenedInventories = new();
 
         public HostInventoryManager(ICoreAPI api, string uid)
         {
@@ -43,10 +42,6 @@ namespace Vintagestory.Host
             itemstack.StackSize = source.Itemstack?.StackSize ?? 0;
             return moved > 0;
         }
-
-        public object OpenInventory(IInventory inventory) { if (!OpenedInventories.Contains(inventory)) OpenedInventories.Add(inventory); return null; }
-        public object CloseInventory(IInventory inventory) { OpenedInventories.Remove(inventory); return null; }
-        public bool HasInventory(IInventory inventory) => OpenedInventories.Contains(inventory);
     }
 
     public class HostPlayer : IServerPlayer, IClientPlayer
@@ -70,16 +65,10 @@ namespace Vintagestory.Host
         public HostInventoryManager InventoryManagerImpl { get; }
         public IPlayerInventoryManager InventoryManager => InventoryManagerImpl;
         public BlockSelection CurrentBlockSelection { get; set; }
-        public EntitySelection CurrentEntitySelection { get; set; }
 
         /// <summary>What the player was told, in order: chat lines and in-game errors.</summary>
         public readonly List<string> Messages = new();
 
         public void SendMessage(int groupId, string message, EnumChatType chatType, string data = null) => Messages.Add(message);
-
-        public void SendIngameError(string code, string message = null, params object[] langparams)
-        {
-            Messages.Add("[error] " + (message ?? API.Config.Lang.Get("ingameerror-" + code, langparams)));
-        }
     }
 }

@@ -16,9 +16,6 @@ namespace Vintagestory.Host
         public int DaysPerMonth => 9;
         public float SpeedOfTime => 60;
         public float CalendarSpeedMul => 0.5f;
-        public float HourOfDay => (float)(TotalHours % HoursPerDay);
-        public long ElapsedSeconds => (long)(TotalHours * 3600 / (SpeedOfTime * CalendarSpeedMul));
-        public int Year => (int)(TotalDays / DaysPerYear);
 
         /// <summary>Game hours pass at SpeedOfTime x CalendarSpeedMul game seconds per real second.</summary>
         public void Advance(float realSeconds) => TotalHours += realSeconds * SpeedOfTime * CalendarSpeedMul / 3600.0;
@@ -63,8 +60,6 @@ namespace Vintagestory.Host
         public IEnumerable<CollectibleObject> Collectibles => BlockList.Cast<CollectibleObject>().Concat(ItemList).Where(c => c != null);
         public List<Entity> LoadedEntities { get; } = new();
         public List<HostPlayer> Players { get; } = new();
-        public IPlayer[] AllOnlinePlayers => Players.ToArray();
-        public IPlayer[] AllPlayers => Players.ToArray();
         public IClientPlayer Player => Players.FirstOrDefault();
 
         private Dictionary<string, Block> blocksByCode;
@@ -81,7 +76,6 @@ namespace Vintagestory.Host
         public Item GetItem(int itemId) => itemId >= 0 && itemId < ItemList.Count ? ItemList[itemId] : null;
         public Item GetItem(AssetLocation itemCode) => itemCode != null && itemsByCode.TryGetValue(itemCode.ToString(), out Item i) ? i : null;
         public Block[] SearchBlocks(AssetLocation wildcard) => BlockList.Where(b => b?.Code != null && API.Util.WildcardUtil.Match(wildcard, b.Code)).ToArray();
-        public Item[] SearchItems(AssetLocation wildcard) => ItemList.Where(i => i?.Code != null && API.Util.WildcardUtil.Match(wildcard, i.Code)).ToArray();
         public IPlayer PlayerByUid(string playerUid) => Players.FirstOrDefault(p => p.PlayerUID == playerUid);
 
         public long RegisterGameTickListener(Action<float> onGameTick, int millisecondInterval, int initialDelayOffsetMs = 0)
@@ -100,7 +94,6 @@ namespace Vintagestory.Host
         }
 
         public void UnregisterGameTickListener(long listenerId) => timers.Remove(listenerId);
-        public void UnregisterCallback(long callbackId) => timers.Remove(callbackId);
 
         /// <summary>Moves this side's clock on and runs every listener and callback that falls due, in order.</summary>
         public void Advance(int milliseconds)
@@ -140,23 +133,16 @@ namespace Vintagestory.Host
 
         public void PlaySoundAt(AssetLocation location, double posx, double posy, double posz, IPlayer dualCallByPlayer = null, bool randomizePitch = true, float range = 32, float volume = 1) { }
         public void PlaySoundAt(AssetLocation location, BlockPos pos, double yOffsetFromCenter, IPlayer dualCallByPlayer = null, bool randomizePitch = true, float range = 32, float volume = 1) { }
-        public void PlaySoundAt(AssetLocation location, Entity atEntity, IPlayer dualCallByPlayer = null, bool randomizePitch = true, float range = 32, float volume = 1) { }
         public void SpawnParticles(IParticlePropertiesProvider particlePropertiesProvider, IPlayer dualCallByPlayer = null) { }
 
         public ILoadedSound LoadSound(SoundParams param) => side.Side == EnumAppSide.Client ? new SilentSound() : null;
 
-        /// <summary>Sounds are not played: this one only keeps its state.</summary>
+        /// <summary>Sounds are not played.</summary>
         private sealed class SilentSound : ILoadedSound
         {
-            public bool IsPlaying { get; private set; }
-            public bool IsDisposed { get; private set; }
-            public void Start() => IsPlaying = true;
-            public void Stop() => IsPlaying = false;
-            public void FadeIn(float seconds, Action<ILoadedSound> onFaded) { IsPlaying = true; onFaded?.Invoke(this); }
-            public void FadeOut(float seconds, Action<ILoadedSound> onFaded) { IsPlaying = false; onFaded?.Invoke(this); }
-            public void SetVolume(float val) { }
-            public void SetPitch(float val) { }
-            public void Dispose() { IsPlaying = false; IsDisposed = true; }
+            public void Start() { }
+            public void Stop() { }
+            public void Dispose() { }
         }
     }
 }

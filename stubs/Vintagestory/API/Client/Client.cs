@@ -3,7 +3,7 @@ using Vintagestory.API.Common;
 
 namespace Vintagestory.API.Client
 {
-    public enum EnumRenderStage { Before, Opaque, OIT, AfterOIT, ShadowFar, ShadowFarDone, ShadowNear, ShadowNearDone, AfterPostProcessing, AfterBlit, Ortho, AfterFinalComposition, Done }
+    public enum EnumRenderStage { Opaque }
 
     /// <summary>Something drawn every frame at a render stage.</summary>
     public interface IRenderer : IDisposable
@@ -13,7 +13,7 @@ namespace Vintagestory.API.Client
         void OnRenderFrame(float deltaTime, EnumRenderStage stage);
     }
 
-    public interface IClientEventAPI : IEventAPI
+    public interface IClientEventAPI
     {
         void RegisterRenderer(IRenderer renderer, EnumRenderStage renderStage, string profilingName = null);
         void UnregisterRenderer(IRenderer renderer, EnumRenderStage renderStage);
@@ -32,7 +32,7 @@ namespace Vintagestory.API.Client
 
     public interface ICoreClientAPI : ICoreAPI
     {
-        new IClientEventAPI Event { get; }
+        IClientEventAPI Event { get; }
         new IClientNetworkAPI Network { get; }
         new IClientWorldAccessor World { get; }
         IRenderAPI Render { get; }
@@ -40,8 +40,6 @@ namespace Vintagestory.API.Client
         IInputAPI Input { get; }
         ITesselatorAPI Tesselator { get; }
         ITextureAtlasAPI BlockTextureAtlas { get; }
-        ITextureAtlasAPI ItemTextureAtlas { get; }
         void TriggerIngameError(object sender, string errorCode, string text);
-        void ShowChatMessage(string message);
     }
 }

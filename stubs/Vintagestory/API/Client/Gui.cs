@@ -8,8 +8,8 @@ using Vintagestory.API.MathTools;
 
 namespace Vintagestory.API.Client
 {
-    public enum EnumDialogArea { None, LeftTop, LeftMiddle, LeftBottom, CenterTop, CenterMiddle, CenterBottom, RightTop, RightMiddle, RightBottom }
-    public enum ElementSizing { Fixed, Percentual, FitToChildren }
+    public enum EnumDialogArea { None, LeftMiddle, CenterMiddle, RightMiddle }
+    public enum ElementSizing { Percentual, FitToChildren }
     [Flags] public enum EnumPosFlag { RightMid = 1, RightTop = 2, RightBot = 4, LeftMid = 8, LeftTop = 16, LeftBot = 32 }
 
     public delegate void DrawDelegateWithBounds(Context ctx, ImageSurface surface, ElementBounds currentBounds);
@@ -37,7 +37,6 @@ namespace Vintagestory.API.Client
 
     public class MouseEvent
     {
-        public MouseEvent(int x, int y) { X = x; Y = y; }
         public int X { get; }
         public int Y { get; }
         public bool Handled { get; set; }
@@ -163,7 +162,6 @@ namespace Vintagestory.API.Client
         protected GuiDialog(ICoreClientAPI capi) { this.capi = capi; }
 
         public virtual GuiComposer SingleComposer { get; set; }
-        public abstract string ToggleKeyCombinationCode { get; }
         public virtual double DrawOrder => 0.1;
         protected virtual double FloatyDialogPosition => 0.5;
         protected virtual double FloatyDialogAlign => 0.75;
@@ -203,7 +201,6 @@ namespace Vintagestory.API.Client
         public string DialogTitle;
         public ITreeAttribute Attributes;
         protected GuiDialogGeneric(string DialogTitle, ICoreClientAPI capi) : base(capi) { this.DialogTitle = DialogTitle; }
-        public override string ToggleKeyCombinationCode => null;
     }
 
     /// <summary>The dialog of a block entity; a second one for the same position is a duplicate and does not open.</summary>
@@ -215,8 +212,6 @@ namespace Vintagestory.API.Client
             Inventory = inventory;
             BlockEntityPosition = blockEntityPos;
         }
-
-        public GuiDialogBlockEntity(string dialogTitle, BlockPos blockEntityPos, ICoreClientAPI capi) : this(dialogTitle, null, blockEntityPos, capi) { }
 
         public bool IsDuplicate { get; }
         public InventoryBase Inventory { get; protected set; }

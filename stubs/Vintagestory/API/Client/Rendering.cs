@@ -5,8 +5,8 @@ using Vintagestory.API.MathTools;
 
 namespace Vintagestory.API.Client
 {
-    public enum EnumBlendMode { Standard, Brighten, Multiply, PremultipliedAlpha, Glow, Overlay }
-    public enum EnumChunkRenderPass { Opaque, OpaqueNoCull, BlendNoCull, Transparent, Liquid, TopSoil, Meta }
+    public enum EnumBlendMode { Standard, PremultipliedAlpha }
+    public enum EnumChunkRenderPass { OpaqueNoCull = 1, Transparent = 3 }
 
     /// <summary>A mesh uploaded to the graphics card.</summary>
     public class MeshRef : IDisposable

@@ -5,8 +5,8 @@ using Vintagestory.API.Common;
 
 namespace Vintagestory.API.Client
 {
-    public enum EnumFloat { None, Left, Right, Inline }
-    public enum EnumCalcBoundsResult { Continue, Multiline, Nextline }
+    public enum EnumFloat { Left, Inline }
+    public enum EnumCalcBoundsResult { Continue, Nextline }
 
     public class LineRectangled
     {
@@ -19,8 +19,7 @@ namespace Vintagestory.API.Client
     /// <summary>A horizontal band of the text area that text flows through.</summary>
     public class TextFlowPath
     {
-        public double X1, Y1, X2, Y2;
-        public TextFlowPath(double boundsWidth) { X2 = boundsWidth; Y2 = double.MaxValue; }
+        public double Y1, X2, Y2;
     }
 
     public abstract class RichTextComponentBase
@@ -66,7 +65,7 @@ namespace Vintagestory.API.Client
     public abstract class ItemstackComponentBase : RichTextComponentBase
     {
         protected ICoreClientAPI capi;
-        public double offX, offY;
+        public double offY;
         protected ItemstackComponentBase(ICoreClientAPI capi) : base(capi) { this.capi = capi; }
         public virtual void RenderItemstackTooltip(ItemSlot slot, double renderX, double renderY, float dt) { }
     }

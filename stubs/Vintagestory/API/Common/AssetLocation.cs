@@ -63,26 +63,10 @@ namespace Vintagestory.API.Common
         /// <summary>True when the path holds a '*' wildcard or is an "@regex".</summary>
         public bool IsWildCard => Path != null && (Path.Contains('*') || Path.StartsWith('@'));
 
-        /// <summary>The n-th part of the path split at '/'.</summary>
-        public string FirstPathPart(int posFromLeft = 0)
-        {
-            string[] parts = Path?.Split('/') ?? Array.Empty<string>();
-            return posFromLeft < parts.Length ? parts[posFromLeft] : null;
-        }
-
-        public bool EndsWith(string value) => Path != null && Path.EndsWith(value, StringComparison.Ordinal);
-
         /// <summary>Appends to the path of this location and returns it.</summary>
         public AssetLocation WithPathAppendix(string appendix)
         {
             Path += appendix;
-            return this;
-        }
-
-        /// <summary>Prepends to the path of this location and returns it.</summary>
-        public AssetLocation WithPathPrefix(string prefix)
-        {
-            Path = prefix + Path;
             return this;
         }
 

@@ -15,22 +15,16 @@ namespace Vintagestory.API.Common
         public int SelectionBoxIndex;
         public bool DidOffset;
 
-        public BlockSelection() { }
-        public BlockSelection(BlockPos pos, BlockFacing face, Block block) { Position = pos; Face = face; HitPosition = new Vec3d(0.5, 0.5, 0.5); }
-
         public BlockSelection Clone() => new BlockSelection { Position = Position?.Copy(), Face = Face, HitPosition = HitPosition?.Clone(), SelectionBoxIndex = SelectionBoxIndex, DidOffset = DidOffset };
     }
 
     public class EntitySelection
     {
-        public Entity Entity;
-        public Vec3d Position;
-        public BlockFacing Face;
     }
 
     public class BlockSounds
     {
-        public AssetLocation Place, Break, Hit, Walk, Inside;
+        public AssetLocation Place;
     }
 
     public class BlockDropItemStack
@@ -74,7 +68,6 @@ namespace Vintagestory.API.Common
         public BlockDropItemStack[] Drops = System.Array.Empty<BlockDropItemStack>();
         public BlockSounds Sounds = new BlockSounds();
         public byte[] LightHsv = new byte[3];
-        public float Resistance = 2;
         public int Replaceable;
         public bool[] SideSolid = { true, true, true, true, true, true };
         public Cuboidf[] SelectionBoxes = { new Cuboidf(0, 0, 0, 1, 1, 1) };
@@ -88,8 +81,6 @@ namespace Vintagestory.API.Common
             base.OnLoaded(api);
             foreach (var behavior in BlockBehaviors) behavior.OnLoaded(api);
         }
-
-        public virtual Block GetBlock(IWorldAccessor world, BlockPos pos) => this;
 
         public virtual bool CanPlaceBlock(IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel, ref string failureCode)
         {
@@ -252,7 +243,6 @@ namespace Vintagestory.API.Common
 
         public virtual void OnJsonTesselation(ref MeshData sourceMesh, ref int[] lightRgbsByCorner, BlockPos pos, Block[] chunkExtBlocks, int extIndex3d) { }
 
-        public virtual void OnBeingLookedAt(IPlayer byPlayer, BlockSelection blockSel, bool firstTick) { }
 
         public virtual bool IsReplacableBy(Block block) => Replaceable >= 6000;
 

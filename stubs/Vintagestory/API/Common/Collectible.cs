@@ -13,29 +13,26 @@ namespace Vintagestory.API.Common
         public readonly OrderedDictionary<TKey, TValue> Inner;
         public RelaxedReadOnlyDictionary(OrderedDictionary<TKey, TValue> inner) { Inner = inner; }
         public TValue this[TKey key] => Inner.TryGetValue(key, out TValue value) ? value : null;
-        public bool ContainsKey(TKey key) => Inner.ContainsKey(key);
-        public int Count => Inner.Count;
     }
 
     public enum EnumItemClass { Block = 0, Item = 1 }
 
-    public enum EnumTool { Knife, Pickaxe, Axe, Sword, Shovel, Hammer, Spear, Bow, Shears, Sickle, Hoe, Saw, Chisel, Scythe, Sling, Wrench, Probe, Meter, Drill, Mace, Pike, Polearm, Halberd, Staff, Club, Javelin, Crossbow, Firearm }
+    public enum EnumTool { Knife, Hammer }
 
-    public enum EnumHandling { PassThrough, Handled, PreventDefault, PreventSubsequent }
+    public enum EnumHandling { PassThrough, PreventDefault, PreventSubsequent }
 
-    public enum EnumHandHandling { NotHandled, Handled, PreventDefault, PreventDefaultAnimation, PreventDefaultAction }
+    public enum EnumHandHandling { NotHandled, PreventDefault, PreventDefaultAction }
 
-    public enum EnumSmeltType { Smelt, Bake, Convert, Cook, Fire }
+    public enum EnumSmeltType { Smelt }
 
-    public enum EnumHandInteract { None, HeldItemAttack, HeldItemInteract, BlockInteract }
+    public enum EnumHandInteract { HeldItemInteract }
 
-    public enum EnumMouseButton { Left, Middle, Right, None = 255 }
+    public enum EnumMouseButton { Left, Right }
 
     public class CombustibleProperties
     {
         public int BurnTemperature;
         public float BurnDuration;
-        public float HeatResistance = 500;
         public int MeltingPoint;
         public float MeltingDuration;
         public float SmeltingRatio = 1;
@@ -49,8 +46,6 @@ namespace Vintagestory.API.Common
     public class CompositeTexture
     {
         public AssetLocation Base;
-        public CompositeTexture() { }
-        public CompositeTexture(AssetLocation Base) { this.Base = Base; }
         private BakedCompositeTexture baked;
         /// <summary>The texture as placed in the atlas (by its own path).</summary>
         public BakedCompositeTexture Baked { get => baked ??= new BakedCompositeTexture { BakedName = Base }; set => baked = value; }
@@ -60,19 +55,14 @@ namespace Vintagestory.API.Common
     {
         public AssetLocation Base;
         public float rotateX, rotateY, rotateZ;
-        public float offsetX, offsetY, offsetZ;
-        public float Scale = 1;
-        public CompositeShape Clone() => (CompositeShape)MemberwiseClone();
     }
 
     public class SkillItem
     {
         public AssetLocation Code;
         public string Name;
-        public string Description;
         public object Data;
         public LoadedTexture Texture;
-        public bool Linebreak;
         public SkillItem WithIcon(ICoreClientAPI capi, LoadedTexture texture) { Texture = texture; return this; }
         /// <summary>Draws the icon once (into nothing) and keeps an empty texture for it.</summary>
         public SkillItem WithIcon(ICoreClientAPI capi, DrawSkillIconDelegate onDrawIcon)
@@ -92,9 +82,7 @@ namespace Vintagestory.API.Common
         public string HotKeyCode;
         public string[] HotKeyCodes;
         public ItemStack[] Itemstacks;
-        public bool RequireFreeHand;
         public Func<WorldInteraction, BlockSelection, EntitySelection, ItemStack[]> GetMatchingStacks;
-        public Func<WorldInteraction, BlockSelection, EntitySelection, bool> ShouldApply;
     }
 
     /// <summary>Anything that can be held: an item or a block.</summary>
@@ -109,8 +97,6 @@ namespace Vintagestory.API.Common
         public int MaxStackSize = 64;
         public int Durability;
         public EnumTool? Tool;
-        public int ToolTier;
-        public float MaterialDensity = 2000;
         public CombustibleProperties CombustibleProps;
         public CrushingProperties CrushingProps;
         public CompositeTexture[] TexturesInventory;
@@ -133,11 +119,6 @@ namespace Vintagestory.API.Common
             return parts == null || posFromRight >= parts.Length ? null : parts[parts.Length - 1 - posFromRight];
         }
 
-        public string CodeWithoutParts(int componentsToRemove)
-        {
-            string[] parts = Code.Path.Split('-');
-            return string.Join("-", parts.Take(Math.Max(0, parts.Length - componentsToRemove)));
-        }
 
         /// <summary>This collectible's code with one variant group's state replaced.</summary>
         public AssetLocation CodeWithVariant(string type, string value)
@@ -253,8 +234,6 @@ namespace Vintagestory.API.Common
 
         public virtual int GetRemainingDurability(ItemStack itemstack) => itemstack.Attributes.GetInt("durability", Durability);
 
-        public virtual int GetMaxDurability(ItemStack itemstack) => Durability;
-
         // Temperature: stored on the stack with the game hour it was set, and cooling towards 20°C as hours pass.
         public virtual float GetTemperature(IWorldAccessor world, ItemStack itemstack)
         {
@@ -271,8 +250,6 @@ namespace Vintagestory.API.Common
             }
             return temperature;
         }
-
-        public virtual float GetTemperature(IWorldAccessor world, ItemStack itemstack, double didReceiveHeat) => GetTemperature(world, itemstack);
 
         public virtual void SetTemperature(IWorldAccessor world, ItemStack itemstack, float temperature, bool delayCooldown = true)
         {

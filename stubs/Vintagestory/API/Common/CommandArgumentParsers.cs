@@ -6,17 +6,11 @@ namespace Vintagestory.API.Common
     public class CommandArgumentParsers
     {
         public ICommandArgumentParser Int(string argName) => new ValueParser<int>(argName, true, 0, TryInt);
-        public ICommandArgumentParser OptionalInt(string argName, int defaultValue = 0) => new ValueParser<int>(argName, false, defaultValue, TryInt);
-        public ICommandArgumentParser Float(string argName) => new ValueParser<float>(argName, true, 0, TryFloat);
         public ICommandArgumentParser OptionalFloat(string argName, float defaultValue = 0) => new ValueParser<float>(argName, false, defaultValue, TryFloat);
-        public ICommandArgumentParser Double(string argName) => new ValueParser<double>(argName, true, 0, TryDouble);
-        public ICommandArgumentParser OptionalDouble(string argName, double defaultValue = 0) => new ValueParser<double>(argName, false, defaultValue, TryDouble);
         public ICommandArgumentParser Word(string argName) => new ValueParser<string>(argName, true, null, TryWord);
-        public ICommandArgumentParser OptionalWord(string argName) => new ValueParser<string>(argName, false, null, TryWord);
 
         private static bool TryInt(string word, out int value) => int.TryParse(word, NumberStyles.Integer, CultureInfo.InvariantCulture, out value);
         private static bool TryFloat(string word, out float value) => float.TryParse(word, NumberStyles.Float, CultureInfo.InvariantCulture, out value);
-        private static bool TryDouble(string word, out double value) => double.TryParse(word, NumberStyles.Float, CultureInfo.InvariantCulture, out value);
         private static bool TryWord(string word, out string value) { value = word; return word != null; }
 
         private delegate bool TryParse<T>(string word, out T value);

@@ -5,10 +5,7 @@ namespace Vintagestory.API.Common
 {
     public static class Privilege
     {
-        public const string chat = "chat";
         public const string gamemode = "gamemode";
-        public const string controlserver = "controlserver";
-        public const string root = "root";
     }
 
     public enum EnumCommandStatus { NoSuchCommand, Success, Error, UnknownOrInvalidArgs }
@@ -25,19 +22,14 @@ namespace Vintagestory.API.Common
     public class Caller
     {
         public IPlayer Player;
-        public EnumCallerType Type = EnumCallerType.Player;
-        public int FromChatGroupId;
     }
 
-    public enum EnumCallerType { Player, Console, Block, Entity }
-
-    public enum EnumParseResult { Good, Bad, DependsOnSubsequent }
+    public enum EnumParseResult { Good, Bad }
 
     /// <summary>One argument of a command: reads its value from the rest of the command line.</summary>
     public interface ICommandArgumentParser
     {
         string ArgumentName { get; }
-        bool IsMandatoryArg { get; }
         bool IsMissing { get; set; }
         object GetValue();
         EnumParseResult TryProcess(TextCommandCallingArgs args);
@@ -47,20 +39,12 @@ namespace Vintagestory.API.Common
     {
         private readonly List<string> words;
         public CmdArgs(string joinedArgs) { words = joinedArgs.Split(' ', StringSplitOptions.RemoveEmptyEntries).ToList(); }
-        public int Length => words.Count;
-        public string PeekWord() => words.Count > 0 ? words[0] : null;
         public string PopWord(string defaultValue = null)
         {
             if (words.Count == 0) return defaultValue;
             string word = words[0];
             words.RemoveAt(0);
             return word;
-        }
-        public string PopAll()
-        {
-            string all = string.Join(" ", words);
-            words.Clear();
-            return all;
         }
     }
 
@@ -73,29 +57,19 @@ namespace Vintagestory.API.Common
         public IChatCommand Command;
 
         public object this[int index] => Values[index];
-        public int ArgCount => Values.Length;
-        public object LastArg => Values.Length == 0 ? null : Values[^1];
     }
 
     public interface IChatCommand
     {
-        string Name { get; }
         IChatCommand WithDescription(string description);
-        IChatCommand WithAdditionalInformation(string detail);
         IChatCommand RequiresPrivilege(string privilege);
-        IChatCommand RequiresPlayer();
         IChatCommand WithArgs(params ICommandArgumentParser[] args);
         IChatCommand HandleWith(Func<TextCommandCallingArgs, TextCommandResult> handler);
-        IChatCommand BeginSubCommand(string name);
-        IChatCommand EndSubCommand();
-        IChatCommand WithAlias(params string[] name);
     }
 
     public interface IChatCommandApi
     {
         IChatCommand Create(string commandName);
-        IChatCommand Get(string name);
         CommandArgumentParsers Parsers { get; }
-        TextCommandResult Execute(string commandName, TextCommandCallingArgs args);
     }
 }

@@ -5,7 +5,7 @@ using Vintagestory.API.Server;
 
 namespace Vintagestory.API.Common
 {
-    public enum EnumAppSide { Server = 1, Client = 2, Universal = 3 }
+    public enum EnumAppSide { Server = 1, Client = 2 }
 
     public delegate bool ActionConsumable<T>(T t);
 
@@ -16,7 +16,6 @@ namespace Vintagestory.API.Common
         ILogger Logger { get; }
         IAssetManager Assets { get; }
         IModLoader ModLoader { get; }
-        IEventAPI Event { get; }
         INetworkAPI Network { get; }
         IChatCommandApi ChatCommands { get; }
         Dictionary<string, object> ObjectCache { get; }
@@ -51,10 +50,6 @@ namespace Vintagestory.API.Common
         public virtual void Dispose() { }
     }
 
-    public interface IEventAPI
-    {
-    }
-
     public interface INetworkAPI
     {
         INetworkChannel RegisterChannel(string channelName);
@@ -62,22 +57,17 @@ namespace Vintagestory.API.Common
 
     public interface INetworkChannel
     {
-        string ChannelName { get; }
         INetworkChannel RegisterMessageType<T>();
-        INetworkChannel RegisterMessageType(Type type);
     }
 
-    public enum EnumLogType { Chat, Event, StoryEvent, Build, VerboseDebug, Debug, Notification, Warning, Error, Fatal, Audit, Worldgen }
+    public enum EnumLogType { Event, VerboseDebug, Debug, Notification, Warning, Error }
 
     public interface ILogger
     {
-        void Log(EnumLogType logType, string format, params object[] args);
         void Notification(string format, params object[] args);
         void Event(string format, params object[] args);
         void Warning(string format, params object[] args);
-        void Warning(Exception e);
         void Error(string format, params object[] args);
-        void Error(Exception e);
         void Debug(string format, params object[] args);
         void VerboseDebug(string format, params object[] args);
     }
@@ -94,9 +84,7 @@ namespace Vintagestory.API.Common
         public void Notification(string format, params object[] args) => Log(EnumLogType.Notification, format, args);
         public void Event(string format, params object[] args) => Log(EnumLogType.Event, format, args);
         public void Warning(string format, params object[] args) => Log(EnumLogType.Warning, format, args);
-        public void Warning(Exception e) => LogEntry(EnumLogType.Warning, e.ToString());
         public void Error(string format, params object[] args) => Log(EnumLogType.Error, format, args);
-        public void Error(Exception e) => LogEntry(EnumLogType.Error, e.ToString());
         public void Debug(string format, params object[] args) => Log(EnumLogType.Debug, format, args);
         public void VerboseDebug(string format, params object[] args) => Log(EnumLogType.VerboseDebug, format, args);
     }
@@ -104,8 +92,6 @@ namespace Vintagestory.API.Common
     public interface IAsset
     {
         AssetLocation Location { get; }
-        string Name { get; }
-        byte[] Data { get; }
         T ToObject<T>(Newtonsoft.Json.JsonSerializerSettings settings = null);
         string ToText();
     }
@@ -113,8 +99,6 @@ namespace Vintagestory.API.Common
     public interface IAssetManager
     {
         IAsset TryGet(AssetLocation Location, bool loadAsset = true);
-        IAsset Get(AssetLocation Location);
-        bool Exists(AssetLocation location);
         List<IAsset> GetMany(string pathBegins, string domain = null, bool loadAsset = true);
         Dictionary<AssetLocation, T> GetMany<T>(ILogger logger, string pathBegins, string domain = null);
     }

@@ -4,45 +4,32 @@ using Vintagestory.API.MathTools;
 
 namespace Vintagestory.API.Common.Entities
 {
-    public enum EnumDespawnReason { Death, Combusted, OutOfRange, PickedUp, Unload, Disconnect, Expire, Removed }
+    public enum EnumDespawnReason { Death, Removed }
 
     public class EntityPos
     {
         public double X, Y, Z;
-        public int Dimension;
-        public float Yaw, Pitch, Roll;
+        public float Yaw;
 
-        public EntityPos() { }
-        public EntityPos(double x, double y, double z) { X = x; Y = y; Z = z; }
-
-        public Vec3d XYZ => new Vec3d(X, Y, Z);
         public BlockPos AsBlockPos => new BlockPos((int)Math.Floor(X), (int)Math.Floor(Y), (int)Math.Floor(Z));
 
         public void SetPos(double x, double y, double z) { X = x; Y = y; Z = z; }
-        public EntityPos Copy() => (EntityPos)MemberwiseClone();
     }
 
     public abstract class EntityBehavior
     {
-        public Entity entity;
-        protected EntityBehavior(Entity entity) { this.entity = entity; }
         public virtual string PropertyName() => GetType().Name;
     }
 
     /// <summary>Anything that moves about the world on its own: players, creatures, dropped items.</summary>
     public abstract class Entity
     {
-        private static long nextEntityId = 1;
-
-        public long EntityId = nextEntityId++;
         public IWorldAccessor World;
         public ICoreAPI Api;
         public EntityPos Pos = new EntityPos();
         public EntityPos ServerPos = new EntityPos();
         public bool Alive = true;
         public List<EntityBehavior> SidedBehaviors = new List<EntityBehavior>();
-        public SyncedTreeAttribute WatchedAttributes = new SyncedTreeAttribute();
-        public TreeAttribute Attributes = new TreeAttribute();
         public EnumDespawnReason? DespawnReason;
 
         public EntityPos SidedPos => World?.Side == EnumAppSide.Server ? ServerPos : Pos;
@@ -66,12 +53,6 @@ namespace Vintagestory.API.Common.Entities
 
         public EntityBehavior GetBehavior(string name) => SidedBehaviors.FirstOrDefault(b => b.PropertyName() == name);
 
-        public T GetBehavior<T>() where T : EntityBehavior
-        {
-            foreach (var behavior in SidedBehaviors) if (behavior is T match) return match;
-            return null;
-        }
-
         public virtual void TeleportToDouble(double x, double y, double z, Action onTeleported = null)
         {
             Pos.SetPos(x, y, z);
@@ -86,11 +67,8 @@ namespace Vintagestory.API.Common.Entities
         }
     }
 
-    public enum EnumDamageSource { Block, Player, Fall, Drown, Revive, Void, Explosion, Machine, Unknown, Internal, Entity, Weather }
-
     public class DamageSource
     {
-        public EnumDamageSource Source;
         public EnumDamageType Type;
         public Vec3d SourcePos;
         public Block SourceBlock;
@@ -102,15 +80,13 @@ namespace Vintagestory.API.Common
 {
     using Vintagestory.API.Common.Entities;
 
-    public enum EnumDamageType { Gravity, Fire, BluntAttack, SlashingAttack, PiercingAttack, Suffocation, Heal, Poison, Hunger, Crushing, Frost, Electricity, Heat, Injury, Acid }
+    public enum EnumDamageType { Fire }
 
     public class EntityControls
     {
         public bool ShiftKey;
         public bool CtrlKey;
         public bool Sneak;
-        public bool Sprint;
-        public EnumHandInteract HandUse;
     }
 
     public class EntityAgent : Entity

@@ -5,7 +5,7 @@ using Vintagestory.API.MathTools;
 
 namespace Vintagestory.API.Common
 {
-    public enum EnumMergePriority { AutoMerge, ConfirmedMerge, DirectMerge }
+    public enum EnumMergePriority { AutoMerge }
 
     public interface ISlotProvider
     {
@@ -18,7 +18,6 @@ namespace Vintagestory.API.Common
         public EnumMergePriority CurrentPriority;
         public int RequestedQuantity;
         public int MovedQuantity;
-        public IPlayer ActingPlayer;
 
         public ItemStackMoveOperation(IWorldAccessor world, EnumMouseButton mouseButton, int modifiers, EnumMergePriority currentPriority, int requestedQuantity = 0)
         {
@@ -149,7 +148,6 @@ namespace Vintagestory.API.Common
     {
         public DummySlot() : base(null) { }
         public DummySlot(ItemStack stack) : base(null) { itemstack = stack; }
-        public DummySlot(ItemStack stack, InventoryBase inv) : base(inv) { itemstack = stack; }
     }
 
     /// <summary>A set of slots with an id, saved to and loaded from a tree.</summary>
@@ -181,10 +179,8 @@ namespace Vintagestory.API.Common
         }
 
         public virtual string InventoryID => className + "-" + instanceID;
-        public virtual string ClassName => className;
         public abstract int Count { get; }
         public abstract ItemSlot this[int slotId] { get; set; }
-        public virtual bool Empty => this.All(slot => slot.Empty);
 
         public virtual void LateInitialize(string inventoryID, ICoreAPI api)
         {
@@ -243,8 +239,6 @@ namespace Vintagestory.API.Common
             return best;
         }
 
-        public virtual ItemSlot GetAutoPushIntoSlot(BlockFacing atBlockFace, ItemSlot fromSlot) => GetBestSuitedSlot(fromSlot, null).slot;
-
         public Func<BlockFacing, ItemSlot, ItemSlot> OnGetAutoPushIntoSlot;
         public Func<BlockFacing, ItemSlot> OnGetAutoPullFromSlot;
 
@@ -253,8 +247,6 @@ namespace Vintagestory.API.Common
             int slotId = GetSlotId(slot);
             SlotModified?.Invoke(slotId);
         }
-
-        public virtual void MarkSlotDirty(int slotId) => DidModifyItemSlot(this[slotId]);
 
         public virtual void DropAll(Vec3d pos, int maxStackSize = 0)
         {
@@ -328,12 +320,6 @@ namespace Vintagestory.API.Common
         private NewSlotDelegate onNewSlot;
 
         public InventoryGeneric(ICoreAPI api) : base((string)null, api) { }
-
-        public InventoryGeneric(int quantitySlots, string className, string instanceId, ICoreAPI api, NewSlotDelegate onNewSlot = null)
-            : base(className, instanceId, api)
-        {
-            Init(quantitySlots, className, instanceId, onNewSlot);
-        }
 
         public InventoryGeneric(int quantitySlots, string invId, ICoreAPI api, NewSlotDelegate onNewSlot = null)
             : base(invId, api)

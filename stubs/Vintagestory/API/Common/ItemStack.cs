@@ -32,19 +32,6 @@ namespace Vintagestory.API.Common
 
         public ItemStack(BinaryReader reader) { FromBytes(reader); }
 
-        public ItemStack(BinaryReader reader, IWorldAccessor resolver)
-        {
-            FromBytes(reader);
-            ResolveBlockOrItem(resolver);
-        }
-
-        public ItemStack(byte[] data, IWorldAccessor resolver)
-        {
-            using var reader = new BinaryReader(new MemoryStream(data));
-            FromBytes(reader);
-            ResolveBlockOrItem(resolver);
-        }
-
         public Block Block => Collectible as Block;
         public Item Item => Collectible as Item;
         public JsonObject ItemAttributes => Collectible?.Attributes;
@@ -102,13 +89,6 @@ namespace Vintagestory.API.Common
             Attributes = tree;
         }
 
-        public byte[] ToBytes()
-        {
-            using var ms = new MemoryStream();
-            using (var writer = new BinaryWriter(ms)) ToBytes(writer);
-            return ms.ToArray();
-        }
-
         public override string ToString() => StackSize + "x " + (Collectible?.Code?.ToString() ?? (Class + " " + Id));
     }
 
@@ -121,8 +101,6 @@ namespace Vintagestory.API.Common
         [JsonProperty("attributes"), JsonConverter(typeof(JsonAttributesConverter))]
         public JsonObject Attributes;
         [JsonIgnore] public ItemStack ResolvedItemstack;
-
-        public static JsonItemStack FromString(string jsonItemstack) => JsonConvert.DeserializeObject<JsonItemStack>(jsonItemstack);
 
         public bool Resolve(IWorldAccessor resolver, string sourceForErrorLogging, AssetLocation assetLoc = null, bool printWarningOnError = true)
         {

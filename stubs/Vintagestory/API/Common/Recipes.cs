@@ -12,10 +12,7 @@ namespace Vintagestory.API.Common
     {
         EnumItemClass Type { get; set; }
         AssetLocation Code { get; set; }
-        string Name { get; set; }
         string[] AllowedVariants { get; set; }
-        string[] SkipVariants { get; set; }
-        int Quantity { get; set; }
         bool SatisfiesAsIngredient(ItemStack inputStack, bool checkStacksize = true);
     }
 
@@ -70,8 +67,6 @@ namespace Vintagestory.API.Common
 
     public abstract class RecipeBase
     {
-        public int RecipeId;
-        public AssetLocation Name;
         public bool Enabled = true;
 
         /// <summary>

@@ -44,7 +44,6 @@ namespace Vintagestory.API.Common
     public class ModelTransform
     {
         public Vec3f Translation, Rotation, Origin, ScaleXYZ;
-        public float Scale { set => ScaleXYZ = new Vec3f(value, value, value); }
 
         public ModelTransform EnsureDefaultValues()
         {

@@ -5,9 +5,7 @@ using Vintagestory.API.MathTools;
 
 namespace Vintagestory.API.Common
 {
-    public enum EnumGameMode { Guest = 0, Survival = 1, Creative = 2, Spectator = 3 }
-
-    public enum EnumSoundType { Sound, Music, Ambient, Weather, SoundGlitchunaffected, AmbientGlitchunaffected, MusicGlitchunaffected }
+    public enum EnumGameMode { Survival = 1, Creative = 2 }
 
     public class SoundParams
     {
@@ -15,51 +13,29 @@ namespace Vintagestory.API.Common
         public bool ShouldLoop;
         public Vec3f Position;
         public bool DisposeOnFinish = true;
-        public float Pitch = 1;
         public float Volume = 1;
         public float Range = 32;
-        public bool RelativePosition;
-        public EnumSoundType SoundType;
-        public SoundParams() { }
-        public SoundParams(AssetLocation location) { Location = location; }
     }
 
     public interface ILoadedSound : IDisposable
     {
-        bool IsPlaying { get; }
-        bool IsDisposed { get; }
         void Start();
         void Stop();
-        void FadeIn(float seconds, Action<ILoadedSound> onFaded);
-        void FadeOut(float seconds, Action<ILoadedSound> onFaded);
-        void SetVolume(float val);
-        void SetPitch(float val);
     }
 
     public interface IGameCalendar
     {
         double TotalHours { get; }
         double TotalDays { get; }
-        float HoursPerDay { get; }
         int DaysPerYear { get; }
-        int DaysPerMonth { get; }
         float SpeedOfTime { get; }
         float CalendarSpeedMul { get; }
-        float HourOfDay { get; }
-        long ElapsedSeconds { get; }
-        int Year { get; }
     }
 
     public interface IClassRegistryAPI
     {
         BlockEntity CreateBlockEntity(string blockEntityClass);
         BlockEntityBehavior CreateBlockEntityBehavior(BlockEntity blockentity, string blockEntityBehaviorName);
-        Type GetBlockEntityType(string className);
-        string GetBlockEntityClass(Type type);
-        Type GetBlockClass(string className);
-        Type GetItemClass(string className);
-        Type GetBlockBehaviorClass(string className);
-        Type GetCollectibleBehaviorClass(string className);
     }
 
     public interface IWorldAccessor
@@ -71,25 +47,20 @@ namespace Vintagestory.API.Common
         IClassRegistryAPI ClassRegistry { get; }
         IGameCalendar Calendar { get; }
         Random Rand { get; }
-        long ElapsedMilliseconds { get; }
         IList<Block> Blocks { get; }
         IList<Item> Items { get; }
         IEnumerable<CollectibleObject> Collectibles { get; }
-        IPlayer[] AllOnlinePlayers { get; }
-        IPlayer[] AllPlayers { get; }
 
         Block GetBlock(int blockId);
         Block GetBlock(AssetLocation blockCode);
         Item GetItem(int itemId);
         Item GetItem(AssetLocation itemCode);
         Block[] SearchBlocks(AssetLocation wildcard);
-        Item[] SearchItems(AssetLocation wildcard);
         IPlayer PlayerByUid(string playerUid);
 
         long RegisterGameTickListener(Action<float> onGameTick, int millisecondInterval, int initialDelayOffsetMs = 0);
         long RegisterCallback(Action<float> onDelayedCallback, int millisecondDelay);
         void UnregisterGameTickListener(long listenerId);
-        void UnregisterCallback(long callbackId);
 
         Entity SpawnItemEntity(ItemStack itemstack, Vec3d position, Vec3d velocity = null);
         Entity SpawnItemEntity(ItemStack itemstack, BlockPos pos, Vec3d velocity = null);
@@ -97,7 +68,6 @@ namespace Vintagestory.API.Common
 
         void PlaySoundAt(AssetLocation location, double posx, double posy, double posz, IPlayer dualCallByPlayer = null, bool randomizePitch = true, float range = 32, float volume = 1);
         void PlaySoundAt(AssetLocation location, BlockPos pos, double yOffsetFromCenter, IPlayer dualCallByPlayer = null, bool randomizePitch = true, float range = 32, float volume = 1);
-        void PlaySoundAt(AssetLocation location, Entity atEntity, IPlayer dualCallByPlayer = null, bool randomizePitch = true, float range = 32, float volume = 1);
         void SpawnParticles(IParticlePropertiesProvider particlePropertiesProvider, IPlayer dualCallByPlayer = null);
     }
 
@@ -108,9 +78,7 @@ namespace Vintagestory.API.Common
     public interface IBlockAccessor
     {
         Block GetBlock(BlockPos pos);
-        Block GetBlock(int blockId);
         Block GetBlock(AssetLocation code);
-        Block GetBlock(int x, int y, int z);
         int GetBlockId(BlockPos pos);
         BlockEntity GetBlockEntity(BlockPos position);
         T GetBlockEntity<T>(BlockPos position) where T : BlockEntity;
@@ -128,19 +96,16 @@ namespace Vintagestory.API.Common
         /// <summary>The light at a position as red, green, blue and sun brightness from 0 to 1 (full light: nothing is lit here).</summary>
         Vec4f GetLightRGBs(int posX, int posY, int posZ) => new Vec4f(1, 1, 1, 1);
         IWorldChunk GetChunkAtBlockPos(BlockPos pos);
-        bool IsValidPos(BlockPos pos);
     }
 
-    public enum EnumLightLevelType { OnlyBlockLight, OnlySunLight, MaxLight, MaxTimeOfDayLight, TimeOfDaySunLight, Sunbrightness }
+    public enum EnumLightLevelType { OnlyBlockLight }
 
     public interface IWorldChunk
     {
-        void MarkModified();
     }
 
     public interface IWorldPlayerData
     {
-        string PlayerUID { get; }
         EnumGameMode CurrentGameMode { get; set; }
         EntityControls EntityControls { get; }
     }
@@ -148,12 +113,8 @@ namespace Vintagestory.API.Common
     public interface IPlayerInventoryManager
     {
         ItemSlot ActiveHotbarSlot { get; }
-        int ActiveHotbarSlotNumber { get; set; }
         IInventory GetHotbarInventory();
         bool TryGiveItemstack(ItemStack itemstack, bool slotNotifyEffect = false);
-        object OpenInventory(IInventory inventory);
-        object CloseInventory(IInventory inventory);
-        bool HasInventory(IInventory inventory);
     }
 
     public interface IInventory : IEnumerable<ItemSlot>
@@ -165,12 +126,9 @@ namespace Vintagestory.API.Common
 
     public interface IPlayer
     {
-        string PlayerUID { get; }
-        string PlayerName { get; }
         EntityPlayer Entity { get; }
         IWorldPlayerData WorldData { get; }
         IPlayerInventoryManager InventoryManager { get; }
         BlockSelection CurrentBlockSelection { get; }
-        EntitySelection CurrentEntitySelection { get; }
     }
 }

@@ -30,14 +30,6 @@ namespace Vintagestory.API.Config
             }
         }
 
-        /// <summary>Forgets every loaded translation.</summary>
-        public static void Clear()
-        {
-            entries.Clear();
-            byBareKey.Clear();
-            wildcardEntries.Clear();
-        }
-
         /// <summary>The translation of <paramref name="key"/> (or the key itself) with <c>string.Format</c> applied to <paramref name="args"/>.</summary>
         public static string Get(string key, params object[] args)
         {

@@ -9,7 +9,6 @@ namespace Vintagestory.API.Datastructures
     {
         /// <summary>The type id written before the value in a tree's binary form.</summary>
         int GetAttributeId();
-        object GetValue();
         void ToBytes(BinaryWriter stream);
         void FromBytes(BinaryReader stream);
         bool Equals(IWorldAccessor worldForResolve, IAttribute attr);
@@ -19,16 +18,13 @@ namespace Vintagestory.API.Datastructures
     /// <summary>A string-keyed tree of attributes: stack attributes, block entity data, dialog values.</summary>
     public interface ITreeAttribute : IAttribute, IEnumerable<KeyValuePair<string, IAttribute>>
     {
-        int Count { get; }
         /// <summary>The attribute under the key, or null; setting null removes the key.</summary>
         IAttribute this[string key] { get; set; }
 
         bool HasAttribute(string key);
         void RemoveAttribute(string key);
-        void SetAttribute(string key, IAttribute value);
 
         void SetInt(string key, int value);
-        void SetLong(string key, long value);
         void SetFloat(string key, float value);
         void SetDouble(string key, double value);
         void SetBool(string key, bool value);
@@ -36,7 +32,6 @@ namespace Vintagestory.API.Datastructures
         void SetItemstack(string key, ItemStack itemstack);
 
         int GetInt(string key, int defaultValue = 0);
-        long GetLong(string key, long defaultValue = 0);
         float GetFloat(string key, float defaultValue = 0);
         double GetDouble(string key, double defaultValue = 0);
         /// <summary>Any numeric attribute (int, long, float or double) as a double.</summary>

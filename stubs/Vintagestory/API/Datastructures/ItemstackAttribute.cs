@@ -12,7 +12,6 @@ namespace Vintagestory.API.Datastructures
         public ItemstackAttribute(ItemStack value) { this.value = value; }
 
         public int GetAttributeId() => 7;
-        public object GetValue() => value;
 
         public void ToBytes(BinaryWriter stream)
         {

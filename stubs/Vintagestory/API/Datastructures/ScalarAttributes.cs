@@ -9,7 +9,6 @@ namespace Vintagestory.API.Datastructures
     {
         public T value;
 
-        public object GetValue() => value;
         public abstract int GetAttributeId();
         public abstract void ToBytes(BinaryWriter stream);
         public abstract void FromBytes(BinaryReader stream);
@@ -85,7 +84,6 @@ namespace Vintagestory.API.Datastructures
         public ByteArrayAttribute() { }
         public ByteArrayAttribute(byte[] value) { this.value = value; }
         public int GetAttributeId() => 8;
-        public object GetValue() => value;
 
         public void ToBytes(BinaryWriter stream)
         {

@@ -46,7 +46,6 @@ namespace Vintagestory.API.Datastructures
         }
 
         public void SetInt(string key, int value) => SetAttribute(key, new IntAttribute(value));
-        public void SetLong(string key, long value) => SetAttribute(key, new LongAttribute(value));
         public void SetFloat(string key, float value) => SetAttribute(key, new FloatAttribute(value));
         public void SetDouble(string key, double value) => SetAttribute(key, new DoubleAttribute(value));
         public void SetBool(string key, bool value) => SetAttribute(key, new BoolAttribute(value));
@@ -54,7 +53,6 @@ namespace Vintagestory.API.Datastructures
         public void SetItemstack(string key, ItemStack itemstack) => SetAttribute(key, new ItemstackAttribute(itemstack));
 
         public int GetInt(string key, int defaultValue = 0) => this[key] is IntAttribute attr ? attr.value : defaultValue;
-        public long GetLong(string key, long defaultValue = 0) => this[key] is LongAttribute attr ? attr.value : defaultValue;
         public float GetFloat(string key, float defaultValue = 0) => this[key] is FloatAttribute attr ? attr.value : defaultValue;
         public double GetDouble(string key, double defaultValue = 0) => this[key] is DoubleAttribute attr ? attr.value : defaultValue;
         public bool GetBool(string key, bool defaultValue = false) => this[key] is BoolAttribute attr ? attr.value : defaultValue;
@@ -72,7 +70,6 @@ namespace Vintagestory.API.Datastructures
         };
 
         public int GetAttributeId() => 6;
-        public object GetValue() => attributes;
 
         public void ToBytes(BinaryWriter stream)
         {
@@ -105,12 +102,6 @@ namespace Vintagestory.API.Datastructures
             using var memory = new MemoryStream();
             using (var writer = new BinaryWriter(memory)) ToBytes(writer);
             return memory.ToArray();
-        }
-
-        public void FromBytes(byte[] data)
-        {
-            using var reader = new BinaryReader(new MemoryStream(data));
-            FromBytes(reader);
         }
 
         private static IAttribute CreateAttribute(byte id) => id switch

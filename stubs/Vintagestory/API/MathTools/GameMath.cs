@@ -10,12 +10,10 @@ namespace Vintagestory.API.MathTools
 
         public static int Clamp(int val, int min, int max) => val < min ? min : val > max ? max : val;
         public static float Clamp(float val, float min, float max) => val < min ? min : val > max ? max : val;
-        public static double Clamp(double val, double min, double max) => val < min ? min : val > max ? max : val;
 
         public static float Min(float a, float b) => a < b ? a : b;
 
         public static float Sqrt(float value) => MathF.Sqrt(value);
-        public static double Sqrt(double value) => Math.Sqrt(value);
 
         /// <summary>The remainder of <paramref name="k"/> / <paramref name="n"/>, always in 0..n-1.</summary>
         public static int Mod(int k, int n) => ((k % n) + n) % n;

@@ -53,8 +53,6 @@ namespace Vintagestory.API.MathTools
 
     public enum EnumTransformFunction
     {
-        /// <summary>Stays at the first value.</summary>
-        IDENTICAL,
         /// <summary>first + factor · t</summary>
         LINEAR,
         /// <summary>first + factor · t²</summary>
@@ -74,13 +72,5 @@ namespace Vintagestory.API.MathTools
         }
 
         public static EvolvingNatFloat create(EnumTransformFunction transform, float factor) => new EvolvingNatFloat(transform, factor);
-
-        /// <summary>The value at time <paramref name="t"/> of a quantity that started at <paramref name="firstValue"/>.</summary>
-        public float nextFloat(float firstValue, float t) => Transform switch
-        {
-            EnumTransformFunction.LINEAR => firstValue + Factor * t,
-            EnumTransformFunction.QUADRATIC => firstValue + Factor * t * t,
-            _ => firstValue
-        };
     }
 }

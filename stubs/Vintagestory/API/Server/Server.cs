@@ -3,16 +3,15 @@ using Vintagestory.API.Common;
 
 namespace Vintagestory.API.Server
 {
-    public enum EnumServerRunPhase { Start, Initialization, Configuration, LoadGamePre, GameReady, ModsAndConfigReady, WorldReady, RunGame, Shutdown, Exit }
+    public enum EnumServerRunPhase { RunGame, Shutdown }
 
-    public enum EnumChatType { CommandSuccess, CommandError, OwnMessage, OthersMessage, Notification, AllGroups, JoinLeave }
+    public enum EnumChatType { Notification }
 
     public delegate void PlayerDelegate(IServerPlayer byPlayer);
 
-    public interface IServerEventAPI : IEventAPI
+    public interface IServerEventAPI
     {
         event PlayerDelegate PlayerNowPlaying;
-        event PlayerDelegate PlayerJoin;
         void ServerRunPhase(EnumServerRunPhase runPhase, Action handler);
     }
 
@@ -23,12 +22,11 @@ namespace Vintagestory.API.Server
     public interface IServerPlayer : IPlayer
     {
         void SendMessage(int groupId, string message, EnumChatType chatType, string data = null);
-        void SendIngameError(string code, string message = null, params object[] langparams);
     }
 
     public interface ICoreServerAPI : ICoreAPI
     {
-        new IServerEventAPI Event { get; }
+        IServerEventAPI Event { get; }
         new IServerNetworkAPI Network { get; }
         new IServerWorldAccessor World { get; }
     }

@@ -24,9 +24,6 @@ namespace Vintagestory.API.Util
             return CreateSerializer(domain, settings).Deserialize<T>(reader);
         }
 
-        /// <summary>Plain Newtonsoft reading; asset codes without a domain are in "game".</summary>
-        public static T FromString<T>(string text) => JsonConvert.DeserializeObject<T>(text);
-
         private static JsonSerializer CreateSerializer(string domain, JsonSerializerSettings settings)
         {
             JsonSerializer serializer = JsonSerializer.CreateDefault(settings);
