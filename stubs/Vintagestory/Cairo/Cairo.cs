@@ -6,7 +6,7 @@ namespace Cairo
 
     public struct TextExtents
     {
-        public double XBearing, YBearing, Width, Height, XAdvance;
+        public double XBearing, YBearing, Width, Height;
     }
 
     public class ImageSurface : IDisposable
@@ -28,7 +28,7 @@ namespace Cairo
         public void Stroke() { }
         public void SelectFontFace(string family, FontSlant slant, FontWeight weight) { }
         public void SetFontSize(double size) => fontSize = size;
-        public TextExtents TextExtents(string text) => new TextExtents { Width = text.Length * fontSize / 2, Height = fontSize, XAdvance = text.Length * fontSize / 2 };
+        public TextExtents TextExtents(string text) => new TextExtents { Width = text.Length * fontSize / 2, Height = fontSize };
         public void ShowText(string text) { }
         public void Dispose() { }
     }

@@ -37,7 +37,7 @@ namespace Vintagestory.GameContent
         {
             this.onSelectedRecipe = onSelectedRecipe;
             this.onCancelSelect = onCancelSelect;
-            var items = recipeOutputs.Select(stack => new SkillItem { Code = stack.Collectible.Code, Name = stack.GetName(), Data = stack }).ToList();
+            var items = recipeOutputs.Select(stack => new SkillItem { Code = stack.Collectible.Code, Name = stack.GetName() }).ToList();
             int columns = Math.Min(items.Count, 8);
             SingleComposer = capi.Gui.CreateCompo("toolmodeselect" + blockEntityPos, ElementStdBounds.AutosizedMainDialog)
                 .AddDialogTitleBar(DialogTitle, () => TryClose())

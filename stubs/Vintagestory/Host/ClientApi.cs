@@ -10,7 +10,7 @@ namespace Vintagestory.Host
         public ClientApi(GameHost host, HostCalendar calendar) : base(host, calendar, "Client")
         {
             NetworkImpl = new ClientNetwork(this);
-            Commands = new HostChatCommands(this);
+            Commands = new HostChatCommands();
             Gui = new HostGui(this);
             Tesselator = new HostTesselator(this);
             host.RedrawBlock = Redraw;

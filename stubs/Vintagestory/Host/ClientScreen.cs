@@ -64,7 +64,7 @@ namespace Vintagestory.Host
     public class HostTextureAtlas : ITextureAtlasAPI
     {
         private readonly Dictionary<AssetLocation, (int subId, TextureAtlasPosition position)> textures = new();
-        public Size2i Size { get; } = new Size2i(4096, 4096);
+        public Size2i Size { get; } = new Size2i();
         public TextureAtlasPosition UnknownTexturePosition { get; } = new TextureAtlasPosition();
 
         public TextureAtlasPosition this[AssetLocation textureLocation]
@@ -74,7 +74,7 @@ namespace Vintagestory.Host
 
         public bool GetOrInsertTexture(AssetLocation path, out int textureSubId, out TextureAtlasPosition texPos, Func<object> onCreate = null, float alphaTest = 0)
         {
-            if (!textures.TryGetValue(path, out var entry)) textures[path] = entry = (textures.Count + 1, new TextureAtlasPosition { atlasTextureId = 1 });
+            if (!textures.TryGetValue(path, out var entry)) textures[path] = entry = (textures.Count + 1, new TextureAtlasPosition());
             (textureSubId, texPos) = entry;
             return true;
         }

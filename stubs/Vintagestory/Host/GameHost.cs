@@ -62,8 +62,8 @@ namespace Vintagestory.Host
             Server.WorldImpl.Blocks_.OnBlockEntityDirty = pos => { if (pendingEntitySyncs.Add(pos)) toClient.Enqueue(() => SyncBlockEntity(pos)); };
             Client.WorldImpl.Blocks_.OnBlockRedraw = pos => pendingRedraws.Add(pos);
 
-            ServerPlayer = new HostPlayer(Server, "player-uid", "Player");
-            ClientPlayer = new HostPlayer(Client, "player-uid", "Player");
+            ServerPlayer = new HostPlayer(Server, "player-uid");
+            ClientPlayer = new HostPlayer(Client, "player-uid");
             Server.WorldImpl.Players.Add(ServerPlayer);
             Client.WorldImpl.Players.Add(ClientPlayer);
             foreach (HostPlayer player in new[] { ServerPlayer, ClientPlayer }) player.Entity.TeleportToDouble(0.5, 1, 0.5);
@@ -293,7 +293,6 @@ namespace Vintagestory.Host
             foreach (HostPlayer player in new[] { ServerPlayer, ClientPlayer })
             {
                 player.Entity.Controls.ShiftKey = shift;
-                player.Entity.Controls.Sneak = shift;
                 player.Entity.Controls.CtrlKey = ctrl;
             }
         }

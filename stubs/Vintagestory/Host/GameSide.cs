@@ -103,7 +103,7 @@ namespace Vintagestory.Host
         public ServerApi(GameHost host, HostCalendar calendar) : base(host, calendar, "Server")
         {
             NetworkImpl = new ServerNetwork(this);
-            Commands = new HostChatCommands(this);
+            Commands = new HostChatCommands();
         }
 
         public override EnumAppSide Side => EnumAppSide.Server;

@@ -5,16 +5,13 @@ namespace Vintagestory.Host
 {
     public class HostChatCommands : IChatCommandApi
     {
-        private readonly GameSide api;
         private readonly Dictionary<string, HostChatCommand> commands = new();
-
-        public HostChatCommands(GameSide api) { this.api = api; }
 
         public CommandArgumentParsers Parsers { get; } = new CommandArgumentParsers();
 
         public IChatCommand Create(string commandName)
         {
-            var command = new HostChatCommand(commandName);
+            var command = new HostChatCommand();
             commands[commandName] = command;
             return command;
         }
@@ -48,21 +45,14 @@ namespace Vintagestory.Host
         private ICommandArgumentParser[] parsers = System.Array.Empty<ICommandArgumentParser>();
         private Func<TextCommandCallingArgs, TextCommandResult> handler;
 
-        public HostChatCommand(string name) { Name = name; }
-
-        public string Name { get; }
-        public string Description { get; private set; }
-        public string Privilege { get; private set; }
-
-        public IChatCommand WithDescription(string description) { Description = description; return this; }
-        public IChatCommand RequiresPrivilege(string privilege) { Privilege = privilege; return this; }
+        public IChatCommand WithDescription(string description) => this;
+        public IChatCommand RequiresPrivilege(string privilege) => this;
         public IChatCommand WithArgs(params ICommandArgumentParser[] args) { parsers = args; return this; }
         public IChatCommand HandleWith(Func<TextCommandCallingArgs, TextCommandResult> handler) { this.handler = handler; return this; }
 
         /// <summary>Parses the arguments in order, then runs the handler.</summary>
         public TextCommandResult Execute(TextCommandCallingArgs args)
         {
-            args.Command = this;
             args.Parsers = parsers.ToList();
             var values = new List<object>();
             foreach (ICommandArgumentParser parser in parsers)

@@ -52,9 +52,7 @@ namespace Vintagestory.Host
 
     public class ClientChannel : HostChannel, IClientNetworkChannel
     {
-        private readonly ClientApi api;
-
-        public ClientChannel(ClientApi api, string name) : base(name) { this.api = api; }
+        public ClientChannel(string name) : base(name) { }
 
         public IClientNetworkChannel SetMessageHandler<T>(NetworkServerMessageHandler<T> handler)
         {
@@ -85,7 +83,7 @@ namespace Vintagestory.Host
 
         public ClientChannel Channel(string name) => channels.GetValueOrDefault(name);
 
-        public INetworkChannel RegisterChannel(string channelName) => channels[channelName] = new ClientChannel(api, channelName);
+        public INetworkChannel RegisterChannel(string channelName) => channels[channelName] = new ClientChannel(channelName);
         public IClientNetworkChannel GetChannel(string channelName) => Channel(channelName);
 
         public void SendBlockEntityPacket(BlockPos pos, int packetId, byte[] data = null)

@@ -8,8 +8,7 @@ namespace Vintagestory.Host
 {
     public class HostWorldPlayerData : IWorldPlayerData
     {
-        public HostWorldPlayerData(string uid, EntityControls controls) { PlayerUID = uid; EntityControls = controls; }
-        public string PlayerUID { get; }
+        public HostWorldPlayerData(EntityControls controls) { EntityControls = controls; }
         public EnumGameMode CurrentGameMode { get; set; } = EnumGameMode.Survival;
         public EntityControls EntityControls { get; }
     }
@@ -46,20 +45,15 @@ namespace Vintagestory.Host
 
     public class HostPlayer : IServerPlayer, IClientPlayer
     {
-        private readonly GameSide side;
-
-        public HostPlayer(GameSide side, string uid, string name)
+        public HostPlayer(GameSide side, string uid)
         {
-            this.side = side;
             PlayerUID = uid;
-            PlayerName = name;
-            Entity = new EntityPlayer { World = side.WorldImpl, Api = side, PlayerUID = uid };
+            Entity = new EntityPlayer { World = side.WorldImpl, PlayerUID = uid };
             InventoryManagerImpl = new HostInventoryManager(side, uid);
-            WorldData = new HostWorldPlayerData(uid, Entity.Controls);
+            WorldData = new HostWorldPlayerData(Entity.Controls);
         }
 
         public string PlayerUID { get; }
-        public string PlayerName { get; }
         public EntityPlayer Entity { get; }
         public IWorldPlayerData WorldData { get; }
         public HostInventoryManager InventoryManagerImpl { get; }

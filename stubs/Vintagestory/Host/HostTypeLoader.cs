@@ -113,7 +113,6 @@ namespace Vintagestory.Host
             using (JsonReader reader = fields.CreateReader()) HostJson.Serializer(domain).Populate(reader, collectible);
 
             collectible.Code = code;
-            collectible.Class = className;
             collectible.Variant = new RelaxedReadOnlyDictionary<string, string>(variant);
 
             var collectibleBehaviors = new List<CollectibleBehavior>();

@@ -114,7 +114,7 @@ namespace Vintagestory.Host
         public Entity SpawnItemEntity(ItemStack itemstack, Vec3d position, Vec3d velocity = null)
         {
             if (itemstack == null || itemstack.StackSize <= 0) return null;
-            var entity = new EntityItem { World = this, Api = side };
+            var entity = new EntityItem { World = this };
             entity.Itemstack = itemstack;
             entity.TeleportToDouble(position.X, position.Y, position.Z);
             LoadedEntities.Add(entity);

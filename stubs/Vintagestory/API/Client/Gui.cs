@@ -8,7 +8,7 @@ using Vintagestory.API.MathTools;
 
 namespace Vintagestory.API.Client
 {
-    public enum EnumDialogArea { None, LeftMiddle, CenterMiddle, RightMiddle }
+    public enum EnumDialogArea { None, LeftMiddle, RightMiddle }
     public enum ElementSizing { Percentual, FitToChildren }
     [Flags] public enum EnumPosFlag { RightMid = 1, RightTop = 2, RightBot = 4, LeftMid = 8, LeftTop = 16, LeftBot = 32 }
 
@@ -24,7 +24,6 @@ namespace Vintagestory.API.Client
     {
         public double UnscaledFontsize = GuiStyle.SmallFontSize;
         public FontWeight FontWeight;
-        public FontSlant Slant;
         public double[] Color = { 1, 1, 1, 1 }, StrokeColor;
         public double StrokeWidth;
 
@@ -32,7 +31,7 @@ namespace Vintagestory.API.Client
         public static CairoFont WhiteDetailText() => new CairoFont { UnscaledFontsize = GuiStyle.DetailFontSize };
         public CairoFont WithFontSize(float fontSize) { UnscaledFontsize = fontSize; return this; }
         public CairoFont WithWeight(FontWeight weight) { FontWeight = weight; return this; }
-        public CairoFont WithSlant(FontSlant slant) { Slant = slant; return this; }
+        public CairoFont WithSlant(FontSlant slant) => this;
     }
 
     public class MouseEvent
@@ -45,8 +44,7 @@ namespace Vintagestory.API.Client
     /// <summary>Where an element sits in its dialog (unscaled sizes); placement is not computed.</summary>
     public class ElementBounds
     {
-        public double fixedX, fixedY, fixedWidth, fixedHeight;
-        public EnumDialogArea Alignment;
+        public double fixedWidth, fixedHeight;
         public ElementSizing BothSizing;
         public List<ElementBounds> ChildBounds = new();
 
@@ -54,26 +52,25 @@ namespace Vintagestory.API.Client
         public double InnerHeight => GuiElement.scaled(fixedHeight);
 
         public static ElementBounds Fixed(double fixedX, double fixedY, double fixedWidth, double fixedHeight)
-            => new ElementBounds { fixedX = fixedX, fixedY = fixedY, fixedWidth = fixedWidth, fixedHeight = fixedHeight };
+            => new ElementBounds { fixedWidth = fixedWidth, fixedHeight = fixedHeight };
         public static ElementBounds Fill => new ElementBounds { BothSizing = ElementSizing.Percentual };
         public ElementBounds WithFixedPadding(double padding) => this;
         public ElementBounds WithFixedAlignmentOffset(double x, double y) => this;
-        public ElementBounds WithAlignment(EnumDialogArea alignment) { Alignment = alignment; return this; }
+        public ElementBounds WithAlignment(EnumDialogArea alignment) => this;
         public ElementBounds WithChildren(params ElementBounds[] bounds) { ChildBounds.AddRange(bounds); return this; }
     }
 
     public static class ElementStdBounds
     {
-        public static ElementBounds AutosizedMainDialog => new ElementBounds { Alignment = EnumDialogArea.CenterMiddle, BothSizing = ElementSizing.FitToChildren };
+        public static ElementBounds AutosizedMainDialog => new ElementBounds { BothSizing = ElementSizing.FitToChildren };
         public static ElementBounds SlotGrid(EnumDialogArea alignment, double x, double y, int cols, int rows)
             => ElementBounds.Fixed(x, y, cols * 51, rows * 51).WithAlignment(alignment);
     }
 
     public abstract class GuiElement : IDisposable
     {
-        protected ICoreClientAPI api;
         public ElementBounds Bounds;
-        protected GuiElement(ICoreClientAPI capi, ElementBounds bounds) { api = capi; Bounds = bounds; }
+        protected GuiElement(ICoreClientAPI capi, ElementBounds bounds) { Bounds = bounds; }
         public static double scaled(double value) => value * RuntimeEnv.GUIScale;
         public virtual void ComposeElements(Context ctx, ImageSurface surface) { }
         public virtual void Dispose() { }
@@ -113,12 +110,10 @@ namespace Vintagestory.API.Client
     public class GuiComposer : IDisposable
     {
         public readonly ICoreClientAPI Api;
-        public readonly string DialogName;
-        public ElementBounds Bounds;
         public readonly List<GuiElement> Elements = new();
         private readonly Dictionary<string, GuiElement> keyed = new();
 
-        public GuiComposer(ICoreClientAPI api, ElementBounds bounds, string dialogName) { Api = api; Bounds = bounds; DialogName = dialogName; }
+        public GuiComposer(ICoreClientAPI api, ElementBounds bounds, string dialogName) { Api = api; }
 
         public GuiComposer AddInteractiveElement(GuiElement element, string key = null)
         {
@@ -157,7 +152,7 @@ namespace Vintagestory.API.Client
         private static readonly Dictionary<string, EnumPosFlag> occupiedPositions = new();
         protected ICoreClientAPI capi;
         protected bool opened;
-        public event Action OnOpened, OnClosed;
+        public event Action OnClosed;
 
         protected GuiDialog(ICoreClientAPI capi) { this.capi = capi; }
 
@@ -173,7 +168,6 @@ namespace Vintagestory.API.Client
             opened = true;
             capi.Gui.OpenedGuis.Add(this);
             OnGuiOpened();
-            OnOpened?.Invoke();
             return true;
         }
 

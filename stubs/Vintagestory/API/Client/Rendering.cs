@@ -19,8 +19,7 @@ namespace Vintagestory.API.Client
 
     public class LoadedTexture : IDisposable
     {
-        protected ICoreClientAPI capi;
-        public LoadedTexture(ICoreClientAPI capi) { this.capi = capi; }
+        public LoadedTexture(ICoreClientAPI capi) { }
         public LoadedTexture(ICoreClientAPI capi, int textureId, int width, int height) : this(capi) { TextureId = textureId; Width = width; Height = height; }
         public int TextureId { get; set; }
         public int Width { get; set; }
@@ -31,7 +30,6 @@ namespace Vintagestory.API.Client
     /// <summary>Where a texture sits in a texture atlas (uv coordinates from 0 to 1).</summary>
     public class TextureAtlasPosition
     {
-        public int atlasTextureId;
         public float x1, y1, x2 = 1, y2 = 1;
     }
 

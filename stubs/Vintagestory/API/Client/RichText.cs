@@ -24,11 +24,10 @@ namespace Vintagestory.API.Client
 
     public abstract class RichTextComponentBase
     {
-        protected ICoreClientAPI api;
-        public double PaddingLeft, PaddingRight;
+        public double PaddingLeft;
         public EnumFloat Float = EnumFloat.Inline;
 
-        protected RichTextComponentBase(ICoreClientAPI api) { this.api = api; }
+        protected RichTextComponentBase(ICoreClientAPI api) { }
 
         public virtual LineRectangled[] BoundsPerLine { get; protected set; } = System.Array.Empty<LineRectangled>();
 
@@ -50,16 +49,14 @@ namespace Vintagestory.API.Client
     public class RichTextComponent : RichTextComponentBase
     {
         protected string displayText;
-        public CairoFont Font;
-        public RichTextComponent(ICoreClientAPI api, string displayText, CairoFont font) : base(api) { this.displayText = displayText; Font = font; }
+        public RichTextComponent(ICoreClientAPI api, string displayText, CairoFont font) : base(api) { this.displayText = displayText; }
         public string DisplayText => displayText;
     }
 
     /// <summary>Ends the current line (and any floating elements).</summary>
     public class ClearFloatTextComponent : RichTextComponentBase
     {
-        public float UnscaledMarginTop;
-        public ClearFloatTextComponent(ICoreClientAPI api, float unScaleMarginTop = 0) : base(api) { UnscaledMarginTop = unScaleMarginTop; }
+        public ClearFloatTextComponent(ICoreClientAPI api, float unScaleMarginTop = 0) : base(api) { }
     }
 
     public abstract class ItemstackComponentBase : RichTextComponentBase
@@ -74,14 +71,11 @@ namespace Vintagestory.API.Client
     {
         public DummySlot slot;
         public bool ShowStacksize;
-        protected Action<ItemStack> onStackClicked;
 
         public ItemstackTextComponent(ICoreClientAPI capi, ItemStack itemstack, double size, double rightSidePadding = 0, EnumFloat floatType = EnumFloat.Left, Action<ItemStack> onStackClicked = null) : base(capi)
         {
             slot = new DummySlot(itemstack);
-            PaddingRight = rightSidePadding;
             Float = floatType;
-            this.onStackClicked = onStackClicked;
             BoundsPerLine = new[] { new LineRectangled(0, 0, GuiElement.scaled(size), GuiElement.scaled(size)) };
         }
     }
@@ -91,13 +85,11 @@ namespace Vintagestory.API.Client
     {
         public ItemStack[] Itemstacks;
         public bool ShowStackSize;
-        protected Action<ItemStack> onStackClicked;
 
         public SlideshowItemstackTextComponent(ICoreClientAPI capi, ItemStack[] itemstacks, double unscaledSize, EnumFloat floatType, Action<ItemStack> onStackClicked = null) : base(capi)
         {
             Itemstacks = itemstacks;
             Float = floatType;
-            this.onStackClicked = onStackClicked;
             BoundsPerLine = new[] { new LineRectangled(0, 0, GuiElement.scaled(unscaledSize), GuiElement.scaled(unscaledSize)) };
         }
     }

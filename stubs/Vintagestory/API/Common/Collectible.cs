@@ -61,16 +61,13 @@ namespace Vintagestory.API.Common
     {
         public AssetLocation Code;
         public string Name;
-        public object Data;
-        public LoadedTexture Texture;
-        public SkillItem WithIcon(ICoreClientAPI capi, LoadedTexture texture) { Texture = texture; return this; }
-        /// <summary>Draws the icon once (into nothing) and keeps an empty texture for it.</summary>
+        /// <summary>Draws the icon once (into nothing).</summary>
         public SkillItem WithIcon(ICoreClientAPI capi, DrawSkillIconDelegate onDrawIcon)
         {
             onDrawIcon(new Cairo.Context(), 0, 0, 48, 48, new double[] { 1, 1, 1, 1 });
-            return WithIcon(capi, new LoadedTexture(capi, 0, 48, 48));
+            return this;
         }
-        public void Dispose() { Texture = null; }
+        public void Dispose() { }
     }
 
     public delegate void DrawSkillIconDelegate(Cairo.Context cr, int x, int y, float w, float h, double[] rgba);
@@ -92,7 +89,6 @@ namespace Vintagestory.API.Common
         public AssetLocation Code;
         /// <summary>The variant group states of this collectible, in group order; a missing group reads as null.</summary>
         public RelaxedReadOnlyDictionary<string, string> Variant = new(new OrderedDictionary<string, string>());
-        public string Class;
         public JsonObject Attributes;
         public int MaxStackSize = 64;
         public int Durability;
@@ -328,11 +324,10 @@ namespace Vintagestory.API.Common
     public abstract class CollectibleBehavior
     {
         public CollectibleObject collObj;
-        public string propertiesAtString;
 
         protected CollectibleBehavior(CollectibleObject collObj) { this.collObj = collObj; }
 
-        public virtual void Initialize(JsonObject properties) { propertiesAtString = properties?.ToString(); }
+        public virtual void Initialize(JsonObject properties) { }
         public virtual void OnLoaded(ICoreAPI api) { }
         public virtual void OnUnloaded(ICoreAPI api) { }
         public virtual void GetHeldItemInfo(ItemSlot inSlot, StringBuilder dsc, IWorldAccessor world, bool withDebugInfo) { }

@@ -54,7 +54,6 @@ namespace Vintagestory.API.Common
         public CmdArgs RawArgs;
         public List<ICommandArgumentParser> Parsers = new List<ICommandArgumentParser>();
         public object[] Values = System.Array.Empty<object>();
-        public IChatCommand Command;
 
         public object this[int index] => Values[index];
     }

@@ -25,12 +25,10 @@ namespace Vintagestory.API.Common.Entities
     public abstract class Entity
     {
         public IWorldAccessor World;
-        public ICoreAPI Api;
         public EntityPos Pos = new EntityPos();
         public EntityPos ServerPos = new EntityPos();
         public bool Alive = true;
         public List<EntityBehavior> SidedBehaviors = new List<EntityBehavior>();
-        public EnumDespawnReason? DespawnReason;
 
         public EntityPos SidedPos => World?.Side == EnumAppSide.Server ? ServerPos : Pos;
 
@@ -63,7 +61,6 @@ namespace Vintagestory.API.Common.Entities
         public virtual void Die(EnumDespawnReason reason = EnumDespawnReason.Death, DamageSource damageSourceForDeath = null)
         {
             Alive = false;
-            DespawnReason = reason;
         }
     }
 
@@ -86,7 +83,6 @@ namespace Vintagestory.API.Common
     {
         public bool ShiftKey;
         public bool CtrlKey;
-        public bool Sneak;
     }
 
     public class EntityAgent : Entity

@@ -14,15 +14,11 @@ namespace Vintagestory.API.Common
 
     public class ItemStackMoveOperation
     {
-        public IWorldAccessor World;
-        public EnumMergePriority CurrentPriority;
         public int RequestedQuantity;
         public int MovedQuantity;
 
         public ItemStackMoveOperation(IWorldAccessor world, EnumMouseButton mouseButton, int modifiers, EnumMergePriority currentPriority, int requestedQuantity = 0)
         {
-            World = world;
-            CurrentPriority = currentPriority;
             RequestedQuantity = requestedQuantity;
         }
     }
@@ -132,8 +128,7 @@ namespace Vintagestory.API.Common
 
     public class ItemSlotInput : ItemSlot
     {
-        public int outputSlotId;
-        public ItemSlotInput(InventoryBase inventory, int outputSlotId) : base(inventory) { this.outputSlotId = outputSlotId; }
+        public ItemSlotInput(InventoryBase inventory, int outputSlotId) : base(inventory) { }
     }
 
     public class ItemSlotOutput : ItemSlot

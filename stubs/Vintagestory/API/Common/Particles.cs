@@ -9,7 +9,6 @@ namespace Vintagestory.API.Common
     public class SimpleParticleProperties : IParticlePropertiesProvider
     {
         public float MinQuantity, AddQuantity;
-        public int Color;
         public Vec3d MinPos = new Vec3d(), AddPos = new Vec3d();
         public Vec3f MinVelocity = new Vec3f(), AddVelocity = new Vec3f();
         public float LifeLength = 1, GravityEffect = 1, MinSize = 1, MaxSize = 1, WindAffectednes;
@@ -25,7 +24,6 @@ namespace Vintagestory.API.Common
         {
             MinQuantity = minQuantity;
             AddQuantity = maxQuantity - minQuantity;
-            Color = color;
             MinPos = minPos;
             AddPos = new Vec3d(maxPos.X - minPos.X, maxPos.Y - minPos.Y, maxPos.Z - minPos.Z);
             MinVelocity = minVelocity;

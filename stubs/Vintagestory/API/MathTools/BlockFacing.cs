@@ -38,8 +38,6 @@ namespace Vintagestory.API.MathTools
             this.oppositeIndex = oppositeIndex;
             HorizontalAngleIndex = horizontalAngleIndex;
             Normali = normal;
-            Normalf = new Vec3f(normal.X, normal.Y, normal.Z);
-            Normald = new Vec3d(normal.X, normal.Y, normal.Z);
             Axis = axis;
         }
 
@@ -53,8 +51,6 @@ namespace Vintagestory.API.MathTools
         public int HorizontalAngleIndex { get; }
 
         public Vec3i Normali { get; }
-        public Vec3f Normalf { get; }
-        public Vec3d Normald { get; }
         public EnumAxis Axis { get; }
 
         public BlockFacing Opposite => ALLFACES[oppositeIndex];

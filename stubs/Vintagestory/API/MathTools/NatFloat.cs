@@ -51,25 +51,12 @@ namespace Vintagestory.API.MathTools
         }
     }
 
-    public enum EnumTransformFunction
-    {
-        /// <summary>first + factor · t</summary>
-        LINEAR,
-        /// <summary>first + factor · t²</summary>
-        QUADRATIC
-    }
+    public enum EnumTransformFunction { LINEAR, QUADRATIC }
 
-    /// <summary>How a particle value (size, opacity, ...) changes over the particle's life.</summary>
+    /// <summary>How a particle value (size, opacity, ...) changes over the particle's life; particles are not simulated.</summary>
     public class EvolvingNatFloat
     {
-        public EnumTransformFunction Transform;
-        public float Factor;
-
-        public EvolvingNatFloat(EnumTransformFunction transform, float factor)
-        {
-            Transform = transform;
-            Factor = factor;
-        }
+        public EvolvingNatFloat(EnumTransformFunction transform, float factor) { }
 
         public static EvolvingNatFloat create(EnumTransformFunction transform, float factor) => new EvolvingNatFloat(transform, factor);
     }
