@@ -1,6 +1,5 @@
 // Stand-in for the Vintage Story game content (Vintagestory.GameContent): stacks stored on the ground, coal piles and liquid containers, written from the mod's callers.
 using System.Text;
-using Newtonsoft.Json;
 using Vintagestory.API.Common;
 using Vintagestory.API.Config;
 using Vintagestory.API.Datastructures;

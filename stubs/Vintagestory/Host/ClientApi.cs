@@ -1,4 +1,4 @@
-// Stand-in for the Vintage Story game's client core API: nothing is drawn on a screen; errors and chat are recorded.
+// Stand-in for the Vintage Story game's client core API: nothing is drawn on a screen; in-game errors are recorded.
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.API.MathTools;
@@ -35,7 +35,7 @@ namespace Vintagestory.Host
         /// <summary>Each block's meshes as last tesselated: its block entity's, else its own shape's.</summary>
         public readonly Dictionary<BlockPos, List<MeshData>> BlockMeshes = new();
 
-        /// <summary>The in-game errors and chat lines shown to the player, in order.</summary>
+        /// <summary>The in-game errors shown to the player, in order.</summary>
         public readonly List<string> ShownMessages = new();
 
         public void TriggerIngameError(object sender, string errorCode, string text)

@@ -2,7 +2,6 @@
 // packets and block entity state between the sides, and lets one joined player act in the world.
 using System.Reflection;
 using Newtonsoft.Json.Linq;
-using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;
 using Vintagestory.API.Config;

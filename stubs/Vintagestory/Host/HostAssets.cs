@@ -1,7 +1,6 @@
 // Stand-in for the Vintage Story game's asset manager: reads the assets folders of the game and of each loaded mod.
 using System.Text;
 using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
 using Vintagestory.API.Common;
 using Vintagestory.API.Util;
 

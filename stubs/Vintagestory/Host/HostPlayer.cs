@@ -1,7 +1,6 @@
 // Stand-in for the Vintage Story game's players: one joined player, on each side, with its hotbar, position, look target and controls.
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
-using Vintagestory.API.Datastructures;
 using Vintagestory.API.Server;
 
 namespace Vintagestory.Host
@@ -60,7 +59,7 @@ namespace Vintagestory.Host
         public IPlayerInventoryManager InventoryManager => InventoryManagerImpl;
         public BlockSelection CurrentBlockSelection { get; set; }
 
-        /// <summary>What the player was told, in order: chat lines and in-game errors.</summary>
+        /// <summary>The chat lines the player was sent, in order.</summary>
         public readonly List<string> Messages = new();
 
         public void SendMessage(int groupId, string message, EnumChatType chatType, string data = null) => Messages.Add(message);

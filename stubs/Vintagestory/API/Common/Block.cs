@@ -1,7 +1,6 @@
 // Stand-in for the Vintage Story API (Vintagestory.API.Common): blocks and block behaviors, written from the mod's callers.
 using System.Text;
 using Vintagestory.API.Client;
-using Vintagestory.API.Common.Entities;
 using Vintagestory.API.Datastructures;
 using Vintagestory.API.MathTools;
 

@@ -1,5 +1,4 @@
 // Stand-in for the Vintage Story API (Vintagestory.API.Common): chat commands and their argument parsers, written from the mod's callers.
-using Vintagestory.API.Server;
 
 namespace Vintagestory.API.Common
 {

@@ -1,6 +1,4 @@
 // Stand-in for the Vintage Story API (Vintagestory.API.Common): the core API, mod systems, logging and assets, written from the mod's callers.
-using Newtonsoft.Json.Linq;
-using Vintagestory.API.Datastructures;
 using Vintagestory.API.Server;
 
 namespace Vintagestory.API.Common

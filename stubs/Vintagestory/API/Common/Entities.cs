@@ -1,5 +1,4 @@
 // Stand-in for the Vintage Story API (Vintagestory.API.Common.Entities and Common): entities, players' entities and dropped items, written from the mod's callers.
-using Vintagestory.API.Datastructures;
 using Vintagestory.API.MathTools;
 
 namespace Vintagestory.API.Common.Entities

@@ -1,7 +1,5 @@
 // Stand-in for the Vintage Story API (Vintagestory.API.Common): item stacks and JSON item stacks, written from the mod's callers.
-using System.IO;
 using Newtonsoft.Json;
-using Vintagestory.API.Config;
 using Vintagestory.API.Datastructures;
 
 namespace Vintagestory.API.Common

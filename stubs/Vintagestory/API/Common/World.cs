@@ -1,6 +1,5 @@
 // Stand-in for the Vintage Story API (Vintagestory.API.Common): the world, block access, calendar and players, written from the mod's callers.
 using Vintagestory.API.Common.Entities;
-using Vintagestory.API.Datastructures;
 using Vintagestory.API.MathTools;
 
 namespace Vintagestory.API.Common

@@ -1,5 +1,4 @@
 // Stand-in for the Vintage Story API (Vintagestory.API.Datastructures): an item stack stored in an attribute tree, written from the mod's callers.
-using System.IO;
 using Vintagestory.API.Common;
 
 namespace Vintagestory.API.Datastructures

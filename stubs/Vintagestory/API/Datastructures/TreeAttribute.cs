@@ -1,6 +1,5 @@
 // Stand-in for the Vintage Story API (Vintagestory.API.Datastructures): the attribute tree, written from the mod's callers.
 using System.Collections;
-using System.IO;
 using Vintagestory.API.Common;
 
 namespace Vintagestory.API.Datastructures

@@ -1,5 +1,4 @@
 // Stand-in for the Vintage Story API (Vintagestory.API.Util): protobuf packet payloads, written from the mod's callers.
-using System.IO;
 
 namespace Vintagestory.API.Util
 {
