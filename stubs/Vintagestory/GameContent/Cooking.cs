@@ -107,11 +107,7 @@ namespace Vintagestory.GameContent
             var contents = new TreeAttribute();
             for (int i = 0; i < stacks.Length; i++) if (stacks[i] != null) contents.SetItemstack(i.ToString(), stacks[i].Clone());
             stack.Attributes["contents"] = contents;
-            outputSlot.Itemstack = stack;
-            inputSlot.Itemstack = null;
-            foreach (ItemSlot slot in cookingSlotsProvider.Slots) slot.Itemstack = null;
-            inputSlot.MarkDirty();
-            outputSlot.MarkDirty();
+            BlockSmeltingContainer.PutOutput(stack, cookingSlotsProvider, inputSlot, outputSlot);
         }
 
         public string GetOutputText(IWorldAccessor world, ISlotProvider cookingSlotsProvider, ItemSlot inputSlot)

@@ -55,6 +55,12 @@ namespace Vintagestory.GameContent
             var stack = new ItemStack(smelted);
             BlockSmeltedContainer.SetContents(stack, result.Key, result.Value);
             stack.Collectible.SetTemperature(world, stack, ingredients[0].Collectible.GetTemperature(world, ingredients[0]));
+            PutOutput(stack, cookingSlotsProvider, inputSlot, outputSlot);
+        }
+
+        /// <summary>Puts the made stack in the output slot and empties the input and cooking slots.</summary>
+        internal static void PutOutput(ItemStack stack, ISlotProvider cookingSlotsProvider, ItemSlot inputSlot, ItemSlot outputSlot)
+        {
             outputSlot.Itemstack = stack;
             inputSlot.Itemstack = null;
             foreach (ItemSlot slot in cookingSlotsProvider.Slots) slot.Itemstack = null;

@@ -10,7 +10,6 @@ namespace Vintagestory.Host
         public ClientApi(GameHost host, HostCalendar calendar) : base(host, calendar, "Client")
         {
             NetworkImpl = new ClientNetwork(this);
-            Commands = new HostChatCommands();
             Gui = new HostGui(this);
             Tesselator = new HostTesselator(this);
             host.RedrawBlock = Redraw;
@@ -19,8 +18,6 @@ namespace Vintagestory.Host
         public override EnumAppSide Side => EnumAppSide.Client;
         public ClientEvents Events { get; } = new();
         public ClientNetwork NetworkImpl { get; }
-        public HostChatCommands Commands { get; }
-        public override IChatCommandApi ChatCommands => Commands;
         public IClientEventAPI Event => Events;
         public IClientNetworkAPI Network => NetworkImpl;
         public new IClientWorldAccessor World => WorldImpl;

@@ -58,7 +58,8 @@ namespace Vintagestory.Host
         public Dictionary<string, object> ObjectCache { get; } = new();
         public IWorldAccessor World => WorldImpl;
         INetworkAPI ICoreAPI.Network => NetworkBase;
-        public abstract IChatCommandApi ChatCommands { get; }
+        public HostChatCommands Commands { get; } = new();
+        public IChatCommandApi ChatCommands => Commands;
         protected abstract INetworkAPI NetworkBase { get; }
 
         public string GetOrCreateDataPath(string foldername)
@@ -103,14 +104,11 @@ namespace Vintagestory.Host
         public ServerApi(GameHost host, HostCalendar calendar) : base(host, calendar, "Server")
         {
             NetworkImpl = new ServerNetwork(this);
-            Commands = new HostChatCommands();
         }
 
         public override EnumAppSide Side => EnumAppSide.Server;
         public ServerEvents Events { get; } = new();
         public ServerNetwork NetworkImpl { get; }
-        public HostChatCommands Commands { get; }
-        public override IChatCommandApi ChatCommands => Commands;
         public IServerEventAPI Event => Events;
         public IServerNetworkAPI Network => NetworkImpl;
         public new IServerWorldAccessor World => WorldImpl;
