@@ -117,9 +117,9 @@ namespace Vintagestory.Host
             }
         }
 
-        /// <summary>Full daylight everywhere; block light is the brightest light source's value less one per block of distance.</summary>
+        /// <summary>Block light: the brightest light source's value less one per block of distance.</summary>
         public int GetLightLevel(BlockPos pos, EnumLightLevelType type)
-            => type != EnumLightLevelType.OnlyBlockLight ? 15 : Positions.Select(p => GetBlock(p).GetLightHsv(this, p)[2] - p.ManhattenDistance(pos)).Append(0).Max();
+            => Positions.Select(p => GetBlock(p).GetLightHsv(this, p)[2] - p.ManhattenDistance(pos)).Append(0).Max();
 
         public int[] GetLightRGBs(BlockPos pos) => new[] { ColorUtil.WhiteArgb, ColorUtil.WhiteArgb, ColorUtil.WhiteArgb, ColorUtil.WhiteArgb };
 
