@@ -17,12 +17,12 @@ public class PipeNetworkTests
     static BlockPos At(int x, int z = 0) => new(x, 1, z);
 
     /// <summary>Places the blocks in a row along x from 0 (null leaves a gap).</summary>
-    static void Place(GameHost game, int z, params string?[] codes)
+    static void Place(GameHost game, int z, params string[] codes)
     {
-        for (int x = 0; x < codes.Length; x++) if (codes[x] != null) Assert.Null(game.Place(codes[x]!, At(x, z)));
+        for (int x = 0; x < codes.Length; x++) if (codes[x] != null) Assert.Null(game.Place(codes[x], At(x, z)));
     }
 
-    static GameHost Row(params string?[] codes)
+    static GameHost Row(params string[] codes)
     {
         GameHost game = Game.Start();
         Place(game, 0, codes);
