@@ -36,12 +36,15 @@ public class StoveAndKilnTests
     private static int Light(GameHost game) => game.Server.World.BlockAccessor.GetLightLevel(Body, EnumLightLevelType.OnlyBlockLight);
 
     [Fact]
-    public void PlacedStovePutsItsTopAboveFacingThePlayerNeedsRoomForItAndGoesWithIt()
+    public void PlacedStovePutsItsTopAboveFacingThePlayerOrAGasConsumerBesideItNeedsRoomForItAndGoesWithIt()
     {
         using GameHost game = WithStove(out _);
         Assert.Equal("industrialstory:stovetop-north", Code(game, Top));
         game.Place("industrialstory:stove", new BlockPos(3, 1, 0));
         Assert.Equal("industrialstory:stovetop-west", Code(game, new BlockPos(3, 2, 0)));
+        Assert.Null(game.Place("industrialstory:gaslamp-unlit-up-x", new BlockPos(7, 1, 0)));
+        game.Place("industrialstory:stove", new BlockPos(6, 1, 0));
+        Assert.Equal("industrialstory:stovetop-east", Code(game, new BlockPos(6, 2, 0)));
 
         game.Place("game:claybricks-fire", new BlockPos(0, 2, -3));
         Assert.Equal("notenoughspace", game.Place("industrialstory:stove", new BlockPos(0, 1, -3)));

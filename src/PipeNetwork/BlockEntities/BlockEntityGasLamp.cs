@@ -15,7 +15,7 @@ namespace IndustrialStory.PipeNetwork.BlockEntities
     /// Fuel buffer and burn state of a gas lamp. The server refuels the buffer from the pipes that
     /// feed the lamp, burns it down each tick and swaps between the lit and unlit block.
     /// </summary>
-    public class BlockEntityGasLamp : BlockEntity
+    public class BlockEntityGasLamp : BlockEntity, IGasConsumer
     {
         private const string Prefix = "industrialstoryGasLamp";
         private const int SchemaVersion = 1;
