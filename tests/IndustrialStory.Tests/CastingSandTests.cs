@@ -139,15 +139,24 @@ public class CastingSandTests
     }
 
     [Fact]
-    public void TheRendererFollowsFillAndTemperatureAndGoesWithTheBlock()
+    public void TheRendererDrawsTheMetalInAStampedMoldRisingWithTheFillGlowingWithItsHeatAndGoesWithTheBlock()
     {
-        using GameHost game = Laid((0, 0, Ingot));
-        Pour(game, 0, 0, 50);
+        using GameHost game = Laid((0, 0, null));
+        game.Use(P(0, 0), BlockFacing.UP, shift: true);
+        ClientScreen.Pick(game, "game:knifeblade-copper");
+        var shader = (HostRender.HostShader)game.Client.Render.StandardShader;
         game.Wait(0.1);
-        var renderer = Assert.Single(game.Client.Events.Renderers.Select(r => r.renderer).OfType<CastingSandRenderer>());
-        Assert.Equal(0.25f, renderer.FillFraction);
-        Assert.InRange(renderer.Temperature, 1100, 1200);
-        Assert.True(renderer.GlowLevel > 0);
+        Assert.Null(shader.ModelMatrix);
+
+        Pour(game, 0, 0, 20);
+        game.Wait(0.1);
+        (float low, int hot) = (shader.ModelMatrix[13], shader.ExtraGlow);
+        Pour(game, 0, 0, 60);
+        game.Wait(0.1);
+        Assert.True(shader.ModelMatrix[13] > low);
+        Assert.True(hot > 200);
+        game.Wait(60);
+        Assert.InRange(shader.ExtraGlow, 1, hot - 1);
         game.Break(P(0, 0));
         Assert.Empty(game.Client.Events.Renderers.Select(r => r.renderer).OfType<CastingSandRenderer>());
     }

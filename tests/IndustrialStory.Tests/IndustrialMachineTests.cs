@@ -87,6 +87,23 @@ public class IndustrialMachineTests
     }
 
     [Fact]
+    public void AnEmptyRetortGivenItsFireTellsTheClientItIsIdleNoLongerPaused()
+    {
+        using GameHost game = Game.Start();
+        Column(game, 0, null, "industrialstory:retortfirebox", "industrialstory:retortchamber");
+        game.Use(At(1));
+        Put(game, 0, "game:charcoal", 4);
+        ClientScreen.CloseDialogs(game);
+        game.Use(At(2));
+        game.Wait(2);
+        Assert.Contains(Unfit, game.Info(At(2)).client);
+        game.Ignite(At(1));
+        game.Wait(5);
+        var (server, client) = game.Info(At(2));
+        Assert.Equal(("industrialstory:retortchamber\nIdle\nFormed", server), (client, client));
+    }
+
+    [Fact]
     public void TheCondenserFormsWithItsTubingTakesCoalGasFromItsPipeAndDrainsTarIntoItsOutlet()
     {
         using GameHost game = Game.Start();

@@ -136,6 +136,28 @@ public class SmelterTests
     }
 
     [Fact]
+    public void TheOreCoalMixIsDrawnFilledToTheOreAndGlowsWithTheFireBelow()
+    {
+        using var game = Build();
+        var shader = (HostRender.HostShader)game.Client.Render.StandardShader;
+        game.Wait(0.2);
+        Assert.Null(shader.ModelMatrix);
+
+        Load(game, ore: 5, fuel: 10);
+        game.Wait(0.2);
+        (float low, int unlit) = (shader.ModelMatrix[13], shader.ExtraGlow);
+        Load(game, ore: 10, fuel: 0);
+        game.Wait(0.2);
+        Assert.True(shader.ModelMatrix[13] > low);
+        Assert.Equal(0, unlit);
+        game.Ignite(Base);
+        game.Wait(10);
+        int warm = shader.ExtraGlow;
+        game.Wait(20);
+        Assert.InRange(warm, 1, shader.ExtraGlow - 1);
+    }
+
+    [Fact]
     public void DistillationSmelterHelpListsTheOresOfTheSyncedRecipesOnTheClient()
     {
         using var game = Build();

@@ -140,7 +140,7 @@ public class WindFurnaceTests
     }
 
     [Fact]
-    public void OreMeltsInAFiredCrucibleIntoACrucibleOfMoltenMetal()
+    public void OreMeltsInAFiredCrucibleIntoACrucibleOfMoltenMetalThatPoursOutIntoAMoldLeavingTheFiredCrucible()
     {
         using GameHost game = Charged("industrialstory:graphitecrucible-fired", "game:nugget-malachite", 10);
         game.Wait(150);
@@ -151,6 +151,16 @@ public class WindFurnaceTests
         var (metal, units) = ((BlockSmeltedContainer)smelted.Collectible).GetContents(game.Server.World, smelted);
         Assert.Equal("game:ingot-copper", metal.Collectible.Code.ToString());
         Assert.Equal(50, units);
+
+        BlockPos mold = new(3, 1, 3);
+        game.Place("industrialstory:castingsand", mold);
+        game.Give("game:ingot-copper");
+        game.Use(mold);
+        game.Select(1);
+        ClientScreen.MoveSlot(game, 2, false, 1);
+        game.Use(mold, seconds: 5);
+        Assert.Equal(50, ((BlockEntityCastingSand)game.Server.World.BlockAccessor.GetBlockEntity(mold)).FillLevel);
+        Assert.Equal("industrialstory:graphitecrucible-fired", Code(game.HeldSlot()));
     }
 
     [Fact]

@@ -86,11 +86,10 @@ namespace IndustrialStory
                 AssetLocation loc = pair.Key;
                 JToken token = pair.Value;
 
-                try { loaded += AddFromToken(loc.Domain, token); }
-                catch (Exception e) { api.Logger.Warning("[IS] Apparatus recipe file {0} refused: {1}", loc, e.Message); continue; }
-
                 SyncDomains.Add(loc.Domain);
                 SyncJsons.Add(token.ToString(Newtonsoft.Json.Formatting.None));
+
+                loaded += AddFromToken(loc.Domain, token);
             }
 
             api.Logger.Event("[IS] {0} apparatus recipes loaded", loaded);
@@ -119,7 +118,7 @@ namespace IndustrialStory
         public static void LoadFromSync(string[] domains, string[] jsons)
         {
             Recipes.Clear();
-            for (int i = 0; i < (jsons?.Length ?? 0); i++)
+            for (int i = 0; i < jsons.Length; i++)
             {
                 JToken token = JToken.Parse(jsons[i]);
                 AddFromToken(domains[i], token);

@@ -33,8 +33,8 @@ namespace Vintagestory.Host
 
         public void Render2DLoadedTexture(LoadedTexture textTexture, float posX, float posY, float z = 50) => Render2DTexturePremultipliedAlpha(textTexture.TextureId, posX, posY, textTexture.Width, textTexture.Height, z);
 
-        /// <summary>Keeps the last model matrix drawn with, the one place a drawing can be read back.</summary>
-        public class HostShader : IStandardShaderProgram { public float[] ModelMatrix { get; set; } }
+        /// <summary>Keeps the last model matrix and glow drawn with, the one place a drawing can be read back.</summary>
+        public class HostShader : IStandardShaderProgram { public float[] ModelMatrix { get; set; } public int ExtraGlow { get; set; } }
     }
 
     public class HostInput : IInputAPI { }

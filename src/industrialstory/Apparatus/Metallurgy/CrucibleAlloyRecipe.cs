@@ -211,12 +211,12 @@ namespace IndustrialStory
                 try
                 {
                     string json = asset.ToText();
-                    AddFromJson(json);
                     SyncJsons.Add(json);
+                    AddFromJson(json);
                 }
                 catch (Exception e)
                 {
-                    api.Logger.Warning($"[CrucibleAlloy] Failed to load {asset.Location}: {e.Message}");
+                    api.Logger.Error($"[CrucibleAlloy] Failed to load {asset.Location}: {e.Message}");
                 }
             }
             api.Logger.Notification($"[CrucibleAlloy] Loaded {recipes.Count} crucible alloy recipes");

@@ -58,8 +58,11 @@ public sealed class IndustrialMachineRuntime
             activeRecipe = FindRecipe();
             if (activeRecipe == null)
             {
+                bool changed = State.PauseReason != null || State.IsRunning;
                 State.PauseReason = null;
                 State.IsRunning = false;
+                if (changed)
+                    host.MarkMachineDirty();
                 return;
             }
             State.ActiveRecipeCode = activeRecipe.code;
