@@ -483,7 +483,7 @@ namespace IndustrialStory
 
             if (outputs != null && outputs.Length > 0)
             {
-                int unitsConsumed = FillLevel;
+                int unitsConsumed = BlockState == "doubleingot" ? outputs.Length * FallbackRequiredUnits : FillLevel;
                 foreach (var output in outputs)
                 {
                     if (!byPlayer.InventoryManager.TryGiveItemstack(output, false))

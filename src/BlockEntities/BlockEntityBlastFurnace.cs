@@ -86,7 +86,9 @@ namespace IndustrialStory
         public int OreUnits { get { return chargeUnits; } }
         public int ChargeBlockCount { get { return chargeBlocks.Count; } }
         private StoredChargeBlock CurrentCharge { get { return chargeBlocks.Count > 0 ? chargeBlocks[0] : null; } }
-        private BlastFurnaceRecipeRegistry Registry { get { return Api?.ModLoader?.GetModSystem<IndustrialStoryModSystem>(true)?.BlastFurnaceRecipeRegistry; } }
+        // A furnace loaded from disk reads its tree before Initialize sets Api: the world it loads in resolves until then.
+        private ICoreAPI loadingApi;
+        private BlastFurnaceRecipeRegistry Registry { get { return (Api ?? loadingApi)?.ModLoader?.GetModSystem<IndustrialStoryModSystem>(true)?.BlastFurnaceRecipeRegistry; } }
         public BlastFurnaceRecipe ChargeRecipe { get { return Registry?.GetRecipeByCode(CurrentCharge?.RecipeCode ?? chargeRecipeCode); } }
 
         public override void Initialize(ICoreAPI api)
@@ -943,6 +945,7 @@ namespace IndustrialStory
         public override void FromTreeAttributes(ITreeAttribute tree, IWorldAccessor worldForResolving)
         {
             base.FromTreeAttributes(tree, worldForResolving);
+            loadingApi = worldForResolving?.Api;
 
             bool wasBurning = IsBurning;
             IsFormed = tree.GetBool("isFormed");
@@ -995,7 +998,7 @@ namespace IndustrialStory
 
                 ReadCounts(tree["legacyLooseItems"] as ITreeAttribute, legacyLooseItems);
             }
-            else if (Api?.Side == EnumAppSide.Server)
+            else if ((Api ?? loadingApi)?.Side == EnumAppSide.Server)
             {
                 // One-time migration from the older charge layout.
                 MigrateLegacyCharge(tree);

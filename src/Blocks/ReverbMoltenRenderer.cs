@@ -74,9 +74,9 @@ namespace IndustrialStory
             }
 
             CompositeTexture iconTexture = metalStack?.Item?.FirstTexture;
-            if (iconTexture != null)
+            if (iconTexture?.Baked != null)
             {
-                prog.AverageColor = ColorUtil.ToRGBAVec4f(api.BlockTextureAtlas.GetAverageColor(iconTexture.Baked.TextureSubId));
+                prog.AverageColor = ColorUtil.ToRGBAVec4f(api.ItemTextureAtlas.GetAverageColor(iconTexture.Baked.TextureSubId));
             }
 
             AssetLocation ingotTexture = MetalResolve.IngotTexture(metal);

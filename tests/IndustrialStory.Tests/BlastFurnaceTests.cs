@@ -104,6 +104,30 @@ public class BlastFurnaceTests
     }
 
     [Fact]
+    public void AFurnaceLoadedFromDiskKeepsTakingChargeAndAnOldSavesChargeBecomesChargeBlocks()
+    {
+        using GameHost game = Built();
+        Charge(game);
+        game.Server.WorldImpl.Blocks_.ReloadBlockEntity(Core);
+        game.Flush();
+        Assert.Contains("Charge: 1/6 blocks, 100 units of Pig iron", game.Info(Core).client);
+        Charge(game);
+        Assert.Equal(2, Furnace(game).ChargeBlockCount);
+
+        var old = new TreeAttribute();
+        old.SetBool("isFormed", true);
+        var ore = new TreeAttribute();
+        ore.SetInt(Hematite, 20);
+        old["oreItems"] = ore;
+        old.SetString("fuelCode", "game:coke");
+        old.SetInt("fuelCount", 2);
+        old.SetInt("fluxCount", 1);
+        old.SetString("chargeRecipeCode", "pigiron");
+        game.Server.WorldImpl.Blocks_.ReloadBlockEntity(Core, old);
+        Assert.Equal((1, 100), (Furnace(game).ChargeBlockCount, Furnace(game).OreUnits));
+    }
+
+    [Fact]
     public void AnUnformedFurnaceTakesNoCharge()
     {
         using GameHost game = Built(form: false);

@@ -118,7 +118,7 @@ public class CastingSandTests
         EmptyHand(game);
         Assert.True(game.Use(P(1, 0)));
         Assert.Equal(1, game.HeldSlot().StackSize);
-        Assert.True(Sand(game, 1, 0).IsEmpty);
+        Assert.Equal(50, Sand(game, 1, 0).FillLevel);
         EmptyHand(game);
         Assert.False(game.Use(P(2, 0)));
         Assert.Equal(50, Sand(game, 2, 0).FillLevel);

@@ -82,12 +82,13 @@ public class ProcessRecipeTextComponent : ItemstackComponentBase
     // 输入输出集合布局：输入列 | 输出列
     private void LayoutColumns(List<Cell> inputs, List<Cell> outputs, out double height)
     {
-        double outX = size + pad + arrowLen + pad;
         for (int i = 0; i < inputs.Count; i++) { inputs[i].dx = 0; inputs[i].dy = i * (size + pad); cells.Add(inputs[i]); }
+        double inRight = Math.Max(size, CellsRightExtent());  // 输入列右缘（含气体名称）
+        double outX = inRight + pad + arrowLen + pad;
         for (int i = 0; i < outputs.Count; i++) { outputs[i].dx = outX; outputs[i].dy = i * (size + pad); cells.Add(outputs[i]); }
 
         double rowHeight = Math.Max(Math.Max(inputs.Count, outputs.Count), 1) * (size + pad) - pad;
-        arrows.Add((size + pad, rowHeight / 2));   // 位于垂直中央的横向箭头
+        arrows.Add((inRight + pad, rowHeight / 2));   // 位于垂直中央的横向箭头
         height = rowHeight;
     }
 

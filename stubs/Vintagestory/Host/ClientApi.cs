@@ -28,6 +28,7 @@ namespace Vintagestory.Host
         public IInputAPI Input { get; } = new HostInput();
         public ITesselatorAPI Tesselator { get; }
         public ITextureAtlasAPI BlockTextureAtlas { get; } = new HostTextureAtlas();
+        public ITextureAtlasAPI ItemTextureAtlas { get; } = new HostTextureAtlas();
 
         /// <summary>Each block's meshes as last tesselated: its block entity's, else its own shape's.</summary>
         public readonly Dictionary<BlockPos, List<MeshData>> BlockMeshes = new();

@@ -1,5 +1,6 @@
 // Stand-in for the Vintage Story game's block accessor on one side: blocks by position, their block entities, neighbour updates.
 using Vintagestory.API.Common;
+using Vintagestory.API.Datastructures;
 using Vintagestory.API.MathTools;
 
 namespace Vintagestory.Host
@@ -86,6 +87,22 @@ namespace Vintagestory.Host
             be.CreateBehaviors(GetBlock(position), world);
             blockEntities[be.Pos] = be;
             be.Initialize(world.Api);
+            return be;
+        }
+
+        /// <summary>Unloads the block entity and loads it from its saved tree (or the one given), as the game loads a chunk from disk: the tree is read before Initialize.</summary>
+        public BlockEntity ReloadBlockEntity(BlockPos position, ITreeAttribute saved = null)
+        {
+            BlockEntity old = GetBlockEntity(position);
+            if (saved == null) old.ToTreeAttributes(saved = new TreeAttribute());
+            old.OnBlockUnloaded();
+            BlockEntity be = world.ClassRegistry.CreateBlockEntity(GetBlock(position).EntityClass);
+            be.Pos = position.Copy();
+            be.CreateBehaviors(GetBlock(position), world);
+            be.FromTreeAttributes(saved, world);
+            blockEntities[be.Pos] = be;
+            be.Initialize(world.Api);
+            MarkBlockEntityDirty(position);
             return be;
         }
 

@@ -86,7 +86,7 @@ public sealed class BlastFurnaceRecipeRegistry
         for (int index = 0; index < parsed.Length; index++)
         {
             var recipe = parsed[index];
-            if (recipe?.Enabled != true) continue;
+            if (recipe?.Enabled != true || !recipe.Resolve(api.World)) continue;
             // Code is already the identity; duplicate codes would make a
             // later entry impossible to select or disable independently.
             if (!recipeCodes.Add(recipe.Code ?? ""))
@@ -95,7 +95,6 @@ public sealed class BlastFurnaceRecipeRegistry
                     $"[BlastFurnace] Duplicate recipe code '{recipe.Code}' in {source}, entry {index + 1}; recipe disabled");
                 continue;
             }
-            if (!recipe.Resolve(api.World)) continue;
             recipes.Add(recipe);
             api.Logger.VerboseDebug($"[BlastFurnace] Loaded recipe: {recipe.Code} ({recipe.TotalOreUnits} units)");
         }

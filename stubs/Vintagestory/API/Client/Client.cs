@@ -40,6 +40,7 @@ namespace Vintagestory.API.Client
         IInputAPI Input { get; }
         ITesselatorAPI Tesselator { get; }
         ITextureAtlasAPI BlockTextureAtlas { get; }
+        ITextureAtlasAPI ItemTextureAtlas { get; }
         void TriggerIngameError(object sender, string errorCode, string text);
     }
 }

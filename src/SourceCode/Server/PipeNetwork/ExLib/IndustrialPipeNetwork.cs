@@ -132,7 +132,7 @@ public sealed class IndustrialPipeNetwork : BlockNetwork
         if (State.IsLeaking) ceiling = Math.Min(ceiling, 1.0);
         double space = phase == PipeMediumPhase.Liquid
             ? Math.Max(0, State.CapacityLitres - State.VolumeLitres)
-            : Math.Max(0, State.CapacityLitres * Math.Max(0, ceiling) - State.VolumeLitres);
+            : Math.Max(0, (State.CapacityLitres > 0 ? State.CapacityLitres * Math.Max(0, ceiling) : 0) - State.VolumeLitres);
         double accepted = Math.Min(availableFlow, space);
         if (transferQuantumLitres > Epsilon) accepted = Math.Floor(accepted / transferQuantumLitres) * transferQuantumLitres;
         flowBudget.RefundIngress(availableFlow - accepted);
@@ -162,7 +162,7 @@ public sealed class IndustrialPipeNetwork : BlockNetwork
             return PipeTransferResult.Reject(requestedLitres, PipeTransferRejection.IncompatibleMedium);
         RefreshLimits(world);
         double unclampedCeiling = medium.Phase == PipeMediumPhase.Liquid
-            ? State.CapacityLitres : State.CapacityLitres * Math.Max(1, State.BurstPressure);
+            ? State.CapacityLitres : State.CapacityLitres > 0 ? State.CapacityLitres * Math.Max(1, State.BurstPressure) : 0;
         double accepted = Math.Min(requestedLitres, Math.Max(0, unclampedCeiling - State.VolumeLitres));
         if (accepted <= Epsilon)
             return PipeTransferResult.Reject(requestedLitres, State.CapacityLitres <= Epsilon

@@ -60,7 +60,7 @@ public static class XSkillsIntegration
 
     public static void AwardCastingExperience(ICoreAPI api, IPlayer byPlayer, int units, bool ingotOutput)
     {
-        if (api == null || byPlayer == null || units <= 0) return;
+        if (api == null || byPlayer?.Entity == null || units <= 0) return;
         if (api.Side != EnumAppSide.Server) return;
         if (!Resolve(api)) return;
 
