@@ -79,29 +79,25 @@ namespace Vintagestory.Host
             MarkBlockEntityDirty(position);
         }
 
-        /// <summary>Puts a block entity received from the server in place (client side) without its placement logic.</summary>
-        public BlockEntity LoadBlockEntity(string classname, BlockPos position)
+        /// <summary>Puts a block entity received from the server (client side), or one saved to disk, in place without its placement logic; a saved tree is read before Initialize.</summary>
+        public BlockEntity LoadBlockEntity(string classname, BlockPos position, ITreeAttribute saved = null)
         {
             BlockEntity be = world.ClassRegistry.CreateBlockEntity(classname);
             be.Pos = position.Copy();
             be.CreateBehaviors(GetBlock(position), world);
+            if (saved != null) be.FromTreeAttributes(saved, world);
             blockEntities[be.Pos] = be;
             be.Initialize(world.Api);
             return be;
         }
 
-        /// <summary>Unloads the block entity and loads it from its saved tree (or the one given), as the game loads a chunk from disk: the tree is read before Initialize.</summary>
+        /// <summary>Unloads the block entity and loads it from its saved tree (or the one given), as the game loads a chunk from disk.</summary>
         public BlockEntity ReloadBlockEntity(BlockPos position, ITreeAttribute saved = null)
         {
             BlockEntity old = GetBlockEntity(position);
             if (saved == null) old.ToTreeAttributes(saved = new TreeAttribute());
             old.OnBlockUnloaded();
-            BlockEntity be = world.ClassRegistry.CreateBlockEntity(GetBlock(position).EntityClass);
-            be.Pos = position.Copy();
-            be.CreateBehaviors(GetBlock(position), world);
-            be.FromTreeAttributes(saved, world);
-            blockEntities[be.Pos] = be;
-            be.Initialize(world.Api);
+            BlockEntity be = LoadBlockEntity(GetBlock(position).EntityClass, position, saved);
             MarkBlockEntityDirty(position);
             return be;
         }
