@@ -85,8 +85,9 @@ public class MultiblockBehavior : BlockBehavior
 
     public override bool OnBlockInteractStart(IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel, ref EnumHandling handling)
     {
-        handling = EnumHandling.PreventDefault;
         BlockPos pos = blockSel.Position;
+        if ((world.BlockAccessor.GetBlockEntity(pos) as IMultiblockCore)?.IsFormed == true) return false;
+        handling = EnumHandling.PreventDefault;
         var missing = new List<string>();
         if (layout.InCompleteBlockCount(world, pos, (have, want) => missing.Add(want.ToString())) > 0)
         {
