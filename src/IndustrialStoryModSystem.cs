@@ -166,7 +166,8 @@ public class IndustrialStoryModSystem : ModSystem
             sapi.Network.GetChannel(ApparatusChannel)
                 .SendPacket(new CrucibleAlloySyncPacket()
                 {
-                    Jsons = CrucibleAlloyRegistry?.SyncJsons.ToArray() ?? System.Array.Empty<string>()
+                    Jsons = CrucibleAlloyRegistry?.SyncJsons.ToArray() ?? System.Array.Empty<string>(),
+                    Domains = CrucibleAlloyRegistry?.SyncDomains.ToArray() ?? System.Array.Empty<string>()
                 }, player);
         };
         sapi.Event.PlayerNowPlaying += (IServerPlayer player) =>
@@ -301,7 +302,7 @@ public class IndustrialStoryModSystem : ModSystem
     private void OnCrucibleAlloySync(ICoreClientAPI capi, CrucibleAlloySyncPacket packet)
     {
         CrucibleAlloyRegistry = new CrucibleAlloyRecipeRegistry(capi);
-        CrucibleAlloyRegistry.LoadFromSync(packet.Jsons);
+        CrucibleAlloyRegistry.LoadFromSync(packet.Domains, packet.Jsons);
         // Clear the client's metal alloy list before the handbook needs it.
         ApiAdditions.GetMetalAlloys(capi).Clear();
         AttachCrucibleAlloyHandbookBehaviors(capi);

@@ -64,7 +64,7 @@ public class ApparatusAndAlloyTests
         Assert.Contains("[IS] 3 apparatus recipes loaded", Log(game.Server, EnumLogType.Event));
         Assert.Contains("[IS] 2/3 apparatus recipes registered", Log(game.Client, EnumLogType.Event));
         Assert.Equal(["hydrogen", "tin"], ApparatusRecipeSystem.RecipesByCode.Keys.Order());
-        // Crucible codes resolve in the mod's domain whatever the file's; a required mod must be loaded.
+        // A required mod of a crucible recipe must be loaded.
         foreach (GameSide side in new GameSide[] { game.Server, game.Client })
         {
             Assert.Equal(["brass", "tin"], Mod(side).CrucibleAlloyRegistry.Recipes.Select(r => r.Code));

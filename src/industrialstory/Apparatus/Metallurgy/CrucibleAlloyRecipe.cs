@@ -192,8 +192,9 @@ namespace IndustrialStory
         private readonly List<CrucibleAlloyRecipe> recipes = new List<CrucibleAlloyRecipe>();
 
         public IReadOnlyList<CrucibleAlloyRecipe> Recipes => recipes;
-        /// <summary>Raw JSON of every loaded recipe file, for sync to clients.</summary>
+        /// <summary>Raw JSON of every loaded recipe file and its domain, for sync to clients.</summary>
         public List<string> SyncJsons { get; } = new List<string>();
+        public List<string> SyncDomains { get; } = new List<string>();
 
         public CrucibleAlloyRecipeRegistry(ICoreAPI api)
         {
@@ -204,6 +205,7 @@ namespace IndustrialStory
         {
             recipes.Clear();
             SyncJsons.Clear();
+            SyncDomains.Clear();
             var assets = api.Assets.GetMany("recipes/crucible/", null);
             api.Logger.Notification($"[CrucibleAlloy] Loading recipes from 'recipes/crucible/' ({assets.Count} files)...");
             foreach (var asset in assets)
@@ -212,7 +214,8 @@ namespace IndustrialStory
                 {
                     string json = asset.ToText();
                     SyncJsons.Add(json);
-                    AddFromJson(json);
+                    SyncDomains.Add(asset.Location.Domain);
+                    AddFromJson(json, asset.Location.Domain);
                 }
                 catch (Exception e)
                 {
@@ -223,20 +226,21 @@ namespace IndustrialStory
         }
 
         /// <summary>Client side: rebuilds the registry from synced JSON.</summary>
-        public void LoadFromSync(string[] jsons)
+        public void LoadFromSync(string[] domains, string[] jsons)
         {
             recipes.Clear();
-            foreach (var json in jsons ?? Array.Empty<string>())
+            jsons ??= Array.Empty<string>();
+            for (int i = 0; i < jsons.Length; i++)
             {
-                try { AddFromJson(json); }
+                try { AddFromJson(jsons[i], domains[i]); }
                 catch (Exception e) { api.Logger.Error("[CrucibleAlloy] Failed to parse synced recipe json: " + e.Message); }
             }
             api.Logger.Notification($"[CrucibleAlloy] Received {recipes.Count} crucible alloy recipes from server");
         }
 
-        private void AddFromJson(string json)
+        private void AddFromJson(string json, string domain)
         {
-            var recipieList = JsonUtil.ToObject<CrucibleAlloyRecipe[]>(json, "industrialstory");
+            var recipieList = JsonUtil.ToObject<CrucibleAlloyRecipe[]>(json, domain);
             if (recipieList == null) return;
             foreach (var recipe in recipieList)
             {
@@ -286,5 +290,7 @@ namespace IndustrialStory
     {
         [ProtoMember(1)]
         public string[] Jsons;
+        [ProtoMember(2)]
+        public string[] Domains;
     }
 }
