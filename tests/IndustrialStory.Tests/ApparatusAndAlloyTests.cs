@@ -64,14 +64,14 @@ public class ApparatusAndAlloyTests
         Assert.Contains("[IS] 3 apparatus recipes loaded", Log(game.Server, EnumLogType.Event));
         Assert.Contains("[IS] 2/3 apparatus recipes registered", Log(game.Client, EnumLogType.Event));
         Assert.Equal(["hydrogen", "tin"], ApparatusRecipeSystem.RecipesByCode.Keys.Order());
-        // A required mod of a crucible recipe must be loaded.
+        // Crucible codes resolve in their file's domain: "ingot-pigiron" of the test domain does not exist; a required mod must be loaded.
         foreach (GameSide side in new GameSide[] { game.Server, game.Client })
         {
             Assert.Equal(["brass", "tin"], Mod(side).CrucibleAlloyRegistry.Recipes.Select(r => r.Code));
         }
         Assert.Equal("industrialstory:ingot-pigiron", Mod(game.Client).CrucibleAlloyRegistry.Recipes[1].Output.ResolvedItemstack.Collectible.Code.ToString());
         string[] warnings = Log(game.Server, EnumLogType.Warning).ToArray();
-        Assert.Contains("[CrucibleAlloy] Recipe 'lost': output 'game:ingot-tin' not found, recipe disabled", warnings);
+        Assert.Contains("[CrucibleAlloy] Recipe 'lost': output 'istest:ingot-pigiron' not found, recipe disabled", warnings);
         Assert.Contains("[PlateGlass] Recipe 'lost': output 'game:glass-blue' not found", warnings);
         Assert.Equal("glass", Assert.Single(Mod(game.Server).PlateGlassRegistry.Recipes).Code);
     }
