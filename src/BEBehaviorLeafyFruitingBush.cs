@@ -20,7 +20,7 @@ namespace IndustrialStory
         public override void Initialize(ICoreAPI api, JsonObject properties)
         {
             base.Initialize(api, properties);
-            var codeString = ((Block)Block).Attributes["cuttingLeavesCode"].AsString();
+            var codeString = Block.Attributes["cuttingLeavesCode"].AsString();
             cuttingLeaves = api.World.GetItem(AssetLocation.Create(codeString, Block.Code.Domain));
             if (cuttingLeaves == null) { api.Logger.Error("[IndustrialStory] Bush pruning leaves item not found: {0}", codeString); return; }
         }

@@ -98,7 +98,7 @@ public sealed class BlastFurnaceOreIngredient
     }
 }
 
-/// <summary>Headerless wildcard item selector with an integer quantity.</summary>
+/// <summary>Wildcard item selector with an integer quantity.</summary>
 public sealed class BlastFurnaceItemIngredient
 {
     public string[] Codes { get; set; } = Array.Empty<string>();
@@ -157,7 +157,7 @@ public sealed class BlastFurnaceChargeAllocation
 }
 
 /// <summary>
-/// Schema v1 recipe. Codes, wildcards, and all quantities remain independent.
+/// Blast furnace recipe. Codes, wildcards, and all quantities remain independent.
 /// Ore, fuel, and flux selectors must not resolve to the same item code.
 /// </summary>
 public sealed class BlastFurnaceRecipe
@@ -194,26 +194,26 @@ public sealed class BlastFurnaceRecipe
         }
 
         bool valid = true;
-        var occupiedOreCodes = new HashSet<string>(StringComparer.Ordinal);
+        var occupiedCodes = new HashSet<string>(StringComparer.Ordinal);
         TotalOreUnits = 0;
         foreach (var ingredient in OreInputs)
         {
-            if (!(ingredient?.Resolve(world, Code!, occupiedOreCodes) ?? false)) valid = false;
+            if (!(ingredient?.Resolve(world, Code!, occupiedCodes) ?? false)) valid = false;
             else TotalOreUnits += ingredient!.Units;
         }
-        if (!Fuel.Resolve(world, Code!, "fuel", occupiedOreCodes))
+        if (!Fuel.Resolve(world, Code!, "fuel", occupiedCodes))
         {
             valid = false;
         }
         for (int i = 0; i < Fluxes.Length; i++)
         {
             if (!(Fluxes[i]?.Resolve(world, Code!, $"flux {i + 1}",
-                    occupiedOreCodes) ?? false))
+                    occupiedCodes) ?? false))
             {
                 valid = false;
             }
         }
-        if (TotalOreUnits is <= 0 or > 1600)
+        if (TotalOreUnits is <= 0 or > BlockEntityBlastFurnace.MoltenUnitCapacity)
         {
             world.Logger.Warning($"[BlastFurnace] Recipe '{Code}' has invalid total ore units {TotalOreUnits}");
             valid = false;

@@ -16,7 +16,7 @@ using Vintagestory.GameContent;
 
 namespace IndustrialStory;
 
-/// <summary>Loads and expands blast furnace schema-v1 recipes.</summary>
+/// <summary>Loads and expands blast furnace recipes.</summary>
 public sealed class BlastFurnaceRecipeRegistry
 {
     readonly ICoreAPI api;
@@ -65,18 +65,18 @@ public sealed class BlastFurnaceRecipeRegistry
     {
         recipes.Clear();
         recipeCodes.Clear();
-        var packets = jsons ?? Array.Empty<string>();
-        for (int packetIndex = 0; packetIndex < packets.Length; packetIndex++)
+        var payloads = jsons ?? Array.Empty<string>();
+        for (int payloadIndex = 0; payloadIndex < payloads.Length; payloadIndex++)
         {
-            string source = $"synced payload #{packetIndex + 1}";
-            try { AddFromJson(packets[packetIndex], source); }
+            string source = $"synced payload #{payloadIndex + 1}";
+            try { AddFromJson(payloads[payloadIndex], source); }
             catch (Exception exception)
             {
                 api.Logger.Error($"[BlastFurnace] Failed parsing {source}: {exception.Message}");
             }
         }
         SortRecipes();
-        api.Logger.Notification($"[BlastFurnace] Received {recipes.Count} recipes from {packets.Length} server payloads");
+        api.Logger.Notification($"[BlastFurnace] Received {recipes.Count} recipes from {payloads.Length} server payloads");
     }
 
     void AddFromJson(string json, string source)

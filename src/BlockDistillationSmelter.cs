@@ -39,8 +39,8 @@ namespace IndustrialStory
                         MouseButton = EnumMouseButton.Right,
                         Itemstacks = oreStacks.ToArray(),
                         GetMatchingStacks = (wi, bs, es) => {
-                            if (api.World.BlockAccessor.GetBlockEntity(bs.Position) is not BlockEntityDistillationSmelter bef) return null;
-                            if (bef.OreSlot.StackSize >= 24) return null;
+                            if (api.World.BlockAccessor.GetBlockEntity(bs.Position) is not BlockEntityDistillationSmelter smelter) return null;
+                            if (smelter.OreSlot.StackSize >= BlockEntityDistillationSmelter.OreCapacity) return null;
                             return wi.Itemstacks;
                         }
                     }
@@ -50,7 +50,7 @@ namespace IndustrialStory
 
         public override bool OnBlockInteractStart(IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel)
         {
-            if (world.BlockAccessor.GetBlockEntity(blockSel.Position) is not BlockEntityDistillationSmelter distillationBEF) return base.OnBlockInteractStart(world, byPlayer, blockSel);
+            if (world.BlockAccessor.GetBlockEntity(blockSel.Position) is not BlockEntityDistillationSmelter smelter) return base.OnBlockInteractStart(world, byPlayer, blockSel);
 
             ItemStack heldStack = byPlayer.InventoryManager.ActiveHotbarSlot.Itemstack;
 
@@ -61,7 +61,7 @@ namespace IndustrialStory
             if (heldStack != null)
             {
                 int n = byPlayer.Entity.Controls.CtrlKey ? 5 : 1;
-                if (distillationBEF.TryAdd(byPlayer, n))
+                if (smelter.TryAdd(byPlayer, n))
                 {
                     if (world.Side == EnumAppSide.Client) (byPlayer as IClientPlayer).TriggerFpAnimation(EnumHandInteract.HeldItemInteract);
                     return true;

@@ -548,10 +548,10 @@ namespace IndustrialStory
             var b = stamp.CavityLayerBounds[depth];
             if (b[2] <= b[0]) return false;
 
-            y = (stamp.CavityFloorCell + fillFraction * stamp.CavityDepthCells) / 32f;
+            y = (stamp.CavityFloorCell + fillFraction * stamp.CavityDepthCells) / (float)MoldStampGeometry.R;
             y = Math.Min(y, 0.99375f);
 
-            float wx1 = b[0] / 32f, wz1 = b[1] / 32f, wx2 = b[2] / 32f, wz2 = b[3] / 32f;
+            float wx1 = b[0] / (float)MoldStampGeometry.R, wz1 = b[1] / (float)MoldStampGeometry.R, wx2 = b[2] / (float)MoldStampGeometry.R, wz2 = b[3] / (float)MoldStampGeometry.R;
             int rotation = GetMoldShapeInfo().rotation;
             (x1, z1, x2, z2) = rotation switch
             {
@@ -1020,9 +1020,9 @@ namespace IndustrialStory
 
         private bool IsDynamicMoldState(out string moldCode)
         {
-            if (BlockState != null && BlockState.StartsWith("ceramicmold-"))
+            if (BlockState != null && BlockState.StartsWith(CastingSandMoldRegistry.CeramicMoldPrefix))
             {
-                moldCode = BlockState.Substring("ceramicmold-".Length);
+                moldCode = BlockState.Substring(CastingSandMoldRegistry.CeramicMoldPrefix.Length);
                 return true;
             }
             moldCode = null;
@@ -1148,7 +1148,7 @@ namespace IndustrialStory
             };
 
             string safe = code.Replace(':', '_').Replace('/', '_');
-            string dir = System.IO.Path.Combine(Api.GetOrCreateDataPath(System.IO.Path.Combine("ModData", "IndustrialStory", "shape_exports")));
+            string dir = Api.GetOrCreateDataPath(System.IO.Path.Combine("ModData", "IndustrialStory", "shape_exports"));
             string path = System.IO.Path.Combine(dir, $"stamp-{safe}{(MoldConnectionDirection != null ? "-connected" : "-none")}.json");
             System.IO.File.WriteAllText(path, root.ToString(Formatting.Indented));
             Api.Logger.Notification($"[CastingSand] Shape exported: {path}");

@@ -30,7 +30,7 @@ public class BlockStackKiln : Block, IIgnitable
                 GetMatchingStacks = (wi, bs, _) => {
                     if (api.World.BlockAccessor.GetBlockEntity(bs.Position) is not BlockEntityStackKiln be) return null;
                     if (!be.IsFormed || be.IsBurning) return null;
-                    if (be.FuelCount >= 12) return null;
+                    if (be.FuelCount >= BlockEntityStackKiln.MaxFuel) return null;
                     return wi.Itemstacks;
                 }
             },
@@ -41,7 +41,7 @@ public class BlockStackKiln : Block, IIgnitable
                 GetMatchingStacks = (wi, bs, _) => {
                     if (api.World.BlockAccessor.GetBlockEntity(bs.Position) is not BlockEntityStackKiln be) return null;
                     if (!be.IsFormed || be.IsBurning) return null;
-                    if (be.CatalystCount >= 4) return null;
+                    if (be.CatalystCount >= BlockEntityStackKiln.MaxCatalyst) return null;
                     return wi.Itemstacks;
                 }
             },

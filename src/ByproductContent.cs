@@ -93,7 +93,7 @@ internal static class ByproductContent
     }
 
     /// <summary>
-    /// Copies a denotation from one metal batch to its split output, weighting
+    /// Copies the byproduct composition from one metal batch to its split output, weighting
     /// the source by its count and spreading it over the output count.
     /// </summary>
     public static void Transfer(

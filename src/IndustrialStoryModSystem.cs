@@ -395,8 +395,8 @@ public class IndustrialStoryModSystem : ModSystem
         var knownCodes = ApparatusRecipeSystem.InvolvedCollectibleCodes;
         foreach (var collectible in api.World.Collectibles)
         {
-            string path = collectible?.Code?.ToString();
-            if (path == null || !knownCodes.Contains(path)) continue;
+            string code = collectible?.Code?.ToString();
+            if (code == null || !knownCodes.Contains(code)) continue;
             if (collectible.GetBehavior<CollectibleBehaviorChemistryHandbook>() == null)
             {
                 collectible.CollectibleBehaviors = collectible.CollectibleBehaviors.Append(

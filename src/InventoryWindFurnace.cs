@@ -85,15 +85,13 @@ namespace IndustrialStory
 
             if (slotid == 0) // Fuel slot
             {
-                bool isFuel = coll.Code?.Domain == "game" && coll.Code.Path == "coke"
+                return coll.Code?.Domain == "game" && coll.Code.Path == "coke"
                     && coll.CombustibleProps?.BurnTemperature > 0;
-                return isFuel;
             }
 
             if (slotid == 1) // Crucible slot
             {
-                bool isCupel = coll.Code?.Domain == "industrialstory" && coll.Code.Path.StartsWith("graphitecrucible", StringComparison.Ordinal);
-                return isCupel;
+                return coll.Code?.Domain == "industrialstory" && coll.Code.Path.StartsWith("graphitecrucible", StringComparison.Ordinal);
             }
 
             if (slotid == 2 || slotid == 7 || slotid == 8) return true; // no restrictions to take items out

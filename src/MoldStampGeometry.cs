@@ -162,7 +162,7 @@ public static class MoldStampGeometry
 
         // --- unsolid components; top-open ones touching neither walls nor floor form the cavity ---
         var comp = new int[gX * gY * gZ];
-        var isOutside = new List<bool> { false };
+        var isCavity = new List<bool> { false };
         var q = new Queue<int>();
         int compCount = 0;
         for (int k = 0; k < solid.Length; k++)
@@ -189,36 +189,36 @@ public static class MoldStampGeometry
                     comp[m] = compCount; q.Enqueue(m);
                 }
             }
-            isOutside.Add(openTop && !touchesWall && !touchesFloor);
+            isCavity.Add(openTop && !touchesWall && !touchesFloor);
         }
 
         // --- centered cavity: every cavity cell becomes air, the rest stays sand ---
         var sand = new bool[R * R * R];
         for (int i = 0; i < sand.Length; i++) sand[i] = true;
 
-        int banx = (R - gX) / 2, banz = (R - gZ) / 2, bay = R - gY;
+        int offsetX = (R - gX) / 2, offsetZ = (R - gZ) / 2, offsetY = R - gY;
         int cavityFloorCell = R;  // lowest layer containing a cavity voxel
-        int cavityDepthCells = 0;
+        int cavityCellCount = 0;
         for (int y = 0; y < gY; y++)
         for (int x = 0; x < gX; x++)
         for (int z = 0; z < gZ; z++)
         {
-            if (!isOutside[comp[MIdx(x, y, z)]]) continue;
-            int cy = y + bay;
-            sand[Idx(x + banx, cy, z + banz)] = false;
-            cavityDepthCells++;
+            if (!isCavity[comp[MIdx(x, y, z)]]) continue;
+            int cy = y + offsetY;
+            sand[Idx(x + offsetX, cy, z + offsetZ)] = false;
+            cavityCellCount++;
             if (cy < cavityFloorCell) cavityFloorCell = cy;
         }
-        if (cavityDepthCells == 0) { error = "shape has no top-open cavity"; return false; }
+        if (cavityCellCount == 0) { error = "shape has no top-open cavity"; return false; }
 
         // --- per-layer cavity bounds ---
-        int floor = 32 - cavityFloorCell;
-        var layerBounds = new int[floor][];
-        for (int cy = cavityFloorCell; cy < 32; cy++)
+        int cavityDepth = R - cavityFloorCell;
+        var layerBounds = new int[cavityDepth][];
+        for (int cy = cavityFloorCell; cy < R; cy++)
         {
-            int minX = 32, minZ = 32, maxX = -1, maxZ = -1;
-            for (int x = 0; x < 32; x++)
-            for (int z = 0; z < 32; z++)
+            int minX = R, minZ = R, maxX = -1, maxZ = -1;
+            for (int x = 0; x < R; x++)
+            for (int z = 0; z < R; z++)
                 if (!sand[Idx(x, cy, z)]) { minX = Math.Min(minX, x); maxX = Math.Max(maxX, x + 1); minZ = Math.Min(minZ, z); maxZ = Math.Max(maxZ, z + 1); }
             layerBounds[cy - cavityFloorCell] = maxX < 0 ? new[] { 0, 0, 0, 0 } : new[] { minX, minZ, maxX, maxZ };
         }
@@ -228,10 +228,10 @@ public static class MoldStampGeometry
         {
             for (int z = 0; z < R; z++)
             {
-                bool h = false;
-                for (int x = SlotX1; x < SlotX2 && !h; x++)
-                for (int y = SlotY1; y < SlotY2 && !h; y++) h = !sand[Idx(x, y, z)];
-                if (h) break;
+                bool reachesCavity = false;
+                for (int x = SlotX1; x < SlotX2 && !reachesCavity; x++)
+                for (int y = SlotY1; y < SlotY2 && !reachesCavity; y++) reachesCavity = !sand[Idx(x, y, z)];
+                if (reachesCavity) break;
                 for (int x = SlotX1; x < SlotX2; x++)
                 for (int y = SlotY1; y < SlotY2; y++) sand[Idx(x, y, z)] = false;
             }
@@ -240,7 +240,7 @@ public static class MoldStampGeometry
         result = new StampResult {
             Sand = sand,
             CavityFloorCell = cavityFloorCell,
-            CavityDepthCells = floor,
+            CavityDepthCells = cavityDepth,
             CavityLayerBounds = layerBounds,
         };
         error = null;

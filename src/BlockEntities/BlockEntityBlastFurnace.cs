@@ -197,12 +197,12 @@ namespace IndustrialStory
         {
             if (!IsFormed || !IsBurning) return;
 
-            float dynamicalRate = furnaceTemperature > BaseTempCap ? 1.5f : 1f;
+            float intensity = furnaceTemperature > BaseTempCap ? 1.5f : 1f;
 
-            FurnaceFireParticles.SpawnFireColumn(Api.World, stackPositions[0], 1.5f * dynamicalRate);
-            FurnaceFireParticles.SpawnFireColumn(Api.World, stackPositions[2], dynamicalRate);
-            FurnaceFireParticles.SpawnFireColumn(Api.World, stackPositions[4], dynamicalRate);
-            FurnaceFireParticles.SpawnFireColumn(Api.World, GetExhaustPos(), 2f * dynamicalRate, 1.5f);
+            FurnaceFireParticles.SpawnFireColumn(Api.World, stackPositions[0], 1.5f * intensity);
+            FurnaceFireParticles.SpawnFireColumn(Api.World, stackPositions[2], intensity);
+            FurnaceFireParticles.SpawnFireColumn(Api.World, stackPositions[4], intensity);
+            FurnaceFireParticles.SpawnFireColumn(Api.World, GetExhaustPos(), 2f * intensity, 1.5f);
         }
 
         void updateSoundState()
@@ -480,7 +480,7 @@ namespace IndustrialStory
             bool placed = false;
             while (chargeBlocks.Count < ChargeBlockCapacity)
             {
-                BlastFurnaceRecipe section = null;
+                BlastFurnaceRecipe recipe = null;
                 BlastFurnaceChargeAllocation allocation = null;
 
                 foreach (BlastFurnaceRecipe candidate in Registry.Recipes)
@@ -490,15 +490,15 @@ namespace IndustrialStory
 
                     if (candidate.TryAllocate(available, out BlastFurnaceChargeAllocation candidateAllocation))
                     {
-                        section = candidate;
+                        recipe = candidate;
                         allocation = candidateAllocation;
                         break;
                     }
                 }
 
-                if (section == null) break;
+                if (recipe == null) break;
 
-                Dictionary<string, double> byproducts = TakeAllocation(candidates, hopper, allocation.OreItems, section.GetOreUnitsPerItem);
+                Dictionary<string, double> byproducts = TakeAllocation(candidates, hopper, allocation.OreItems, recipe.GetOreUnitsPerItem);
                 TakeAllocation(candidates, hopper, allocation.FuelItems);
                 TakeAllocation(candidates, hopper, allocation.FluxItems);
 
@@ -506,8 +506,8 @@ namespace IndustrialStory
                 SubtractAllocation(available, allocation.FuelItems);
                 SubtractAllocation(available, allocation.FluxItems);
 
-                chargeBlocks.Add(new StoredChargeBlock(section.Code, allocation, byproducts));
-                chargeUnits += section.TotalOreUnits;
+                chargeBlocks.Add(new StoredChargeBlock(recipe.Code, allocation, byproducts));
+                chargeUnits += recipe.TotalOreUnits;
                 UpdateChargeIdentity();
                 placed = true;
             }

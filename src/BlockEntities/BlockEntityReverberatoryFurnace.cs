@@ -77,7 +77,7 @@ namespace IndustrialStory
         {
             base.Initialize(api);
 
-            structure = ((CollectibleObject)Block).Attributes["multiblockStructure"].AsObject<MultiblockStructure>();
+            structure = Block.Attributes["multiblockStructure"].AsObject<MultiblockStructure>();
             structure.InitForUse(GetRotationY());
 
             // One row of three, directly in front of the block
@@ -203,10 +203,10 @@ namespace IndustrialStory
                 }
 
                 // A sideways flame strip over the hearth, blown along the flow direction
-                for (int i2 = 0; i2 < hearthJetPositions.Length; i2++)
+                for (int j = 0; j < hearthJetPositions.Length; j++)
                 {
                     AdvancedParticleProperties particles = Entity.FireParticleProps[fireType];
-                    BlockPos jp = hearthJetPositions[i2];
+                    BlockPos jp = hearthJetPositions[j];
 
                     float speed = 1.2f + (float)rand.NextDouble() * 0.8f;
 
@@ -250,13 +250,13 @@ namespace IndustrialStory
 
         private void OnServerTick3s()
         {
-            double totalHoursTotal = Api.World.Calendar.TotalHours;
+            double totalHours = Api.World.Calendar.TotalHours;
             float burningHoursLeft = float.MaxValue;
 
-            foreach (BlockPos bfpos in fuelPositions)
+            foreach (BlockPos fuelPos in fuelPositions)
             {
-                BlockEntity be = Api.World.BlockAccessor.GetBlockEntity(bfpos);
-                if (be == null && Api.World.BlockAccessor.GetChunkAtBlockPos(bfpos) == null) return;
+                BlockEntity be = Api.World.BlockAccessor.GetBlockEntity(fuelPos);
+                if (be == null && Api.World.BlockAccessor.GetChunkAtBlockPos(fuelPos) == null) return;
 
                 float fuelHoursLeft = 0;
 
@@ -264,11 +264,11 @@ namespace IndustrialStory
 
                 if (be is BlockEntityCoalPile cpile && cpile.IsBurning)
                 {
-                    fuelHoursLeft = cpile.GetHoursLeft(totalHoursTotal);
+                    fuelHoursLeft = cpile.GetHoursLeft(totalHours);
                 }
-                else if (be is BlockEntityGroundStorage gfly && gfly.IsBurning)
+                else if (be is BlockEntityGroundStorage groundStorage && groundStorage.IsBurning)
                 {
-                    fuelHoursLeft = gfly.GetHoursLeft(totalHoursTotal);
+                    fuelHoursLeft = groundStorage.GetHoursLeft(totalHours);
                 }
 
                 burningHoursLeft = Math.Min(burningHoursLeft, fuelHoursLeft);
@@ -280,7 +280,7 @@ namespace IndustrialStory
             bool prevStructureComplete = StructureComplete;
 
             if(!receivesHeat)
-                TotalHoursLastUpdate = totalHoursTotal;
+                TotalHoursLastUpdate = totalHours;
 
             receivesHeat = burningHoursLeft > 0;
 
@@ -300,7 +300,7 @@ namespace IndustrialStory
                 if (!StructureComplete)
                 {
                     wasNotProcessing = true;
-                    TotalHoursLastUpdate = totalHoursTotal;
+                    TotalHoursLastUpdate = totalHours;
                     MarkDirty(false);
                     TickFuel();
                     return;
@@ -309,17 +309,17 @@ namespace IndustrialStory
                 if (wasNotProcessing)
                 {
                     wasNotProcessing = false;
-                    TotalHoursLastUpdate = totalHoursTotal; // Furnace was incomplete, so no heat was received. Reset the clock!
+                    TotalHoursLastUpdate = totalHours; // Furnace was incomplete, so no heat was received. Reset the clock!
                 }
 
-                double hoursPassed = totalHoursTotal - TotalHoursLastUpdate;
+                double hoursPassed = totalHours - TotalHoursLastUpdate;
                 float actualHoursPassed = Math.Max(0f, GameMath.Min((float)hoursPassed, burningHoursLeft));
                 TotalHoursHeatReceived += actualHoursPassed;
 
                 actualHoursPassed = ApplyFireSpreadAllowance(actualHoursPassed, ref fireSpreadAllowanceApplied);
                 UpdateHearth(actualHoursPassed);
 
-                TotalHoursLastUpdate = totalHoursTotal;
+                TotalHoursLastUpdate = totalHours;
                 markDirty = true;
             }
 
@@ -381,9 +381,9 @@ namespace IndustrialStory
         {
             if (hoursHeatReceived <= 0) return;
 
-            foreach (BlockPos fpos in hearthPositions)
+            foreach (BlockPos hearthPos in hearthPositions)
             {
-                BlockEntity be = Api.World.BlockAccessor.GetBlockEntity(fpos);
+                BlockEntity be = Api.World.BlockAccessor.GetBlockEntity(hearthPos);
                 if (be is BlockEntityHearthHeap hearthBe)
                 {
                     hearthBe.ReceiveHeat(hoursHeatReceived);

@@ -1,5 +1,6 @@
 using System;
 using IndustrialStory.PipeNetwork.BlockEntities;
+using IndustrialStory.PipeNetwork.Blocks;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.API.MathTools;
@@ -83,7 +84,7 @@ namespace IndustrialStory
             modelMat
                 .Identity()
                 .Translate(pos.X - cameraPos.X, pos.Y - cameraPos.Y, pos.Z - cameraPos.Z)
-                .Translate(0, 0.0625f + renderedFill * (15f / 16f - 2f / 16f), 0);
+                .Translate(0, BlockGasometer.BellSeatOffsetBlocks + renderedFill * BlockGasometer.BellTravelBlocks, 0);
             prog.ModelMatrix = modelMat.Values;
             prog.ProjectionMatrix = rapi.CurrentProjectionMatrix;
             prog.ViewMatrix = rapi.CameraMatrixOriginf;

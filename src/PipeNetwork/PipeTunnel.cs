@@ -105,10 +105,10 @@ public static class PipeTunnel
         }
 
         var pipeStep = pos.AddCopy(face).AddCopy(face);
-        return world.GetBlock(pipeStep) is BlockPipe { TunnelFacing: { } lampFace }
-            && lampFace == face.Opposite
-            && TryGetPartner(world, pipeStep, out var lampFeed)
-            && lampFeed!.Equals(pos);
+        return world.GetBlock(pipeStep) is BlockPipe { TunnelFacing: { } farFacing }
+            && farFacing == face.Opposite
+            && TryGetPartner(world, pipeStep, out var farPartner)
+            && farPartner!.Equals(pos);
     }
 
     private static bool IsPipeConnectorAt(IBlockAccessor world, BlockPos pos, BlockFacing face)

@@ -424,9 +424,8 @@ namespace IndustrialStory
         // produces no more ash until the player empties it.
         private void ProduceAsh()
         {
-            var api = Api;
-            if (api is not { Side: EnumAppSide.Server }) return;
-            Item woodAsh = api.World.GetItem(new AssetLocation("industrialstory:woodash"));
+            if (Api is not { Side: EnumAppSide.Server }) return;
+            Item woodAsh = Api.World.GetItem(new AssetLocation("industrialstory:woodash"));
             if (woodAsh == null) return;
 
             var ashSlot = inventory[8];
@@ -456,7 +455,6 @@ namespace IndustrialStory
 
         public void heatInput(float dt)
         {
-            var api = Api;
 
             ItemSlot inputSlot = inventory[1];
             ItemStack stack = inputSlot.Itemstack;
@@ -465,7 +463,7 @@ namespace IndustrialStory
             float oreTemp = InputStackTemp;
             float newTemp = oreTemp;
 
-            var meltingPoint = stack.Collectible.GetMeltingPoint(api.World, inventory, inputSlot);
+            var meltingPoint = stack.Collectible.GetMeltingPoint(Api.World, inventory, inputSlot);
             var quantity = stack.StackSize;
 
             if (oreTemp < furnaceTemperature)
@@ -478,9 +476,9 @@ namespace IndustrialStory
                 }
                 float stackTemp = changeTemperature(oreTemp, furnaceTemperature, toHeat);
                 stackTemp = (stackTemp + (quantity - 1) * oreTemp) / quantity;
-                var propsFix = stack.Collectible.GetCombustibleProperties(api.World, stack, null);
+                var combustibleProps = stack.Collectible.GetCombustibleProperties(Api.World, stack, null);
                 var jsonMaxTemp = stack.ItemAttributes?["maxTemperature"];
-                int matMaxTemp = Math.Max(propsFix?.MaxTemperature ?? 0, jsonMaxTemp == null ? 0 : jsonMaxTemp.AsInt());
+                int matMaxTemp = Math.Max(combustibleProps?.MaxTemperature ?? 0, jsonMaxTemp == null ? 0 : jsonMaxTemp.AsInt());
                 if (matMaxTemp > 0) stackTemp = Math.Min(matMaxTemp, stackTemp);
 
                 if (oreTemp != stackTemp)
@@ -504,8 +502,7 @@ namespace IndustrialStory
 
         public void smeltItems()
         {
-            var api = Api;
-            inventory[1].Itemstack.Collectible.DoSmelt(api.World, this, inventory[1], inventory[2]);
+            inventory[1].Itemstack.Collectible.DoSmelt(Api.World, this, inventory[1], inventory[2]);
             inputStackCookingTime = 0;
             MarkDirty();
         }
@@ -519,7 +516,6 @@ namespace IndustrialStory
         private float GetTemp(ItemStack stack)
         {
             if (stack == null) return 20;
-            var api = Api;
             if (inventory.HaveCookingContainer) {
                 bool found = false;
                 float temp = 0;
@@ -528,47 +524,45 @@ namespace IndustrialStory
                     ItemStack bstack = inventory.CookingSlots[i].Itemstack;
                     if (bstack != null)
                     {
-                        var itemstorageTemp = bstack.Collectible.GetTemperature(api.World, bstack);
+                        var itemstorageTemp = bstack.Collectible.GetTemperature(Api.World, bstack);
                         temp = found ? Math.Min(temp, itemstorageTemp) : itemstorageTemp;
                         found = true;
                     }
                 }
                 
                 if (!found) {
-                    return stack.Collectible.GetTemperature(api.World, stack);
+                    return stack.Collectible.GetTemperature(Api.World, stack);
                 }
 
                 return temp;
             }
 
-            return stack.Collectible.GetTemperature(api.World, stack);
+            return stack.Collectible.GetTemperature(Api.World, stack);
         }
 
         private void SetTemp(ItemStack stack, float value)
         {
             if (stack == null) return;
-            var api = Api;
             if (inventory.HaveCookingContainer)
             {
                 for (int i = 0; i < inventory.CookingSlots.Length; i++)
                 {
                     if (inventory.CookingSlots[i].Itemstack != null)
                     {
-                        inventory.CookingSlots[i].Itemstack.Collectible.SetTemperature(api.World, inventory.CookingSlots[i].Itemstack, value);
+                        inventory.CookingSlots[i].Itemstack.Collectible.SetTemperature(Api.World, inventory.CookingSlots[i].Itemstack, value);
                     }
                 }
-                stack.Collectible.SetTemperature(api.World, stack, value);
+                stack.Collectible.SetTemperature(Api.World, stack, value);
                 return;
             }
 
-            stack.Collectible.SetTemperature(api.World, stack, value);
+            stack.Collectible.SetTemperature(Api.World, stack, value);
         }
 
         public float maxCookingTime()
         {
             if (inventory[1].Empty) return 30;
-            var api = Api;
-            return inventory[1].Itemstack.Collectible.GetMeltingDuration(api.World, inventory, inventory[1]);
+            return inventory[1].Itemstack.Collectible.GetMeltingDuration(Api.World, inventory, inventory[1]);
         }
 
         public bool canHeatInput()
@@ -588,12 +582,11 @@ namespace IndustrialStory
             ItemSlot inputSlot = inventory[1];
             ItemSlot outputSlot = inventory[2];
             if (inputSlot.Empty) return false;
-            var apiSmelt = Api;
             if (inputSlot.Itemstack.Collectible.OnSmeltAttempt(inventory)) {
                 MarkDirty();
             }
 
-            return inputSlot.Itemstack.Collectible.CanSmelt(apiSmelt.World, this, inputSlot.Itemstack, outputSlot.Itemstack)
+            return inputSlot.Itemstack.Collectible.CanSmelt(Api.World, this, inputSlot.Itemstack, outputSlot.Itemstack)
                 && (inputSlot.Itemstack.Collectible.CombustibleProps == null || !inputSlot.Itemstack.Collectible.CombustibleProps.RequiresContainer);
         }
 
@@ -606,11 +599,10 @@ namespace IndustrialStory
 
         public void heatOutput(float dt)
         {
-            var api = Api;
 
             ItemStack stack = inventory[2].Itemstack;
             if (stack == null) return;
-            float oldTemperature = stack.Collectible.GetTemperature(api.World, stack);
+            float oldTemperature = stack.Collectible.GetTemperature(Api.World, stack);
             if (oldTemperature < furnaceTemperature)
             {
                 float temperatureFactor = 1 + GameMath.Clamp((furnaceTemperature - oldTemperature) / 30f, 0, 1.6f);
@@ -622,7 +614,7 @@ namespace IndustrialStory
                 if (matMaxTempOut > 0) newTemperature = Math.Min(matMaxTempOut, newTemperature);
                 if (oldTemperature != newTemperature)
                 {
-                    stack.Collectible.SetTemperature(api.World, stack, newTemperature);
+                    stack.Collectible.SetTemperature(Api.World, stack, newTemperature);
                 }
             }
         }

@@ -24,7 +24,7 @@ namespace IndustrialStory
 
         public bool MatchesLoadedOre(ItemStack incoming)
         {
-            ItemStack sibling = ((InventoryGeneric)inventory)[siblingSlotId]?.Itemstack;
+            ItemStack sibling = inventory[siblingSlotId]?.Itemstack;
             if (incoming == null || sibling == null) return true;
             return sibling.Equals(inventory.Api.World, incoming, GlobalConstants.IgnoredStackAttributes);
         }

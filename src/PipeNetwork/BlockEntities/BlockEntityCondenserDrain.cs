@@ -160,11 +160,11 @@ public class BlockEntityCondenserDrain : BlockEntityIndustrialMachine, IMultiblo
         Array.Fill(piping.RenderPassesAndExtraBits, (short)EnumChunkRenderPass.OpaqueNoCull);
         piping.RenderPassCount = passCount;
         if (piping.XyzFaces is not null) Array.Fill(piping.XyzFaces, (byte)0, 0, piping.XyzFacesCount);
-        var alignPipes = (rotationY + 90) % 360;
+        var pipeRotationDeg = (rotationY + 90) % 360;
         var tessCenter = new Vec3f(0.5f, 0, 0.5f);
-        formedNearColumnMesh = piping.Clone().Rotate(tessCenter, 0, alignPipes * GameMath.DEG2RAD, 0);
+        formedNearColumnMesh = piping.Clone().Rotate(tessCenter, 0, pipeRotationDeg * GameMath.DEG2RAD, 0);
         var farOffset = GetFarColumnOffset(Block);
-        formedFarColumnMesh = piping.Clone().Rotate(tessCenter, 0, ((alignPipes + 180) % 360) * GameMath.DEG2RAD, 0)
+        formedFarColumnMesh = piping.Clone().Rotate(tessCenter, 0, ((pipeRotationDeg + 180) % 360) * GameMath.DEG2RAD, 0)
             .Translate(farOffset.dx, 0, farOffset.dz);
         formedMeshRotationY = rotationY;
     }

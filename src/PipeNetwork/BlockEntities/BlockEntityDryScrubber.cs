@@ -26,7 +26,7 @@ public class BlockEntityDryScrubber : BlockEntityIndustrialMachine
         MachineRuntime.CancelAndReturnHeld(this);
         Inventory.DropAll(Pos.ToVec3d().Add(0.5, 0.5, 0.5));
     }
-    public override void FromTreeAttributes(Vintagestory.API.Datastructures.ITreeAttribute tree, Vintagestory.API.Common.IWorldAccessor worldForResolving)
+    public override void FromTreeAttributes(ITreeAttribute tree, IWorldAccessor worldForResolving)
     {
         var legacyImport = tree.GetTreeAttribute("industrialMachine") is null;
         base.FromTreeAttributes(tree, worldForResolving);

@@ -2,12 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using IndustrialStory.PipeNetwork.Blocks;
+using IndustrialStory.PipeNetwork.Contracts;
 using IndustrialStory.PipeNetwork.Model;
 using Vintagestory.API.Common;
 using Vintagestory.API.Config;
 using Vintagestory.API.Datastructures;
 using Vintagestory.API.MathTools;
-using VSPipeNetwork = IndustrialStory.PipeNetwork.Contracts.IPipeNetworkService;
 
 namespace IndustrialStory.PipeNetwork.BlockEntities
 {
@@ -109,7 +109,7 @@ namespace IndustrialStory.PipeNetwork.BlockEntities
             SetLit(burned > 0);
         }
 
-        private void Refuel(VSPipeNetwork service, GasLampProperties properties, double demand)
+        private void Refuel(IPipeNetworkService service, GasLampProperties properties, double demand)
         {
             if (properties.BufferLitres - bufferLitres <= 1e-4) return;
 
@@ -143,7 +143,7 @@ namespace IndustrialStory.PipeNetwork.BlockEntities
                 yield return mouth;
         }
 
-        private bool TryRefuelFrom(VSPipeNetwork service, GasLampProperties properties, double demand, BlockPos feedPos)
+        private bool TryRefuelFrom(IPipeNetworkService service, GasLampProperties properties, double demand, BlockPos feedPos)
         {
             var need = properties.BufferLitres - bufferLitres;
 

@@ -279,7 +279,7 @@ namespace IndustrialStory.PipeNetwork.BlockEntities
                 new Vec3f(-0.1f, 0.35f, -0.1f), new Vec3f(0.1f, 0.7f, 0.1f),
                 0.8f, 0f, 0.1f, 0.2f);
 
-            double top = Pos.Y + 1.125f + FillLevel * 0.8125f;   // bell crown
+            double top = Pos.Y + BlockGasometer.BellCrownHeightBlocks + FillLevel * BlockGasometer.BellTravelBlocks;   // bell crown
             particles.MinPos.Set(Pos.X + 0.15, top, Pos.Z + 0.15);
             particles.AddPos.Set(0.7, 0.05, 0.7);
             Api.World.SpawnParticles(particles);

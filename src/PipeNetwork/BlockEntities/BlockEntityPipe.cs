@@ -22,7 +22,7 @@ namespace IndustrialStory.PipeNetwork.BlockEntities
 
         public override string NetworkType { get; set; } = "industrialstory-pipe";
 
-        /// <summary>This node's current transfer state, from its own calculator.</summary>
+        /// <summary>This node's current transfer state, as last sent by its network or read from the synced tree.</summary>
         public PipeNetworkState NetworkState => _networkState as PipeNetworkState;
 
         public override void Initialize(ICoreAPI api)

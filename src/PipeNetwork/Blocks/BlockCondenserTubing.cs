@@ -70,7 +70,7 @@ namespace IndustrialStory.PipeNetwork.Blocks
                             var localZ = tubingPos.Z - searchPos.Z;
                             var farColumn = BlockEntityCondenserDrain.GetFarColumnOffset(candidate.Block);
                             var frontCentre = localX == 0 && localZ == 0 && localY is >= 1 and <= 2;
-                            var backCorner = localX == farColumn.Item1 && localZ == farColumn.Item2 && localY is >= 0 and <= 2;
+                            var backCorner = localX == farColumn.dx && localZ == farColumn.dz && localY is >= 0 and <= 2;
 
                             if (frontCentre || backCorner)
                             {

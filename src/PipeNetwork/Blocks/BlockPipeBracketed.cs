@@ -271,14 +271,14 @@ public class BlockPipeBracketed : BlockPipe, IWrenchOrientable, INetworkConnecto
 
         if (MountFace != face)
         {
-            var fabricated = MountedVariant(world, face);
-            if (fabricated is null)
+            var mounted = MountedVariant(world, face);
+            if (mounted is null)
             {
                 failureCode = "requireattachable";
                 return false;
             }
 
-            return fabricated.TryPlaceBlock(world, byPlayer, itemstack, blockSel, ref failureCode);
+            return mounted.TryPlaceBlock(world, byPlayer, itemstack, blockSel, ref failureCode);
         }
 
         return base.TryPlaceBlock(world, byPlayer, itemstack, blockSel, ref failureCode);
@@ -342,10 +342,10 @@ public class BlockPipeBracketed : BlockPipe, IWrenchOrientable, INetworkConnecto
         if (!resyncing.Add(position)) return;
         try
         {
-            var network = world.Api.ModLoader.GetModSystem<BlockNetworkModSystem>(true);
-            network.RemoveNode(world.BlockAccessor, position, false);
+            var networkSystem = world.Api.ModLoader.GetModSystem<BlockNetworkModSystem>(true);
+            networkSystem.RemoveNode(world.BlockAccessor, position, false);
             if (block is BlockPipeBracketed)
-                network.AddNode(world.BlockAccessor, position.Copy(), NetworkType, false);
+                networkSystem.AddNode(world.BlockAccessor, position.Copy(), NetworkType, false);
         }
         catch (Exception e)
         {
@@ -508,12 +508,12 @@ public class BlockPipeBracketed : BlockPipe, IWrenchOrientable, INetworkConnecto
         var swap = world.GetBlock(self.CodeWithVariants(variant));
         if (swap is null || swap.BlockId == self.BlockId) return;
 
-        var network = world.Api.ModLoader.GetModSystem<BlockNetworkModSystem>(true);
+        var networkSystem = world.Api.ModLoader.GetModSystem<BlockNetworkModSystem>(true);
         var place = position.Copy();
-        network.RemoveNode(world.BlockAccessor, place, false);
+        networkSystem.RemoveNode(world.BlockAccessor, place, false);
         world.BlockAccessor.ExchangeBlock(swap.BlockId, position);
         world.BlockAccessor.MarkBlockDirty(position, null);
-        network.AddNode(world.BlockAccessor, place.Copy(), NetworkType, false);
+        networkSystem.AddNode(world.BlockAccessor, place.Copy(), NetworkType, false);
     }
 
     /// <inheritdoc />
@@ -554,8 +554,8 @@ public class BlockPipeBracketed : BlockPipe, IWrenchOrientable, INetworkConnecto
             if (IsWall(blockAccessor, pos, side)) return side.ToString();
         }
 
-        if (HeadingSide(mount, mask) is { } waiting && Array.IndexOf(options, waiting) >= 0)
-            return waiting.ToString();
+        if (HeadingSide(mount, mask) is { } headingSide && Array.IndexOf(options, headingSide) >= 0)
+            return headingSide.ToString();
 
         return options[0].ToString();
     }

@@ -31,11 +31,11 @@ public class BlockPipeBracketedRiser : BlockPipeBracketed
             if (MeetsCentreRun(blockAccessor, pos, side)) centres += side.Code[0];
             if (MeetsSurfaceRun(blockAccessor, pos, mount, side)) legs += side.Code[0];
         }
-        var wearable = Masks.Where(pair => Wearable(mount, pair)).ToArray();
-        var both = wearable.Where(pair => centres.Contains(pair[0]) && legs.Contains(pair[1])).ToArray();
+        var offAxisPairs = Masks.Where(pair => AvoidsMountAxis(mount, pair)).ToArray();
+        var both = offAxisPairs.Where(pair => centres.Contains(pair[0]) && legs.Contains(pair[1])).ToArray();
         if (both.Length > 0) return both;
-        var one = wearable.Where(pair => centres.Contains(pair[0]) || legs.Contains(pair[1])).ToArray();
-        return one.Length > 0 ? one : wearable;
+        var one = offAxisPairs.Where(pair => centres.Contains(pair[0]) || legs.Contains(pair[1])).ToArray();
+        return one.Length > 0 ? one : offAxisPairs;
     }
 
     private bool MeetsCentreRun(IBlockAccessor blockAccessor, BlockPos pos, BlockFacing side)
@@ -53,7 +53,7 @@ public class BlockPipeBracketedRiser : BlockPipeBracketed
             && neighbour.MountFace == mount
             && CanCarry(mount, side.Opposite.Code[..1]);
 
-    private static bool Wearable(BlockFacing mount, string pair) =>
+    private static bool AvoidsMountAxis(BlockFacing mount, string pair) =>
         pair.Length == 2 && pair[0] != pair[1]
         && BlockFacing.FromFirstLetter(pair[0]) is { } a
         && BlockFacing.FromFirstLetter(pair[1]) is { } b

@@ -9,19 +9,19 @@ namespace IndustrialStory.PipeNetwork.ExLib;
 public sealed class ExLibPipeNetworkService : IPipeNetworkService
 {
     private readonly IWorldAccessor world;
-    private readonly BlockNetworkModSystem network;
+    private readonly BlockNetworkModSystem networkSystem;
 
     public ExLibPipeNetworkService(IWorldAccessor world, BlockNetworkModSystem networkSystem)
     {
         this.world = world;
-        network = networkSystem;
+        this.networkSystem = networkSystem;
     }
 
     public IPipePort FindPort(BlockPos position)
         => GetNetwork(position) is not null ? new PipePort(this, position.Copy()) : null;
     public PipeNetworkSnapshot Inspect(BlockPos position) => GetNetwork(position)?.Snapshot;
     internal IndustrialPipeNetwork GetNetwork(BlockPos position)
-        => network.GetNetworkAt(position) as IndustrialPipeNetwork;
+        => networkSystem.GetNetworkAt(position) as IndustrialPipeNetwork;
     internal IBlockAccessor BlockAccessor => world.BlockAccessor;
 
     private sealed class PipePort(ExLibPipeNetworkService service, BlockPos position) : IPipePort

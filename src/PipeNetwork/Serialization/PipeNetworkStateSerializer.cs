@@ -11,7 +11,7 @@ public static class PipeNetworkStateSerializer
     public static void Write(ITreeAttribute tree, PipeNetworkState? state)
     {
         if (state == null) return;
-        tree.SetInt($"{Prefix}StateVersion", 1);
+        tree.SetInt($"{Prefix}StateVersion", PipeNetworkState.CurrentSchemaVersion);
         tree.SetDouble($"{Prefix}VolumeLitres", state.VolumeLitres);
         tree.SetString($"{Prefix}Medium", state.MediumCode ?? "");
         tree.SetInt($"{Prefix}Phase", (int)state.Phase);
@@ -29,7 +29,7 @@ public static class PipeNetworkStateSerializer
     {
         // Treat a corrupt negative value as empty rather than as stored
         // negative mass. An unknown schema is not guessed at.
-        if (tree.GetInt($"{Prefix}StateVersion", 0) != 1) return null;
+        if (tree.GetInt($"{Prefix}StateVersion", 0) != PipeNetworkState.CurrentSchemaVersion) return null;
         double volume = Math.Max(0, tree.GetDouble($"{Prefix}VolumeLitres", 0));
         string code = tree.GetString($"{Prefix}Medium", "");
         if (volume <= 0.0001 && string.IsNullOrEmpty(code)) return null;
