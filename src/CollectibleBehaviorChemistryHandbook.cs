@@ -36,7 +36,7 @@ public class CollectibleBehaviorChemistryHandbook : CollectibleBehavior, ICustom
         if (recipes == null || recipes.Count == 0) return;
 
         // Apparatus groups: reaction vessel first.
-        var devices = new[] { "reactionvessel", "receivingflask" };
+        var devices = new[] { ApparatusRecipeSystem.DeviceVessel, ApparatusRecipeSystem.DeviceFlask };
         for (int d = 0; d < devices.Length; d++)
         {
             string device = devices[d];

@@ -2,7 +2,7 @@ using Vintagestory.API.Common;
 
 namespace IndustrialStory.Apparatus.Reaction
 {
-    // The chemistry apparatus block, block entity and item classes that the mod registers by name: each is the plainest class of its kind.
+    // The chemistry apparatus block, block entity and item classes that the mod registers by name.
 
     public class ApparatusReactionVessel : Block { }
     public class ApparatusReactionVesselEntity : BlockEntity { }

@@ -14,12 +14,12 @@ public static class CollectibleBehaviorBlastFurnaceHandbook
     public static void Compose(List<RichTextComponentBase> components, ItemSlot inSlot, ICoreClientAPI capi, ActionConsumable<string> openDetailPageFor)
     {
         var stack = inSlot?.Itemstack;
-        var registry = ((ICoreAPI)capi).ModLoader.GetModSystem<IndustrialStoryModSystem>(true)?.BlastFurnaceRecipeRegistry;
+        var registry = capi.ModLoader.GetModSystem<IndustrialStoryModSystem>(true)?.BlastFurnaceRecipeRegistry;
         if (stack == null || registry == null) return;
 
         var pageMetal = CollectibleBehaviorCrucibleAlloyHandbook.GetMetalFamily(stack.Collectible);
         var producing = registry.Recipes.Where(recipe => pageMetal != null && recipe.OutputMetal == pageMetal).ToList();
-        var using_ = registry.Recipes.Where(recipe => !producing.Contains(recipe) && UsesCollectible(recipe, stack.Collectible)).ToList();
+        var usedIn = registry.Recipes.Where(recipe => !producing.Contains(recipe) && UsesCollectible(recipe, stack.Collectible)).ToList();
         if (producing.Count > 0)
         {
             AddHeading(components, capi, "industrialstory:handbook-blastfurnace-createdby");
@@ -29,10 +29,10 @@ public static class CollectibleBehaviorBlastFurnaceHandbook
                     if (clickedStack != null) openDetailPageFor?.Invoke(GuiHandbookItemStackPage.PageCodeForStack(clickedStack));
                 }, false);
         }
-        if (using_.Count > 0)
+        if (usedIn.Count > 0)
         {
             AddHeading(components, capi, "industrialstory:handbook-blastfurnace-usedin");
-            foreach (var recipe in using_.OrderBy(recipe => recipe.OutputMetal))
+            foreach (var recipe in usedIn.OrderBy(recipe => recipe.OutputMetal))
                 AddRecipeLine(components, capi, recipe, clickedStack =>
                 {
                     if (clickedStack != null) openDetailPageFor?.Invoke(GuiHandbookItemStackPage.PageCodeForStack(clickedStack));
@@ -57,8 +57,7 @@ public static class CollectibleBehaviorBlastFurnaceHandbook
             if (output != null)
             {
                 components.Add(new RichTextComponent(capi, " = ", CairoFont.WhiteSmallText()));
-                var stack = new ItemstackTextComponent(capi, new ItemStack(output, recipe.TotalOreUnits / 5), 30, 0, EnumFloat.Inline, onClick) { offY = GuiElement.scaled(7) };
-                components.Add(stack);
+                components.Add(new ItemstackTextComponent(capi, new ItemStack(output, recipe.TotalOreUnits / 5), 30, 0, EnumFloat.Inline, onClick) { offY = GuiElement.scaled(7) });
             }
         }
         components.Add(new RichTextComponent(capi, Lang.Get("industrialstory:handbook-blastfurnace-temperature", recipe.MeltingPoint), CairoFont.WhiteSmallText()));

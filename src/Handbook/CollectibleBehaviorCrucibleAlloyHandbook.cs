@@ -31,19 +31,19 @@ public class CollectibleBehaviorCrucibleAlloyHandbook : CollectibleBehavior, ICu
         ICoreClientAPI capi, ItemStack[] allStacks, ActionConsumable<string> openDetailPageFor)
     {
         var page = inSlot?.Itemstack?.Collectible;
-        var registry = ((ICoreAPI)capi).ModLoader.GetModSystem<IndustrialStoryModSystem>(true)?.CrucibleAlloyRegistry;
+        var registry = capi.ModLoader.GetModSystem<IndustrialStoryModSystem>(true)?.CrucibleAlloyRegistry;
         if (page == null || registry == null) return;
 
         string? metal = GetMetalFamily(page);
         bool isPage(CollectibleObject? coll) => coll != null && (coll == page || (metal != null && GetMetalFamily(coll) == metal));
         var making = registry.Recipes.Where(r => isPage(r.Output?.ResolvedItemstack?.Collectible)).ToList();
-        var using_ = registry.Recipes.Where(r => !making.Contains(r)
+        var usedIn = registry.Recipes.Where(r => !making.Contains(r)
             && ((r.MetalIngredients ?? Array.Empty<CrucibleMetalIngredient>()).Any(i => isPage(i.ResolvedCollectible))
                 || r.Catalysts.Any(c => c.ResolvedCollectible == page))).ToList();
 
         Action<ItemStack> onClick = cs => { if (cs != null) openDetailPageFor?.Invoke(GuiHandbookItemStackPage.PageCodeForStack(cs)); };
         AddSection(components, capi, "industrialstory:handbook-crucible-createdby", making, onClick);
-        AddSection(components, capi, "industrialstory:handbook-crucible-usedin", using_, onClick);
+        AddSection(components, capi, "industrialstory:handbook-crucible-usedin", usedIn, onClick);
     }
 
     // Each alloy as "60-70% [copper] + 30-40% [zinc] + 1x [catalyst] = [alloy]".

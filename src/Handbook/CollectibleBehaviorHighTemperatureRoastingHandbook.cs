@@ -17,13 +17,13 @@ public static class CollectibleBehaviorHighTemperatureRoastingHandbook
         var stack = inSlot?.Itemstack;
         if (stack == null) return;
 
-        var using_ = HighTemperatureRoastingHandbookIndex.GetUsing(capi, stack);
+        var usedIn = HighTemperatureRoastingHandbookIndex.GetUsing(capi, stack);
         var producing = HighTemperatureRoastingHandbookIndex.GetProducing(capi, stack);
 
-        if (using_.Count > 0)
+        if (usedIn.Count > 0)
         {
             AddHeading(components, capi, "industrialstory:handbook-hightemproast-processesinto");
-            foreach (var recipe in using_)
+            foreach (var recipe in usedIn)
                 AddRecipeLine(components, capi, recipe, openDetailPageFor);
         }
 

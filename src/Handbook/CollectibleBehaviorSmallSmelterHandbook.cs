@@ -14,11 +14,11 @@ public static class CollectibleBehaviorSmallSmelterHandbook
     public static void Compose(List<RichTextComponentBase> components, ItemSlot inSlot, ICoreClientAPI capi, ActionConsumable<string> openDetailPageFor)
     {
         var stack = inSlot?.Itemstack;
-        var mod = ((ICoreAPI)capi).ModLoader.GetModSystem<IndustrialStoryModSystem>(true);
+        var mod = capi.ModLoader.GetModSystem<IndustrialStoryModSystem>(true);
         if (stack?.Collectible == null || mod == null) return;
 
         var producing = new List<SmallSmelterRecipe>();
-        var using_ = new List<SmallSmelterRecipe>();
+        var usedIn = new List<SmallSmelterRecipe>();
         foreach (var registry in new[] { mod.BloomeryRecipeRegistry, mod.SmelterRecipeRegistry })
         {
             if (registry is null)
@@ -30,7 +30,7 @@ public static class CollectibleBehaviorSmallSmelterHandbook
                     continue;
 
                 if (recipe.Matches(stack)) producing.Add(recipe);
-                else if (IsOutput(recipe, stack.Collectible)) using_.Add(recipe);
+                else if (IsOutput(recipe, stack.Collectible)) usedIn.Add(recipe);
             }
         }
 
@@ -44,10 +44,10 @@ public static class CollectibleBehaviorSmallSmelterHandbook
                 }, false);
         }
 
-        if (using_.Count > 0)
+        if (usedIn.Count > 0)
         {
             AddHeading(components, capi, "industrialstory:handbook-smelter-createdby");
-            foreach (var recipe in using_.OrderBy(recipe => recipe.InputCode?.ToString()))
+            foreach (var recipe in usedIn.OrderBy(recipe => recipe.InputCode?.ToString()))
                 AddRecipeLine(components, capi, recipe, InputStackFor(capi, recipe), clickedStack =>
                 {
                     if (clickedStack != null) openDetailPageFor?.Invoke(GuiHandbookItemStackPage.PageCodeForStack(clickedStack));
@@ -88,7 +88,7 @@ public static class CollectibleBehaviorSmallSmelterHandbook
 
         var pageMetal = CollectibleBehaviorCrucibleAlloyHandbook.GetMetalFamily(page.Collectible);
         var producing = new List<SmallSmelterRecipe>();
-        var using_ = new List<SmallSmelterRecipe>();
+        var usedIn = new List<SmallSmelterRecipe>();
         foreach (var recipe in registry.Recipes)
         {
             var inputStack = InputStackFor(capi, recipe);
@@ -104,14 +104,14 @@ public static class CollectibleBehaviorSmallSmelterHandbook
             else if (recipe.Matches(page) ||
                      (recipe.RequiresCatalyst && page.Collectible.Code.ToString() == "game:powder-charcoal"))
             {
-                using_.Add(recipe);
+                usedIn.Add(recipe);
             }
         }
 
         foreach (var (heading, recipes) in new[]
         {
             ("industrialstory:handbook-retort-createdby", producing),
-            ("industrialstory:handbook-retort-usedin", using_)
+            ("industrialstory:handbook-retort-usedin", usedIn)
         })
         {
             if (recipes.Count == 0)
@@ -185,8 +185,7 @@ public static class CollectibleBehaviorSmallSmelterHandbook
 
     static void AddStack(List<RichTextComponentBase> components, ICoreClientAPI capi, ItemStack stack, Action<ItemStack> onClick)
     {
-        var component = new ItemstackTextComponent(capi, stack, 30, 0, EnumFloat.Inline, onClick) { offY = GuiElement.scaled(7) };
-        components.Add(component);
+        components.Add(new ItemstackTextComponent(capi, stack, 30, 0, EnumFloat.Inline, onClick) { offY = GuiElement.scaled(7) });
     }
 
     static string MetalName(string metal)

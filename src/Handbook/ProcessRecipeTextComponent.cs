@@ -228,7 +228,7 @@ public class ProcessRecipeTextComponent : ItemstackComponentBase
             var r = new LineRectangled(b.X + c.dx, b.Y + c.dy, size, size);
             if (r.PointInside(mouseX, mouseY))
             {
-                this.RenderItemstackTooltip((ItemSlot)c.slot, renderX + mouseX, renderY + mouseY, deltaTime);
+                this.RenderItemstackTooltip(c.slot, renderX + mouseX, renderY + mouseY, deltaTime);
             }
         }
     }

@@ -185,7 +185,7 @@ public abstract class BlockEntityIndustrialMachine : BlockEntityOpenableContaine
             IndustrialBufferDefinition buffer = runtime.Definition.buffers.First(candidate => candidate.id == port.buffer);
             IndustrialMediumBuffer medium = runtime.MediumBuffer(port.buffer);
             double wanted = Math.Min(buffer.capacityLitres - medium.Litres - medium.ReservedOutputLitres, port.litresPerSecond * elapsedSeconds);
-            if (wanted <= 0.0001)
+            if (wanted <= IndustrialMachineRuntime.Tolerance)
             {
                 continue;
             }
@@ -204,7 +204,7 @@ public abstract class BlockEntityIndustrialMachine : BlockEntityOpenableContaine
             foreach (string mediumCode in candidates)
             {
                 PipeTransferResult result = pipePort.TryConsume(mediumCode, wanted);
-                if (!result.Succeeded || result.TransferredLitres <= 0.0001)
+                if (!result.Succeeded || result.TransferredLitres <= IndustrialMachineRuntime.Tolerance)
                 {
                     continue;
                 }
@@ -232,7 +232,7 @@ public abstract class BlockEntityIndustrialMachine : BlockEntityOpenableContaine
             IndustrialBufferDefinition buffer = runtime.Definition.buffers.First(candidate => candidate.id == port.buffer);
             IndustrialMediumBuffer medium = runtime.MediumBuffer(port.buffer);
             double available = Math.Min(medium.Litres - medium.ReservedInputLitres, port.litresPerSecond * elapsedSeconds);
-            if (medium.MediumCode is null || available <= 0.0001)
+            if (medium.MediumCode is null || available <= IndustrialMachineRuntime.Tolerance)
             {
                 continue;
             }
@@ -243,7 +243,7 @@ public abstract class BlockEntityIndustrialMachine : BlockEntityOpenableContaine
             }
             PipeMediumPhase phase = buffer.kind == IndustrialBufferKind.Gas ? PipeMediumPhase.Gas : PipeMediumPhase.Liquid;
             PipeTransferResult result = pipePort.TryProduce(medium.MediumCode, phase, available, medium.TemperatureCelsius, port.outputPressure, port.outputPressure, 0);
-            if (result.Succeeded && result.TransferredLitres > 0.0001)
+            if (result.Succeeded && result.TransferredLitres > IndustrialMachineRuntime.Tolerance)
             {
                 medium.TryRemove(medium.MediumCode, result.TransferredLitres);
                 MarkDirty();

@@ -240,9 +240,9 @@ namespace IndustrialStory
 
         private void AddFromJson(string json, string domain)
         {
-            var recipieList = JsonUtil.ToObject<CrucibleAlloyRecipe[]>(json, domain);
-            if (recipieList == null) return;
-            foreach (var recipe in recipieList)
+            var parsedRecipes = JsonUtil.ToObject<CrucibleAlloyRecipe[]>(json, domain);
+            if (parsedRecipes == null) return;
+            foreach (var recipe in parsedRecipes)
             {
                 if (!recipe.Enabled) continue;
 
