@@ -455,7 +455,6 @@ namespace IndustrialStory
 
         public void heatInput(float dt)
         {
-
             ItemSlot inputSlot = inventory[1];
             ItemStack stack = inputSlot.Itemstack;
             if (stack == null) return;
@@ -599,7 +598,6 @@ namespace IndustrialStory
 
         public void heatOutput(float dt)
         {
-
             ItemStack stack = inventory[2].Itemstack;
             if (stack == null) return;
             float oldTemperature = stack.Collectible.GetTemperature(Api.World, stack);
